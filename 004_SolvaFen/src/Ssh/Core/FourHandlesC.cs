@@ -1,0 +1,13 @@
+namespace Ssh.Core
+{
+	/// <summary>
+	/// Same layout as FourHandles, but a separate type.
+	/// </summary>
+	struct FourHandlesC
+	{
+		public I First;
+		public I Second;
+		public I Third;
+		public I Fourth;
+	};
+}

@@ -1,0 +1,21 @@
+namespace SolvaFen.Net.Sockets
+{
+	internal enum States
+	{
+		NotConnected,
+		Connecting,
+		SendingAuth,
+		SendingRequest,
+		Connected
+	}
+
+	internal enum ProxyTypes
+	{
+		ProxyNone,
+		ProxySocks4,
+		ProxySocks5,
+		ProxyWEBStandard,
+		ProxyRelay,
+		ProxySocks4a
+	}
+}
