@@ -25,8 +25,8 @@ namespace ValteMex.Net.CredentialLibrary
     public enum TelnetProtocols
     {
         Telnet,
-        SSH1,
-        SSH2,
-        SSHAuto
+        SSH,
+        RLogin,
+        SSH2
     }
 }

@@ -121,6 +121,9 @@ namespace ValteMex.Net.CredentialLibrary
         /// </summary>
         public static SNMPAuth GetSNMPv3AuthType(string value)
         {
+            // SetV3Credentials writes the enum name, e.g. "HMAC_SHA1".
+            if (value.StartsWith("HMAC_", StringComparison.OrdinalIgnoreCase))
+                value = value.Substring(5);
             if (string.Compare(value, 0, "None", 0, "None".Length, true) == 0)
                 return SNMPAuth.None;
             else if (string.Compare(value, 0, "MD5", 0, "MD5".Length, true) == 0)
