@@ -1,18 +1,19 @@
 using System.Security.Cryptography;
-using Ssh.Core;
-namespace Ssh.Algorithms
+using Core;
+namespace Algorithms
 {
 	/// <summary>
 	/// SHA-1 hash provider.
 	/// </summary>
-	internal class Sha1HashProvider:HashProviderBase
+	internal class Sha1HashProvider:h
 	{
 		internal Sha1HashProvider():base()
 		{
-			vu=new SHA1CryptoServiceProvider();
-			vv=true;
+			Name="diffie-hellman-group-exchange-sha1";
+			Hash=new SHA1CryptoServiceProvider();
+			IsGroupExchange=true;
 		}
-		public override System.Security.Cryptography.HashAlgorithm CreateHasher()
+		public override System.Security.Cryptography.HashAlgorithm CreateHash()
 		{
 			return (System.Security.Cryptography.HashAlgorithm) (new System.Security.Cryptography.SHA1CryptoServiceProvider());
 		}
@@ -20,14 +21,15 @@ namespace Ssh.Algorithms
 	/// <summary>
 	/// SHA-256 hash provider.
 	/// </summary>
-	internal class Sha256HashProvider:HashProviderBase
+	internal class Sha256HashProvider:h
 	{
 		internal Sha256HashProvider():base()
 		{
-			vu=new SHA256Managed();
-			vv=true;
+			Name="diffie-hellman-group-exchange-sha256";
+			Hash=new SHA256Managed();
+			IsGroupExchange=true;
 		}
-		public override System.Security.Cryptography.HashAlgorithm CreateHasher()
+		public override System.Security.Cryptography.HashAlgorithm CreateHash()
 		{
 			return (System.Security.Cryptography.HashAlgorithm) (new System.Security.Cryptography.SHA256Managed());
 		}

@@ -1,9 +1,9 @@
 using System;
 using System.Security.Cryptography;
-using Ssh.Core;
-namespace Ssh.Algorithms
+using Core;
+namespace Algorithms
 {
-    internal class GcmCipher : CipherEngine//CipherAESGCM 
+    internal class GcmCipher : CipherSuite//CipherAESGCM 
     {
         private byte[] nonce;
         private AES blockCipher;
@@ -18,13 +18,13 @@ namespace Ssh.Algorithms
         public GcmCipher(AES cipher)
         {
             blockCipher = cipher;
-            BlockLength = cipher.BlockLength;
-            IvLength = cipher.IvLength;
-            base.TagLength = 16;
-            cipher.ue.Mode = CipherMode.ECB;
-            cipher.ue.Padding = PaddingMode.None;
+            EncryptionBlockSize = cipher.EncryptionBlockSize;
+            DecryptionBlockSize = cipher.DecryptionBlockSize;
+            base.Padding = 16;
+            cipher.Algorithm.Mode = CipherMode.ECB;
+            cipher.Algorithm.Padding = PaddingMode.None;
         }
-        internal override int GetPacketLength(uint sequenceNumber, ref byte[] packet)
+        internal override int GetOutputLength(uint sequenceNumber, ref byte[] packet)
         {
             return (int)GetUInt32BigEndian(ref packet, 0);
         }
@@ -33,7 +33,7 @@ namespace Ssh.Algorithms
             nonce = new byte[12];
             Array.Copy(iv, nonce, 12);
         }
-        internal override void EncryptPacket(uint sequenceNumber, ref byte[] input, ref byte[] output)
+        internal override void Encrypt(uint sequenceNumber, ref byte[] input, ref byte[] output)
         {
             byte[] tag = new byte[16];
             byte[] header = new byte[4];
@@ -46,9 +46,9 @@ namespace Ssh.Algorithms
             Array.Copy(encrypted, 0, output, 4, encrypted.Length);
             Array.Copy(tag, 0, output, input.Length, tag.Length);
         }
-        internal override void DecryptPacket(uint sequenceNumber, ref byte[] input, ref byte[] output)
+        internal override void Decrypt(uint sequenceNumber, ref byte[] input, ref byte[] output)
         {
-            int l = GetPacketLength(sequenceNumber, ref input);
+            int l = GetOutputLength(sequenceNumber, ref input);
             byte[] tag = new byte[16];
             byte[] header = new byte[4];
             byte[] encrypted = new byte[l];
@@ -106,7 +106,7 @@ namespace Ssh.Algorithms
             Array.Clear(h, 0, h.Length);
             blockCipher.SetKey(ref key);
             blockCipher.SetIv(ref h);
-            blockCipher.EncryptPacket(0, ref h, ref h);
+            blockCipher.Encrypt(0, ref h, ref h);
             hi = GetUInt32BigEndian(ref h, 0);
             lo = GetUInt32BigEndian(ref h, 4);
             hilo = hi << 32 | lo;
@@ -175,7 +175,7 @@ namespace Ssh.Algorithms
                 while (m < 16) counter[m] ^= z[m++];
                 Multiply(ref counter, ref counter);
             }
-            blockCipher.EncryptPacket(0, ref counter, ref baseTag);
+            blockCipher.Encrypt(0, ref counter, ref baseTag);
             aadLength = aad.Length;
             m = 0;
             while (m < aad.Length)
@@ -200,7 +200,7 @@ namespace Ssh.Algorithms
                 {
                     if (++counter[j - 1] != 0) break;
                 }
-                blockCipher.EncryptPacket(0, ref counter, ref e);
+                blockCipher.Encrypt(0, ref counter, ref e);
                 /* XOR and increment past the block */
                 if (encrypting == true)
                 {

@@ -1,16 +1,16 @@
 using System.Security.Cryptography;
-using Ssh.Core;
-namespace Ssh.Algorithms
+using Core;
+namespace Algorithms
 {
 	internal class HmacSha256EtmMac:MacAlgorithm//HMAC_SHA2_256ETM  
 	{
 		internal HmacSha256EtmMac()
 		{
-            base.MacLength = 0x20;
-            base.DigestSize = 0x20;
-            base.AlgorithmName = "hmac-sha2-256-etm@openssh.com";
-            base.Hmac = new System.Security.Cryptography.HMACSHA256();
-            base.EncryptThenMac = true;
+            base.Index = 0x20;
+            base.Counter = 0x20;
+            base.MacName = "hmac-sha2-256-etm@openssh.com";
+            base.hmac = new System.Security.Cryptography.HMACSHA256();
+            base.IsStarted = true;
 		}
 	}
 
@@ -18,11 +18,11 @@ namespace Ssh.Algorithms
     {
         internal HmacSha512EtmMac()
         {
-            base.MacLength = 0x40;
-            base.DigestSize = 0x40;
-            base.AlgorithmName = "hmac-sha2-512-etm@openssh.com";
-            base.Hmac = new System.Security.Cryptography.HMACSHA512();
-            base.EncryptThenMac = true;
+            base.Index = 0x40;
+            base.Counter = 0x40;
+            base.MacName = "hmac-sha2-512-etm@openssh.com";
+            base.hmac = new System.Security.Cryptography.HMACSHA512();
+            base.IsStarted = true;
         } 
 	}
 }

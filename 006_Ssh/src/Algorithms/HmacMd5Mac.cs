@@ -1,15 +1,15 @@
 using System.Security.Cryptography;
-using Ssh.Core;
-namespace Ssh.Algorithms
+using Core;
+namespace Algorithms
 {
     internal class HmacMd5Mac : MacAlgorithm //HMAC_MD5
     {
         internal HmacMd5Mac()
         {
-            base.DigestSize = 0x10;
-            MacLength = 0x10;
-            AlgorithmName = "hmac-md5";
-            Hmac = new HMACMD5();
+            base.Counter = 0x10;
+            Index = 0x10;
+            MacName = "hmac-md5";
+            hmac = new HMACMD5();
         }
     }
 }

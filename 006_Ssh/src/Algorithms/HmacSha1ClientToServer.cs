@@ -1,16 +1,17 @@
 using System.Security.Cryptography;
-using Ssh.Core;
+using Core;
 
-namespace Ssh.Algorithms
+namespace Algorithms
 {
-	internal class HmacSha1ClientToServer : HashProviderBase
+	internal class HmacSha1ClientToServer : h
 	{
 		internal HmacSha1ClientToServer()
 		{
-			vu = new SHA1CryptoServiceProvider();
-			vs = BigNumber.A(ref vp);
-			D = BigNumber.A(ref B);
-			this.a();
+			Name = "diffie-hellman-group1-sha1";
+			Hash = new SHA1CryptoServiceProvider();
+			Prime = BigInteger.FromHex(ref Group2Prime);
+			Generator = BigInteger.FromHex(ref GeneratorHex);
+			this.Initialize();
 		}
 		
 		public override HashAlgorithm CreateHash()

@@ -1,16 +1,17 @@
 using System.Security.Cryptography;
-using Ssh.Core;
+using Core;
 
-namespace Ssh.Algorithms
+namespace Algorithms
 {
-	internal class HmacSha1ServerToClient : HashProviderBase
+	internal class HmacSha1ServerToClient : h
 	{
 		internal HmacSha1ServerToClient()
 		{
-			vu = new SHA1CryptoServiceProvider();
-			vs = BigNumber.A(ref vq);
-			D = BigNumber.A(ref B);
-			this.a();
+			Name = "diffie-hellman-group14-sha1";
+			Hash = new SHA1CryptoServiceProvider();
+			Prime = BigInteger.FromHex(ref Group14Prime);
+			Generator = BigInteger.FromHex(ref GeneratorHex);
+			this.Initialize();
 		}
 		
 		public override HashAlgorithm CreateHash()

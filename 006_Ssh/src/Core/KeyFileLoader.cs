@@ -2,16 +2,16 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Security.Cryptography; 
-using Ssh.Algorithms;
-namespace Ssh.Core
+using Blowfish;
+namespace Core
 {
 	/// <summary>
 	/// A container for KeyAlgorithm objects. Also contains functions for loading different key formats.
 	/// </summary>
-	internal class KeyFileLoader
+	internal class KeyContainer
 	{
-		internal KeyAlgorithm Algorithm=null;
-		internal KeyFileLoader()
+		internal KeyAlgorithm Key=null;
+		internal KeyContainer()
 		{
 		}
 		/// <summary>
@@ -19,7 +19,7 @@ namespace Ssh.Core
 		/// </summary>
 		internal void Reset()
 		{
-			Algorithm=null;
+			Key=null;
 		}
 		/// <summary>
 		/// Loads a private key from a file.
@@ -35,20 +35,20 @@ namespace Ssh.Core
 		{
 			try
 			{
-				string w=v.E();
+				string w=v.ReadString();
 				if(w=="ssh-rsa")
 				{
-					Algorithm=new RsaKey();
-					v.xe=0;
-					if(!Algorithm.ReadPublicKey(ref v)) throw new Exception();
-					Algorithm.ReadPrivateKey(ref v);
+					Key=new RsaKey();
+					v.Start=0;
+					if(!Key.ReadPublicKey(ref v)) throw new Exception();
+					Key.ReadSignature(ref v);
 				}
                 else if (w == "ssh-dss")
                 {
-					Algorithm=new DssKey();
-					v.xe=0;
-					if(!Algorithm.ReadPublicKey(ref v)) throw new Exception();
-					Algorithm.ReadPrivateKey(ref v);
+					Key=new DssKey();
+					v.Start=0;
+					if(!Key.ReadPublicKey(ref v)) throw new Exception();
+					Key.ReadSignature(ref v);
                 }
                 else
                 {
@@ -57,16 +57,16 @@ namespace Ssh.Core
 			}
             catch (System.Exception)
             {
-                Algorithm=null;
+                Key=null;
 				throw new System.Exception("Invalid key format.");
 			}  
 		}
 		private SshBuffer EncodeKey()//EncodeKey
 		{
-			if(Algorithm==null) throw new System.Exception("No key loaded.");
-			SshBuffer v=Algorithm.GetPublicBlob();
-            SshBuffer w = Algorithm.GetPrivateBlob();
-            v.A(ref w.xd, 0, w.A());
+			if(Key==null) throw new System.Exception("No key loaded.");
+			SshBuffer v=Key.WritePublicKey();
+            SshBuffer w = Key.WriteSignature();
+            v.WriteRange(ref w.Data, 0, w.Available());
 			return v;
 		}
 		/// <summary>
@@ -82,7 +82,7 @@ namespace Ssh.Core
 				var n=inputStream.Read(buffer, 0, 8192);
                 if (n > 0)
                 {
-                    key.A(ref buffer, 0, n);
+                    key.WriteRange(ref buffer, 0, n);
                 }
 			}
             catch (System.Exception) { }
@@ -93,16 +93,16 @@ namespace Ssh.Core
         {
             if (value == null) { Reset(); return; }
             SshBuffer key = new SshBuffer();
-            key.A(ref value);
+            key.WriteBytes(ref value);
             DecodeKey(key);
         }
         [System.Runtime.CompilerServices.SpecialName]
         internal byte[] GetKeyData()
         {
-            if (Algorithm == null) return null;
+            if (Key == null) return null;
             SshBuffer value = EncodeKey();
-            byte[] buffer = new byte[value.A()];
-            Array.Copy(value.xd, buffer, value.A());
+            byte[] buffer = new byte[value.Available()];
+            Array.Copy(value.Data, buffer, value.Available());
             return buffer;
         }
 	}

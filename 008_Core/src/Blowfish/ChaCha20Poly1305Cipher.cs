@@ -1,4 +1,5 @@
 using Core;
+using SolvaFen.Security.Cryptography;
 
 namespace Blowfish
 {
@@ -27,7 +28,7 @@ namespace Blowfish
 
             byte[] polyKey = new byte[32]; //poly key
 
-            byte[] nonce = ByteUtils.ToBytes(sequenceNumber);
+            byte[] nonce = BitTransform.Put64Bit(sequenceNumber);
 
             // get next poly key to use
             mainCipher.SetNonce(ref nonce, null);
@@ -42,7 +43,10 @@ namespace Blowfish
                 poly.ComputeMac(ref polyKey, ref input, input.Length - Padding, ref mac, 0);
 
                 int macOffset = input.Length - Padding;
-                if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(mac, new System.ReadOnlySpan<byte>(input, macOffset, 16)))
+                int difference = 0;
+                for (int i = 0; i < 16; i++)
+                    difference |= mac[i] ^ input[macOffset + i];
+                if (difference != 0)
                     throw new System.Security.Cryptography.CryptographicException("MAC verification failed");
             }
 
@@ -89,11 +93,11 @@ namespace Blowfish
             if (input.Length < 4)
                 return 0;
             byte[] length = new byte[4];
-            byte[] nonce = ByteUtils.ToBytes(sequenceNumber);
+            byte[] nonce = BitTransform.Put64Bit(sequenceNumber);
 
             headerCipher.SetNonce(ref nonce, null);
             headerCipher.ProcessBytes(ref input, 0, ref length, 4);
-            return (int)ByteUtils.ToUInt32(length);
+            return (int)BitTransform.Get32Bit(length);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using Core;
+using SolvaFen.Security.Cryptography;
 namespace Blowfish
 {
   internal class Ssh1Transport : TransportBase
@@ -34,7 +35,7 @@ namespace Blowfish
       }
       else
       {
-        long length = global::Core.s.a(input.PeekBytes(0, 4));
+        long length = BitTransform.Get32Bit(input.PeekBytes(0, 4));
         if (length < 5L || length > 262144L)
         {
           throw new Exception("Bad packet length");
@@ -63,13 +64,13 @@ namespace Blowfish
               this.PlainInput.WriteBytes(ref block);
               block = null;
             }
-            long checksum = global::Core.T.A(this.PlainInput.PeekBytes(0, this.PlainInput.Available() - 4));
+            long checksum = ProxyClient.Crc32.Compute(this.PlainInput.PeekBytes(0, this.PlainInput.Available() - 4));
             this.PlainInput.Skip((int)(8L - length % 8L));
             if (length != this.PlainInput.Available())
             {
               throw new Exception("Invalid packet length");
             }
-            long expected = global::Core.s.a(this.PlainInput.PeekBytes((int)length - 4, 4));
+            long expected = BitTransform.Get32Bit(this.PlainInput.PeekBytes((int)length - 4, 4));
             if (checksum != expected)
             {
               throw new Exception("Corrupted check bytes on input");
@@ -121,11 +122,11 @@ namespace Blowfish
         for (index = 0; index < paddingLength; index++) this.PlainOutput.Data[this.PlainOutput.Start + 7 - index] = randomBytes[index];
       }
       this.PlainOutput.Skip(8 - paddingLength);
-      long checksum = global::Core.T.A(this.PlainOutput.PeekRemaining());
-      byte[] checkBytes = global::Core.s.A(checksum);
+      long checksum = ProxyClient.Crc32.Compute(this.PlainOutput.PeekRemaining());
+      byte[] checkBytes = BitTransform.Put32Bit(checksum);
       this.PlainOutput.WriteBytes(ref checkBytes);
       checkBytes = null;
-      lengthBytes = global::Core.s.A((long)length);
+      lengthBytes = BitTransform.Put32Bit((long)length);
       SshBuffer packet = new SshBuffer();
       packet.WriteBytes(ref lengthBytes);
       packet.Start += lengthBytes.Length;
@@ -148,17 +149,17 @@ namespace Blowfish
     
     public override void SetCipher(SshSession.CipherType cipher, byte[] key, byte[] iv)
     {
-      if (SshSession.CipherType.b == cipher)
+      if (SshSession.CipherType.Blowfish == cipher)
       {
         this.DecryptCipher = new BlowfishEngine(key);
         this.EncryptCipher = new BlowfishEngine(key);
       }
-      else if (SshSession.CipherType.B == cipher)
+      else if (SshSession.CipherType.TripleDes == cipher)
       {
-        this.DecryptCipher = new J(key);
-        this.EncryptCipher = new J(key);
+        this.DecryptCipher = new TripleDesEngine(key);
+        this.EncryptCipher = new TripleDesEngine(key);
       }
-      else if (SshSession.CipherType.a == cipher)
+      else if (SshSession.CipherType.Des == cipher)
       {
         this.DecryptCipher = new DesCipher(key);
         this.EncryptCipher = new DesCipher(key);

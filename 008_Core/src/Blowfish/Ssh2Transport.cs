@@ -1,6 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using Core;
+using SolvaFen.Security.Cryptography;
 namespace Blowfish
 {
   internal class Ssh2Transport : TransportBase
@@ -68,7 +69,7 @@ namespace Blowfish
             byte[] decrypted = new byte[blockSize];
             this.InboundCipher.Decrypt(base.InSequence, ref encrypted, ref decrypted);
             base.PlainInput.WriteBytes(ref decrypted);
-            this.pendingLength = global::Core.s.a(decrypted);
+            this.pendingLength = BitTransform.Get32Bit(decrypted);
             encrypted = null;
           }
         }
@@ -212,7 +213,7 @@ namespace Blowfish
       base.PlainOutput.WriteBytes(ref padding);
       length = base.PlainOutput.Available();
       packetLength = (uint)(base.PlainOutput.Available() - 4);
-      System.Array.Copy(global::Core.s.A((long)packetLength), 0, base.PlainOutput.Data, base.PlainOutput.Start, 4);
+      System.Array.Copy(BitTransform.Put32Bit((long)packetLength), 0, base.PlainOutput.Data, base.PlainOutput.Start, 4);
       base.PlainOutput.Data[base.PlainOutput.Start + 4] = (byte)(paddingLength & 255);
       if (this.OutboundMac != null && this.OutboundMac.Index > 0 && base.EncryptionEnabled && !this.OutboundMac.IsStarted)
         mac = this.OutboundMac.ComputeMacRange(base.OutSequence, ref base.PlainOutput.Data, base.PlainOutput.Start, base.PlainOutput.Available());
@@ -279,27 +280,27 @@ namespace Blowfish
         {
           if (wanted[i] == "diffie-hellman-group-exchange-sha256")
           {
-            KeyExchange = new m();
+            KeyExchange = new Algorithms.Sha256HashProvider();
           }
           else if (wanted[i] == "diffie-hellman-group-exchange-sha1")
           {
-            KeyExchange = new M();
+            KeyExchange = new Algorithms.Sha1HashProvider();
           }
           else if (wanted[i] == "diffie-hellman-group1-sha1")
           {
-            KeyExchange = new K();
+            KeyExchange = new Algorithms.HmacSha1ClientToServer();
           }
           else if (wanted[i] == "diffie-hellman-group14-sha1")
           {
-            KeyExchange = new k();
+            KeyExchange = new Algorithms.HmacSha1ServerToClient();
           }
           else if (wanted[i] == "diffie-hellman-group14-sha256")
           {
-            KeyExchange = new L();
+            KeyExchange = new App.Cryptography.KexGroup14Sha256();
           }
           else if (wanted[i] == "diffie-hellman-group18-sha512")
           {
-            KeyExchange = new l();
+            KeyExchange = new App.Cryptography.KexGroup18Sha512();
           }
         }
       }
@@ -335,87 +336,87 @@ namespace Blowfish
           if (wanted[i] == "aes128-gcm@openssh.com")
           {
             this.ClientToServerCipher = new Algorithms.Aes128GcmCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes128-ctr")
           {
             this.ClientToServerCipher = new Algorithms.Aes128CtrCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes128-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes128CbcCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes192-gcm@openssh.com")
           {
             this.ClientToServerCipher = new Algorithms.Aes192GcmCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes192-ctr")
           {
             this.ClientToServerCipher = new Algorithms.Aes192CtrCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes192-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes192CbcCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes256-gcm@openssh.com")
           {
             this.ClientToServerCipher = new Algorithms.Aes256GcmCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "aes256-ctr")
           {
             this.ClientToServerCipher = new Algorithms.Aes256CtrCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "aes256-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "chacha20-poly1305@openssh.com")
           {
-            this.ClientToServerCipher = new I();
-            base.CipherType = SshSession.CipherType.E;
+            this.ClientToServerCipher = new ChaCha20Poly1305Cipher();
+            base.CipherType = SshSession.CipherType.ChaCha20;
           }
           else if (wanted[i] == "rijndael128-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes128CbcCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "rijndael192-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes192CbcCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "rijndael256-cbc")
           {
             this.ClientToServerCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "rijndael-cbc@lysator.liu.se")
           {
             this.ClientToServerCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "3des-cbc")
           {
-            this.ClientToServerCipher = new j();
-            base.CipherType = SshSession.CipherType.B;
+            this.ClientToServerCipher = new TripleDesCipher();
+            base.CipherType = SshSession.CipherType.TripleDes;
           }
           else if (!this.Settings.fipsMode && wanted[i] == "blowfish-cbc")
           {
             this.ClientToServerCipher = new BlowfishCipher();
-            base.CipherType = SshSession.CipherType.b;
+            base.CipherType = SshSession.CipherType.Blowfish;
           }
           else if (!this.Settings.fipsMode && wanted[i] == "none")
           {
             this.ClientToServerCipher = new CipherSuite();
-            base.CipherType = SshSession.CipherType.e;
+            base.CipherType = SshSession.CipherType.None;
           }
         }
       if (this.ClientToServerCipher == null) throw new Exception("Could not negotiate encryption algorithm");
@@ -428,87 +429,87 @@ namespace Blowfish
           if (wanted[i] == "aes128-gcm@openssh.com")
           {
             this.ServerToClientCipher = new Algorithms.Aes128GcmCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes128-ctr")
           {
             this.ServerToClientCipher = new Algorithms.Aes128CtrCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes128-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes128CbcCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "aes192-gcm@openssh.com")
           {
             this.ServerToClientCipher = new Algorithms.Aes192GcmCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes192-ctr")
           {
             this.ServerToClientCipher = new Algorithms.Aes192CtrCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes192-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes192CbcCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "aes256-gcm@openssh.com")
           {
             this.ServerToClientCipher = new Algorithms.Aes256GcmCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "aes256-ctr")
           {
             this.ServerToClientCipher = new Algorithms.Aes256CtrCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "aes256-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "chacha20-poly1305@openssh.com")
           {
-            this.ServerToClientCipher = new I();
-            base.CipherType = SshSession.CipherType.E;
+            this.ServerToClientCipher = new ChaCha20Poly1305Cipher();
+            base.CipherType = SshSession.CipherType.ChaCha20;
           }
           else if (wanted[i] == "rijndael128-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes128CbcCipher();
-            base.CipherType = SshSession.CipherType.c;
+            base.CipherType = SshSession.CipherType.Aes128;
           }
           else if (wanted[i] == "rijndael192-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes192CbcCipher();
-            base.CipherType = SshSession.CipherType.D;
+            base.CipherType = SshSession.CipherType.Aes192;
           }
           else if (wanted[i] == "rijndael256-cbc")
           {
             this.ServerToClientCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "rijndael-cbc@lysator.liu.se")
           {
             this.ServerToClientCipher = new Algorithms.Aes256CbcCipher();
-            base.CipherType = SshSession.CipherType.d;
+            base.CipherType = SshSession.CipherType.Aes256;
           }
           else if (wanted[i] == "3des-cbc")
           {
-            this.ServerToClientCipher = new j();
-            base.CipherType = SshSession.CipherType.B;
+            this.ServerToClientCipher = new TripleDesCipher();
+            base.CipherType = SshSession.CipherType.TripleDes;
           }
           else if (!this.Settings.fipsMode && wanted[i] == "blowfish-cbc")
           {
             this.ServerToClientCipher = new BlowfishCipher();
-            base.CipherType = SshSession.CipherType.b;
+            base.CipherType = SshSession.CipherType.Blowfish;
           }
           else if (!this.Settings.fipsMode && wanted[i] == "none")
           {
             this.ServerToClientCipher = new CipherSuite();
-            base.CipherType = SshSession.CipherType.e;
+            base.CipherType = SshSession.CipherType.None;
           }
         }
       if (this.ServerToClientCipher == null) throw new Exception("Could not negotiate encryption algorithm");
@@ -518,25 +519,25 @@ namespace Blowfish
       for (int i = 0; this.MacClientToServer == null && i < wanted.Length; i++)
         if (offered.IndexOf("," + wanted[i] + ",") >= 0)
         {
-          if (offered.IndexOf(",hmac-sha2-256-etm@openssh.com,") != -1)
-            this.MacClientToServer = new q();
+          if (wanted[i] == "hmac-sha2-256-etm@openssh.com")
+            this.MacClientToServer = new Algorithms.HmacSha256EtmMac();
           else if (wanted[i] == "hmac-sha2-256")
-            this.MacClientToServer = new P();
-          else if (offered.IndexOf(",hmac-sha2-512-etm@openssh.com,") != -1)
-            this.MacClientToServer = new R();
-          else if (offered.IndexOf(",hmac-sha1-etm@openssh.com,") != -1)
-            this.MacClientToServer = new Q();
+            this.MacClientToServer = new Algorithms.HmacSha256Mac();
+          else if (wanted[i] == "hmac-sha2-512-etm@openssh.com")
+            this.MacClientToServer = new Algorithms.HmacSha512EtmMac();
+          else if (wanted[i] == "hmac-sha1-etm@openssh.com")
+            this.MacClientToServer = new Algorithms.HmacSha1EtmMac();
           else if (wanted[i] == "hmac-sha2-512")
-            this.MacClientToServer = new p();
+            this.MacClientToServer = new Algorithms.HmacSha512Mac();
           else if (wanted[i] == "hmac-sha1")
           {
-            this.MacClientToServer = new O();
+            this.MacClientToServer = new Algorithms.HmacSha1Mac();
             if (base.TruncateMac) this.MacClientToServer.Index = 16;
           }
           else if (wanted[i] == "hmac-sha1-96")
-            this.MacClientToServer = new o();
+            this.MacClientToServer = new Algorithms.HmacSha1TruncatedMac();
           else if (!this.Settings.fipsMode && wanted[i] == "hmac-md5")
-            this.MacClientToServer = new n();
+            this.MacClientToServer = new Algorithms.HmacMd5Mac();
         }
       if (this.MacClientToServer == null) throw new Exception("Could not negotiate mac algorithm");
       offered = "," + reader.ReadString() + ",";
@@ -545,25 +546,25 @@ namespace Blowfish
       for (int i = 0; this.MacServerToClient == null && i < wanted.Length; i++)
         if (offered.IndexOf("," + wanted[i] + ",") >= 0)
         {
-          if (offered.IndexOf(",hmac-sha2-256-etm@openssh.com,") != -1)
-            this.MacServerToClient = new q();
+          if (wanted[i] == "hmac-sha2-256-etm@openssh.com")
+            this.MacServerToClient = new Algorithms.HmacSha256EtmMac();
           else if (wanted[i] == "hmac-sha2-256")
-            this.MacServerToClient = new P();
-          else if (offered.IndexOf(",hmac-sha2-512-etm@openssh.com,") != -1)
-            this.MacServerToClient = new R();
-          else if (offered.IndexOf(",hmac-sha1-etm@openssh.com,") != -1)
-            this.MacServerToClient = new Q();
+            this.MacServerToClient = new Algorithms.HmacSha256Mac();
+          else if (wanted[i] == "hmac-sha2-512-etm@openssh.com")
+            this.MacServerToClient = new Algorithms.HmacSha512EtmMac();
+          else if (wanted[i] == "hmac-sha1-etm@openssh.com")
+            this.MacServerToClient = new Algorithms.HmacSha1EtmMac();
           else if (wanted[i] == "hmac-sha2-512")
-            this.MacServerToClient = new p();
+            this.MacServerToClient = new Algorithms.HmacSha512Mac();
           else if (wanted[i] == "hmac-sha1")
           {
-            this.MacServerToClient = new O();
+            this.MacServerToClient = new Algorithms.HmacSha1Mac();
             if (base.TruncateMac) this.MacServerToClient.Index = 16;
           }
           else if (wanted[i] == "hmac-sha1-96")
-            this.MacServerToClient = new o();
+            this.MacServerToClient = new Algorithms.HmacSha1TruncatedMac();
           else if (!this.Settings.fipsMode && wanted[i] == "hmac-md5")
-            this.MacServerToClient = new n();
+            this.MacServerToClient = new Algorithms.HmacMd5Mac();
         }
       if (this.MacServerToClient == null) throw new Exception("Could not negotiate mac algorithm");
       if (base.CompressionPending != 0)

@@ -3,6 +3,7 @@ namespace Core
     abstract class BlockCipherBase
     {
         public string Label;
+        public string Name { get { return Label; } }
         public abstract void SetKey(byte[] key);
         public abstract void EncryptBlock(byte[] input, byte[] output);
         public abstract void DecryptBlock(byte[] input, byte[] output);

@@ -6,6 +6,9 @@ namespace Core
         public int EncryptionBlockSize = 8;
         public int DecryptionBlockSize = 8;
         public int Padding = 0;
+        public string Name { get { return CipherName; } }
+        public int KeySize { get { return DecryptionBlockSize; } }
+        public int IvSize { get { return EncryptionBlockSize; } }
 
         public CipherSuite()
         {
@@ -24,7 +27,7 @@ namespace Core
             System.Array.Copy(input, output, input.Length);
         }
 
-        internal virtual void Decrypt(uint sequence, ref byte[] output, ref byte[] input)
+        internal virtual void Decrypt(uint sequence, ref byte[] input, ref byte[] output)
         {
             System.Array.Copy(input, output, input.Length);
         }

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 
 namespace Core
 {
+#if !SOLVAFEN_SSH // unused blocks of a type that this component does not have
 	internal struct TripleBlocks
 	{
 		public C First;
@@ -45,6 +46,7 @@ namespace Core
 
 		public C Fourth;
 	}
+#endif
 
 	internal class ProxySocket : Socket
 	{	

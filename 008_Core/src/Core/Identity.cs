@@ -1,4 +1,5 @@
 using SolvaFen.Exceptions.SSH;
+using SolvaFen.Security.Cryptography;
 
 namespace Core
 {
@@ -137,7 +138,7 @@ namespace Blowfish
 			w.ModInverse(t.Q);
 			//	Step 2
 			//	u1 = SHA(M) * w mod q
-			byte[] hash = Core.SshSession.ComputeSha1(ref buf);
+			byte[] hash = Core.SshSession.Sha1(ref buf);
 			Core.BigInteger hM = Core.BigInteger.FromBytes(hash);
 			Core.BigInteger u1 = hM.Copy();
 			u1.ModMultiply(u1, w, t.Q);
@@ -196,7 +197,7 @@ namespace Blowfish
 			int i;
 
 			//	SHA-1 of M
-			byte[] hash = Core.SshSession.ComputeSha1(ref data, offset, length);
+			byte[] hash = Core.SshSession.Sha1(ref data, offset, length);
 			System.Security.Cryptography.RNGCryptoServiceProvider rand = new System.Security.Cryptography.RNGCryptoServiceProvider();
 			byte[] init_seed = new byte[64];
 			rand.GetBytes(init_seed);
@@ -231,11 +232,11 @@ namespace Blowfish
 			}
 
 			//	Attach type
-			Core.BigEndian.Write(7, b_sig, 0);
+			BitTransform.Put32Bit(7, b_sig, 0);
 			System.Text.Encoding.ASCII.GetBytes("ssh-dss", 0, 7, b_sig, 4);
 
 			//	Attach length
-			Core.BigEndian.Write(40, b_sig, 11);
+			BitTransform.Put32Bit(40, b_sig, 11);
 
 			return b_sig;
 		}
@@ -243,8 +244,9 @@ namespace Blowfish
 
 	class EcdsaKey : Core.KeyAlgorithm
 	{
-		protected System.Security.Cryptography.ECDsa ecdsa = null;
-		protected System.Security.Cryptography.ECCurve curve;
+		protected Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters publicKey = null;
+		protected string curve;
+		protected System.Security.Cryptography.HashAlgorithm hash;
 		//	Konstruktor
 		internal EcdsaKey():base()
 		{
@@ -260,22 +262,9 @@ namespace Blowfish
 			long do1 = l.ReadUInt32();
 			byte[] do2 = l.ReadBytes((int)do1);
 
-			byte[] pub_id = new byte[32];
-			byte[] pub_val = new byte[do1-33];
-			//	Copy value
-			System.Array.Copy(do2, 1, pub_id, 0, 32);
-			System.Array.Copy(do2, 33, pub_val, 0, do1-33);
-
-			System.Security.Cryptography.ECParameters key = new System.Security.Cryptography.ECParameters()
-			{
-				Curve = curve,
-				Q=new System.Security.Cryptography.ECPoint()
-				{
-					X = pub_id,
-					Y = pub_val
-				}
-			};
-			ecdsa = System.Security.Cryptography.ECDsa.Create(key);
+			//	Point 04|X|Y, X and Y as long as the curve's field size
+			Org.BouncyCastle.Asn1.X9.X9ECParameters key = Org.BouncyCastle.Asn1.Nist.NistNamedCurves.GetByName(curve);
+			publicKey = new Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters(key.Curve.DecodePoint(do2), new Org.BouncyCastle.Crypto.Parameters.ECDomainParameters(key));
 
 			return true;
 		}
@@ -323,29 +312,11 @@ namespace Blowfish
 				byte[] r_temp = aa.ReadBytes((int)do1);
 				do1 = aa.ReadUInt32();
 				byte[] s_temp = aa.ReadBytes((int)do1);
-				
-				int int_r = r_temp.Length;
-				int dify_r=0;
-				if(int_r > 32)
-				{
-					dify_r++;
-					int_r--;
-				}
 
-				int int_s = s_temp.Length;
-				int dify_s=0;
-				if(int_s > 32)
-				{
-					dify_s++;
-					int_s--;
-				}
-
-				//	r and s are length of 32
-				byte[] rs = new byte[int_r + int_s];
-				System.Array.Copy(r_temp, dify_r, rs, 0, int_r);
-				System.Array.Copy(s_temp, dify_s, rs, int_r, int_s);
-
-				retVal = ecdsa.VerifyData(data, rs, System.Security.Cryptography.HashAlgorithmName.SHA256);
+				//	r and s are mpints; the hash is the curve's (SHA-256 for nistp256, SHA-384 for nistp384)
+				Org.BouncyCastle.Crypto.Signers.ECDsaSigner signer = new Org.BouncyCastle.Crypto.Signers.ECDsaSigner();
+				signer.Init(false, publicKey);
+				retVal = signer.VerifySignature(hash.ComputeHash(data), new Org.BouncyCastle.Math.BigInteger(1, r_temp), new Org.BouncyCastle.Math.BigInteger(1, s_temp));
 			}
 
 			return retVal;
@@ -365,8 +336,8 @@ namespace Algorithms
 		internal EcdsaP256Key():base()
 		{
 			AlgorithmName = "ecdsa-sha2-nistp256";
-			ecdsa = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-			curve = System.Security.Cryptography.ECCurve.NamedCurves.nistP256;
+			curve = "P-256";
+			hash = new System.Security.Cryptography.SHA256Managed();
 		}
 	}
 
@@ -375,8 +346,8 @@ namespace Algorithms
 		internal EcdsaP384Key():base()
 		{
 			AlgorithmName = "ecdsa-sha2-nistp384";
-			ecdsa = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP384);
-			curve = System.Security.Cryptography.ECCurve.NamedCurves.nistP384;
+			curve = "P-384";
+			hash = new System.Security.Cryptography.SHA384Managed();
 		}
 	}
 }
@@ -663,13 +634,13 @@ namespace Blowfish
 			res = new byte[4 + AlgorithmName.Length + 4 + byt];
 
 			//	Leangth
-			Core.BigEndian.Write(AlgorithmName.Length, res, 0);
+			BitTransform.Put32Bit(AlgorithmName.Length, res, 0);
 
 			//	Value
 			System.Text.Encoding.ASCII.GetBytes(AlgorithmName, 0, AlgorithmName.Length, res, 4);
 
 			//	Ganze Length
-			Core.BigEndian.Write(byt, res, 4 + AlgorithmName.Length);
+			BitTransform.Put32Bit(byt, res, 4 + AlgorithmName.Length);
 
 			//	Value
 			for(count1=0; count1<byt; count1++)

@@ -1,4 +1,5 @@
 using SolvaFen.Exceptions.SSH;
+using SolvaFen.Security.Cryptography;
 
 namespace Core
 {
@@ -10,6 +11,8 @@ namespace Core
         internal int Counter;
         internal int Index;
         internal bool IsStarted;
+        internal string Name { get { return MacName; } }
+        internal int KeySize { get { return Counter; } }
 
         internal MacAlgorithm()
         {
@@ -33,7 +36,7 @@ namespace Core
         internal virtual byte[] ComputeMacRange(uint sequence, ref byte[] buff, int o, int l)
         {
             byte[] result = new byte[4 + l];
-            byte[] seq = BigEndian.GetBytes(sequence);
+            byte[] seq = BitTransform.Put32Bit(sequence);
             System.Array.Copy(seq, result, 4);
             System.Array.Copy(buff, o, result, 4, l);
             return hmac.ComputeHash(result);

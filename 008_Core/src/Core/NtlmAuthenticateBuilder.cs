@@ -36,7 +36,7 @@ namespace Core
 			Header.SessionKeyLength = 0;
 			Header.SessionKeyOffset = 0;
 		}
-		internal void ExpandKey(byte[] key, ref global::Blowfish.i cipher)
+		internal void ExpandKey(byte[] key, ref global::Blowfish.DesEngine cipher)
 		{
 			byte[] expanded = new byte[8];
 
@@ -48,21 +48,21 @@ namespace Core
 			expanded[5] = (byte)((key[4] << 3) | (key[5] >> 5));
 			expanded[6] = (byte)((key[5] << 2) | (key[6] >> 6));
 			expanded[7] = (byte)(key[6] << 1);
-			cipher.A(expanded);
+			cipher.SetKey(expanded);
 		}
 		private void EncryptChallenge(byte[] key, byte[] challenge, ref byte[] response)
 		{
-			global::Blowfish.i cipher = new global::Blowfish.i(new byte[8]);
+			global::Blowfish.DesEngine cipher = new global::Blowfish.DesEngine(new byte[8]);
 			ExpandKey(key, ref cipher);
-			cipher.A(challenge, 0, response, 0);
+			cipher.EncryptRaw(challenge, 0, response, 0);
 			byte[] keyPart = new byte[7];
 			Array.Copy(key, 7, keyPart, 0, 7);
 			ExpandKey(keyPart, ref cipher);
-			cipher.A(challenge, 0, response, 8);
+			cipher.EncryptRaw(challenge, 0, response, 8);
 			keyPart = new byte[7];
 			Array.Copy(key, 14, keyPart, 0, 7);
 			ExpandKey(keyPart, ref cipher);
-			cipher.A(challenge, 0, response, 16);
+			cipher.EncryptRaw(challenge, 0, response, 16);
 		}
 		internal void ComputeNtlmResponses(String password, byte[] challenge, ref byte[] lmResponse, ref byte[] ntResponse)
 		{
@@ -75,13 +75,13 @@ namespace Core
 			Array.Copy(System.Text.Encoding.ASCII.GetBytes(upperPassword), lmPassword, length);
 			byte[] magic = { 0x4B, 0x47, 0x53, 0x21, 0x40, 0x23, 0x24, 0x25 };
 			byte[] lmHash = new byte[21];
-			global::Blowfish.i cipher = new global::Blowfish.i(new byte[8]);
+			global::Blowfish.DesEngine cipher = new global::Blowfish.DesEngine(new byte[8]);
 			ExpandKey(lmPassword, ref cipher);
-			cipher.A(magic, 0, lmHash, 0);
+			cipher.EncryptRaw(magic, 0, lmHash, 0);
 			byte[] keyPart = new byte[7];
 			Array.Copy(lmPassword, 7, keyPart, 0, 7);
 			ExpandKey(keyPart, ref cipher);
-			cipher.A(magic, 0, lmHash, 8);
+			cipher.EncryptRaw(magic, 0, lmHash, 8);
 
 			length = password.Length;
 			byte[] unicodePassword = new byte[length*2];

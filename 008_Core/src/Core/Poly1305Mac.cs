@@ -1,3 +1,5 @@
+using SolvaFen.Security.Cryptography;
+
 namespace Core {
     class Poly1305Mac {
         uint h0; //u32
@@ -49,10 +51,10 @@ namespace Core {
             h0 += (uint)(carry * 5);
         }
         internal void ProcessBlock(ref byte[] data, int end, int remaining) {
-            t0 = ByteUtils.ReadUInt32(data, end - 16);
-            t1 = ByteUtils.ReadUInt32(data, end - 12);
-            t2 = ByteUtils.ReadUInt32(data, end - 8);
-            t3 = ByteUtils.ReadUInt32(data, end - 4);
+            t0 = BitTransform.To32Bit(data, end - 16);
+            t1 = BitTransform.To32Bit(data, end - 12);
+            t2 = BitTransform.To32Bit(data, end - 8);
+            t3 = BitTransform.To32Bit(data, end - 4);
 
             h0 += t0 & 0x3ffffff;
             h1 += (uint)((((ulong)t1 << 32) | t0) >> 26 & 0x3ffffff);
@@ -69,10 +71,10 @@ namespace Core {
             for (; index < 16; index++)
                 block[index] = 0;
 
-            t0 = ByteUtils.ReadUInt32(block, 0);
-            t1 = ByteUtils.ReadUInt32(block, 4);
-            t2 = ByteUtils.ReadUInt32(block, 8);
-            t3 = ByteUtils.ReadUInt32(block, 12);
+            t0 = BitTransform.To32Bit(block, 0);
+            t1 = BitTransform.To32Bit(block, 4);
+            t2 = BitTransform.To32Bit(block, 8);
+            t3 = BitTransform.To32Bit(block, 12);
 
             h0 += t0 & 0x3ffffff;
             h1 += (uint)((((ulong)t1 << 32) | t0) >> 26 & 0x3ffffff);
@@ -83,10 +85,10 @@ namespace Core {
         internal void ComputeMac(ref byte[] key, ref byte[] message, int length, ref byte[] output, int outputOffset) {
             int offset = 0;
 
-            t0 = ByteUtils.ReadUInt32(key, 0);
-            t1 = ByteUtils.ReadUInt32(key, 4);
-            t2 = ByteUtils.ReadUInt32(key, 8);
-            t3 = ByteUtils.ReadUInt32(key, 12);
+            t0 = BitTransform.To32Bit(key, 0);
+            t1 = BitTransform.To32Bit(key, 4);
+            t2 = BitTransform.To32Bit(key, 8);
+            t3 = BitTransform.To32Bit(key, 12);
 
             r0 = t0 & 0x3ffffff;
             t0 = t0 >> 26;
@@ -105,10 +107,10 @@ namespace Core {
             s3 = r3 * 5;
             s4 = r4 * 5;
 
-            pad0 = ByteUtils.ReadUInt32(key, 16);
-            pad1 = ByteUtils.ReadUInt32(key, 20);
-            pad2 = ByteUtils.ReadUInt32(key, 24);
-            pad3 = ByteUtils.ReadUInt32(key, 28);
+            pad0 = BitTransform.To32Bit(key, 16);
+            pad1 = BitTransform.To32Bit(key, 20);
+            pad2 = BitTransform.To32Bit(key, 24);
+            pad3 = BitTransform.To32Bit(key, 28);
 
 
             while (length >= 16) {
@@ -165,13 +167,13 @@ namespace Core {
             ulong f2 = (ulong)((h2 >> 12) | (h3 << 14)) + pad2;
             ulong f3 = (ulong)((h3 >> 18) | (h4 << 8)) + pad3;
 
-            ByteUtils.WriteUInt32(ref output, (uint)f0, outputOffset);
+            BitTransform.To32Bit((uint)f0, output, outputOffset);
             f1 += f0 >> 32;
-            ByteUtils.WriteUInt32(ref output, (uint)f1, outputOffset + 4);
+            BitTransform.To32Bit((uint)f1, output, outputOffset + 4);
             f2 += f1 >> 32;
-            ByteUtils.WriteUInt32(ref output, (uint)f2, outputOffset + 8);
+            BitTransform.To32Bit((uint)f2, output, outputOffset + 8);
             f3 += f2 >> 32;
-            ByteUtils.WriteUInt32(ref output, (uint)f3, outputOffset + 12);
+            BitTransform.To32Bit((uint)f3, output, outputOffset + 12);
         }
         static ulong Multiply(uint x, uint y) { return (ulong)x * y; }
     }

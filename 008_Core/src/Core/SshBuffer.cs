@@ -1,3 +1,5 @@
+using SolvaFen.Security.Cryptography;
+
 namespace Core
 {
 	class SshBuffer
@@ -207,14 +209,14 @@ namespace Core
             //	Buffer
 			byte[] buf = this.ReadBytes(4);
 			this.ResetIfEmpty();
-			long v = BigEndian.ToUInt32(buf);
+			long v = BitTransform.Get32Bit(buf);
 			buf = null;
 			return v;
 		}
 
 		public long PeekUInt32()
 		{
-			return BigEndian.ToUInt32(Data, Start);
+			return BitTransform.Get32Bit(Data, Start);
 
 		}
 

@@ -900,11 +900,11 @@ namespace Core {
 				ticks = key.Substring(0, separator-1).Trim();
 				expected = key.Substring(separator+1).Trim();
 
-				MacSha1 mac;
-				mac = new MacSha1();	
+				Algorithms.HmacSha1Mac mac;
+				mac = new Algorithms.HmacSha1Mac();	
 				byte[] input;
 				input = Encoding.ASCII.GetBytes(("SolvaFen.Client.MacSHA1" + ticks).ToCharArray());
-				computed = Convert.ToBase64String( mac.ComputeMac( input ) );
+				computed = Convert.ToBase64String( mac.ComputeHash( input ) );
 				if(computed==expected)
 				{
 					long age = System.DateTime.Now.Ticks-Convert.ToInt64(ticks);
@@ -915,6 +915,10 @@ namespace Core {
 					licenseValid = true;
 				}
 			}
+		}
+		internal void ShowAbout()
+		{
+			System.Windows.Forms.MessageBox.Show("SolvaFen.Client.SSH " + ProductVersion, "About");
 		}
 		internal string GetStateText()
 		{
@@ -4716,14 +4720,14 @@ namespace Core {
 		void ReceiveGexGroup()
 		{
 			//Get the DH value from the packet
-			BigNumber prime = transport.PlainInput.ReadBigInteger();
-			BigNumber generator = transport.PlainInput.ReadBigInteger();
+			BigInteger prime = transport.PlainInput.ReadBigInteger();
+			BigInteger generator = transport.PlainInput.ReadBigInteger();
 			if (prime.BitLength() >= 1024 && prime.BitLength() <= 8192)
 			{
 				transport.KeyExchange.Prime = prime;
 				transport.KeyExchange.Generator = generator;
-				transport.KeyExchange.PrimeValue = prime.Clone();
-				transport.KeyExchange.GeneratorValue = generator.Clone();
+				transport.KeyExchange.PrimeValue = prime.Copy();
+				transport.KeyExchange.GeneratorValue = generator.Copy();
 				transport.KeyExchange.Initialize();
 
 				//Send our reply
@@ -4802,16 +4806,16 @@ namespace Core {
 			}
 			
 			//Get the server DH number
-			BigNumber serverValue = transport.PlainInput.ReadBigInteger();
+			BigInteger serverValue = transport.PlainInput.ReadBigInteger();
 
 			//Get the signature
 			length = (int)transport.PlainInput.ReadUInt32();
 			signature = transport.PlainInput.ReadBytes(length);
 
 			//Compute the shared secret
-			transport.KeyExchange.SharedSecret = serverValue.Clone();
+			transport.KeyExchange.SharedSecret = serverValue.Copy();
 			transport.KeyExchange.ComputeSharedSecret(ref transport.KeyExchange.SharedSecret);
-			BigNumber sharedSecret = transport.KeyExchange.SharedSecret;
+			BigInteger sharedSecret = transport.KeyExchange.SharedSecret;
 			if (transport.KeyExchange.IsGroupExchange)
 			{
 				hashData.WriteUInt32(1024);
@@ -4897,7 +4901,7 @@ namespace Core {
 			byte[] data = buffer.ReadBytes(buffer.Available());
 			return Sha1(ref data);
 		}
-		byte[] DeriveKey(HashAlgorithm hash, BigNumber sharedSecret, ref byte[] exchangeHash, int letter, int length)
+		byte[] DeriveKey(HashAlgorithm hash, BigInteger sharedSecret, ref byte[] exchangeHash, int letter, int length)
 		{
 			SshBuffer buffer = new SshBuffer();
 			int hashLength = hash.HashSize / 8;

@@ -6,7 +6,7 @@ namespace Core
     internal SshBuffer PlainInput = new SshBuffer();
     internal SshBuffer PlainOutput = new SshBuffer();
     internal bool EncryptionEnabled = false;
-    internal SshSession.CipherType CipherType = SshSession.CipherType.A;
+    internal SshSession.CipherType CipherType = SshSession.CipherType.Auto;
     internal bool TruncateMac = false;
     internal int CompressionPending = 0; // compression
     internal bool CompressionStarted = false;

@@ -1,21 +1,25 @@
 using System;
+#if SOLVAFEN_SSH
+using Core;
+#else
 using Ssh.Core;
 using SolvaFen.Exceptions.FtpDLX;
+#endif
 
 namespace App.Cryptography
 {
-    internal class KexGroup14Sha256 : KeyExchange
+    internal class KexGroup14Sha256 : h
     {
         internal KexGroup14Sha256()
         {
-            keyXch = "diffie-hellman-group14-sha256";
+            Name = "diffie-hellman-group14-sha256";
 
-            hfSign = new System.Security.Cryptography.SHA256Managed();
+            Hash = new System.Security.Cryptography.SHA256Managed();
 
-            dp = CryptoHelper.ToBigInteger(ref gexp_14);
-            dg = CryptoHelper.ToBigInteger(ref gexg);
+            Prime = BigInteger.FromHex(ref Group14Prime);
+            Generator = BigInteger.FromHex(ref GeneratorHex);
 
-            Setup();
+            Initialize();
         }
 
         public override System.Security.Cryptography.HashAlgorithm CreateHash()
@@ -24,18 +28,18 @@ namespace App.Cryptography
         }
     }
 
-    internal class KexGroup18Sha512 : KeyExchange
+    internal class KexGroup18Sha512 : h
     {
         internal KexGroup18Sha512()
         {
-            keyXch = "diffie-hellman-group18-sha512";
+            Name = "diffie-hellman-group18-sha512";
 
-            hfSign = new System.Security.Cryptography.SHA512Managed();
+            Hash = new System.Security.Cryptography.SHA512Managed();
 
-            dp = CryptoHelper.ToBigInteger(ref gexp_18);
-            dg = CryptoHelper.ToBigInteger(ref gexg);
+            Prime = BigInteger.FromHex(ref Group18Prime);
+            Generator = BigInteger.FromHex(ref GeneratorHex);
 
-            Setup();
+            Initialize();
         }
 
         public override System.Security.Cryptography.HashAlgorithm CreateHash()
@@ -44,6 +48,7 @@ namespace App.Cryptography
         }
     }
 
+#if !SOLVAFEN_SSH
     internal class AesGcmCipher : BlockCipherAlgorithm
     {
         private byte[] nonce;
@@ -366,4 +371,5 @@ namespace App.Cryptography
 
         private static long[] B_rem = { 0x0000, 0x1c20, 0x3840, 0x2460, 0x7080, 0x6ca0, 0x48c0, 0x54e0, 0xe100, 0xfd20, 0xd940, 0xc560, 0x9180, 0x8da0, 0xa9c0, 0xb5e0 };
     }
+#endif
 }

@@ -14,17 +14,17 @@ namespace SolvaFen.Client
 		public SSH()
 		{
 			this.Engine = new SshSession();
-			this.Engine.owner = this;
-			this.Engine.SetHandler (new SshSession.ConnectedHandler (this.OnConnected));
-			this.Engine.SetHandler (new SshSession.ConnectionClosedHandler (this.OnDisconnected));
-			this.Engine.SetHandler (new SshSession.DataReceivedHandler (this.OnDataReceived));
-			this.Engine.SetHandler (new SshSession.FingerprintHandler (this.OnFingerPrint));
-			this.Engine.SetHandler (new SshSession.StateChangedHandler (this.OnStateChanged));
+			this.Engine.Owner = this;
+			this.Engine.AddConnected (new SshSession.ConnectedHandler (this.OnConnected));
+			this.Engine.AddConnectionClosed (new SshSession.ConnectionClosedHandler (this.OnDisconnected));
+			this.Engine.AddDataReceived (new SshSession.DataReceivedHandler (this.OnDataReceived));
+			this.Engine.AddFingerprint (new SshSession.FingerprintHandler (this.OnFingerPrint));
+			this.Engine.AddStateChanged (new SshSession.StateChangedHandler (this.OnStateChanged));
 			// Authentication notifications from the engine are raised to users as
 			// PromptReceivedEvent.
-			this.Engine.SetHandler (new SshSession.AuthenticatedHandler (this.OnPromptReceived));
-			this.Engine.SetHandler (new SshSession.CryptoInfoHandler (this.OnCryptoInformation));
-			this.Engine.SetHandler (new SshSession.LoginChallengeHandler (this.OnLoginChallenge));
+			this.Engine.AddAuthenticated (new SshSession.AuthenticatedHandler (this.OnPromptReceived));
+			this.Engine.AddCryptoInfo (new SshSession.CryptoInfoHandler (this.OnCryptoInformation));
+			this.Engine.AddLoginChallenge (new SshSession.LoginChallengeHandler (this.OnLoginChallenge));
 		}
 	}
 }

@@ -25,18 +25,18 @@ namespace SolvaFen.Client
 		/// </summary>
 		public byte[] PrivateKey {
 			get {
-				return this.Engine.privateKey.GetBytes ();
+				return this.Engine.privateKey.GetKeyData ();
 			}
 			set {
-				this.Engine.privateKey.SetBytes (value);
+				this.Engine.privateKey.SetKeyData (value);
 			}
 		}
 		public bool KeyFowarding {
 			get {
-				return this.Engine.keyForwarding;
+				return this.Engine.agentForwarding;
 			}
 			set {
-				this.Engine.keyForwarding = value;
+				this.Engine.agentForwarding = value;
 			}
 		}
 		public int ExitStatus {
@@ -107,26 +107,26 @@ namespace SolvaFen.Client
 		}
 		public bool StripANSI {
 			get {
-				return this.Engine.stripAnsi;
+				return this.Engine.stripEscapes;
 			}
 			set {
-				this.Engine.stripAnsi = value;
+				this.Engine.stripEscapes = value;
 			}
 		}
 		public int Columns {
 			get {
-				return this.Engine.GetColumns ();
+				return this.Engine.GetWindowHeight ();
 			}
 			set {
-				this.Engine.SetColumns (value);
+				this.Engine.SetWindowHeight (value);
 			}
 		}
 		public int Rows {
 			get {
-				return this.Engine.GetRows ();
+				return this.Engine.GetWindowWidth ();
 			}
 			set {
-				this.Engine.SetRows (value);
+				this.Engine.SetWindowWidth (value);
 			}
 		}
 		public string Hostname {
@@ -158,16 +158,16 @@ namespace SolvaFen.Client
 		/// </summary>
 		public int DataReady {
 			get {
-				return this.Engine.receiveBuffer.GetLength ();
+				return this.Engine.receiveBuffer.Available ();
 			}
 			// Setting resizes the buffer to the given length. A larger value expands it by the
 			// difference, and a smaller value discards the difference. For example, with 10 bytes
 			// buffered, setting 4 discards 6.
 			set {
-				if (value > this.Engine.receiveBuffer.GetLength ())
-					this.Engine.receiveBuffer.Expand (value - this.Engine.receiveBuffer.GetLength ());
+				if (value > this.Engine.receiveBuffer.Available ())
+					this.Engine.receiveBuffer.EnsureCapacity (value - this.Engine.receiveBuffer.Available ());
 				else
-					this.Engine.receiveBuffer.Discard (this.Engine.receiveBuffer.GetLength () - value);
+					this.Engine.receiveBuffer.Consume (this.Engine.receiveBuffer.Available () - value);
 			}
 		}
 		/// <summary>
@@ -175,13 +175,13 @@ namespace SolvaFen.Client
 		/// </summary>
 		public long DataOut {
 			get {
-				return this.Engine.outgoingBuffer.GetLength ();
+				return this.Engine.outgoingBuffer.Available ();
 			}
 			// Only zero has an effect, and it clears the outgoing queue; any other value is
 			// ignored.
 			set {
 				if (value == 0)
-					this.Engine.outgoingBuffer.Clear ();
+					this.Engine.outgoingBuffer.Reset ();
 			}
 		}
 		public int Timeout {
@@ -192,15 +192,15 @@ namespace SolvaFen.Client
 			// measures from zero again.
 			set {
 				this.Engine.waitTimeout = value;
-				this.Engine.timeoutElapsed = 0;
+				this.Engine.idleSeconds = 0;
 			}
 		}
 		public short KeepAlives {
 			get {
-				return this.Engine.keepAlive;
+				return this.Engine.keepAliveInterval;
 			}
 			set {
-				this.Engine.keepAlive = value;
+				this.Engine.keepAliveInterval = value;
 			}
 		}
 		/// <summary>
@@ -234,9 +234,9 @@ namespace SolvaFen.Client
 			set {
 				this.Engine.command = value;
 				if (value.Length > 0)
-					this.Engine.allocatePty = false;
+					this.Engine.requestPty = false;
 				else
-					this.Engine.allocatePty = true;
+					this.Engine.requestPty = true;
 			}
 		}
 		public string Subsystem {
@@ -252,10 +252,10 @@ namespace SolvaFen.Client
 		/// </summary>
 		public bool AllocatePty {
 			get {
-				return this.Engine.allocatePty;
+				return this.Engine.requestPty;
 			}
 			set {
-				this.Engine.allocatePty = value;
+				this.Engine.requestPty = value;
 			}
 		}
 		public string Login {
@@ -316,15 +316,15 @@ namespace SolvaFen.Client
 		}
 		public bool ShowStdErrorMessages {
 			get {
-				return this.Engine.showStdErrors;
+				return this.Engine.includeStdErr;
 			}
 			set {
-				this.Engine.showStdErrors = value;
+				this.Engine.includeStdErr = value;
 			}
 		}
 		public States State {
 			get {
-				return (States) this.Engine.GetState ();
+				return (States) this.Engine.GetConnectionState ();
 			}
 		}
 		/// <summary>
@@ -334,12 +334,12 @@ namespace SolvaFen.Client
 		public String Prompt {
 			get {
 				String t = "";
-				if (this.Engine.promptBytes != null) {
+				if (this.Engine.prompt != null) {
 					if (this.Engine.promptRegex != null) {
 						t = "regex:";
 					}
 					t = t
-						+ new String (Encoding.ASCII.GetChars (this.Engine.promptBytes));
+						+ new String (Encoding.ASCII.GetChars (this.Engine.prompt));
 					return t;
 				} else {
 					return "";
@@ -353,14 +353,14 @@ namespace SolvaFen.Client
 				// both compiled and stored as ASCII bytes.
 				if (value != null && value.StartsWith ("regex:")) {
 					this.Engine.promptRegex = new Regex (value.Substring (6));
-					this.Engine.promptBytes = Encoding.ASCII.GetBytes (value.Substring (6).ToCharArray ());
+					this.Engine.prompt = Encoding.ASCII.GetBytes (value.Substring (6).ToCharArray ());
 				} else {
 					// An empty or null value removes the prompt entirely. Other text is stored as
 					// ASCII bytes, so non-ASCII characters do not survive.
 					if (value != "" && value != null)
-						this.Engine.promptBytes = Encoding.ASCII.GetBytes (value.ToCharArray ());
+						this.Engine.prompt = Encoding.ASCII.GetBytes (value.ToCharArray ());
 					else
-						this.Engine.promptBytes = null;
+						this.Engine.prompt = null;
 				}
 			}
 		}
@@ -377,7 +377,15 @@ namespace SolvaFen.Client
 		/// </summary>
 		public string TempAuthorization {
 			set {
-				this.Engine.SetTempAuthorization (value);
+				this.Engine.SetLicenseKey (value);
+			}
+		}
+		/// <summary>
+		/// The licence key the program hands over; the engine checks it.
+		/// </summary>
+		public string LicenseKey {
+			set {
+				this.Engine.SetLicenseKey (value);
 			}
 		}
 		/// <summary>
@@ -400,10 +408,10 @@ namespace SolvaFen.Client
 		}
 		public string ProxyLogin {
 			get {
-				return this.Engine.proxyLogin;
+				return this.Engine.proxyUser;
 			}
 			set {
-				this.Engine.proxyLogin = value;
+				this.Engine.proxyUser = value;
 			}
 		}
 		public string ProxyPassword {
@@ -438,7 +446,7 @@ namespace SolvaFen.Client
 		/// </summary>
 		public string WaitFor (string Pattern, short Timeout)
 		{
-			return this.Engine.WaitFor (Pattern, (int) Timeout);
+			return this.Engine.Expect (Pattern, (int) Timeout);
 		}
 		/// <summary>
 		/// The engine returns an extra string through a ref parameter; it is received into a local
@@ -447,16 +455,16 @@ namespace SolvaFen.Client
 		public string MultiWaitFor (string[] Pattern, short Timeout, ref int MatchedId)
 		{
 			string browserpadding2 = String.Empty;
-			return this.Engine.MultiWaitFor (Pattern, (int) Timeout, ref MatchedId, ref browserpadding2);
+			return this.Engine.Expect (Pattern, (int) Timeout, ref MatchedId, ref browserpadding2);
 		}
 		public string WaitFor (string Pattern)
 		{
-			return this.Engine.WaitFor (Pattern);
+			return this.Engine.Expect (Pattern);
 		}
 		public string MultiWaitFor (string[] Pattern, ref int MatchedId)
 		{
 			string browserpadding2 = String.Empty;
-			return this.Engine.MultiWaitFor (Pattern, ref MatchedId, ref browserpadding2);
+			return this.Engine.Expect (Pattern, ref MatchedId, ref browserpadding2);
 		}
 		public string Execute (string Command, string Prompt, short Timeout)
 		{
@@ -468,7 +476,7 @@ namespace SolvaFen.Client
 		}
 		public string Execute (string Command)
 		{
-			return this.Engine.Execute (Command);
+			return this.Engine.ExecutePrompt (Command);
 		}
 		public string StateText ()
 		{
@@ -476,7 +484,7 @@ namespace SolvaFen.Client
 		}
 		public string StateText (States StateID)
 		{
-			return this.Engine.GetStateText ((SshSession.ConnectionState) StateID);
+			return this.Engine.StateToText ((SshSession.ConnectionState) StateID);
 		}
 		public void About ()
 		{
@@ -484,11 +492,11 @@ namespace SolvaFen.Client
 		}
 		public void Record (string Filename)
 		{
-			this.Engine.StartRecording (Filename);
+			this.Engine.SetDumpFile (Filename);
 		}
 		public void Play (string Filename)
 		{
-			this.Engine.Play (Filename);
+			this.Engine.LoadReplayFile (Filename);
 		}
 		public void Connect ()
 		{
@@ -508,7 +516,7 @@ namespace SolvaFen.Client
 		}
 		public void Disconnect (bool Force)
 		{
-			this.Engine.Disconnect (Force);
+			this.Engine.Close (Force);
 		}
 		public void Disconnect (string Message)
 		{
@@ -532,23 +540,23 @@ namespace SolvaFen.Client
 		}
 		public void Send (byte[] Data, int Offset, int Len)
 		{
-			this.Engine.Send (ref Data, Offset, Len);
+			this.Engine.SendLocked (ref Data, Offset, Len);
 		}
 		public byte[] ReceiveData (int BytesCount)
 		{
-			return this.Engine.ReceiveBytes (BytesCount);
+			return this.Engine.Read (BytesCount);
 		}
 		public byte[] ReceiveData ()
 		{
-			return this.Engine.ReceiveBytes ();
+			return this.Engine.ReadAll ();
 		}
 		public byte[] PeekData ()
 		{
-			return this.Engine.PeekBytes ();
+			return this.Engine.PeekAll ();
 		}
 		public string Receive ()
 		{
-			return this.Engine.ReceiveText ();
+			return this.Engine.ReadText ();
 		}
 		public string Peek ()
 		{
@@ -556,11 +564,11 @@ namespace SolvaFen.Client
 		}
 		public string Receive (int BytesCount)
 		{
-			return this.Engine.ReceiveText (BytesCount);
+			return this.Engine.ReadText (BytesCount);
 		}
 		public string ReceiveLine ()
 		{
-			return this.Engine.ReceiveLine ();
+			return this.Engine.ReadLine ();
 		}
 		public string PeekLine ()
 		{
@@ -807,6 +815,7 @@ namespace SolvaFen.Client
 			Connecting,
 			Connected,
 			Disconnecting,
+			Closed = Disconnected,
 		}
 		public delegate void ConnectedDelegate (Object Sender, ConnectedArgs Args);
 		public delegate void DisconnectedDelegate (Object Sender, EventArgs Args);

@@ -25,6 +25,17 @@ namespace SolvaFen.Security.Cryptography
 		}
 
 		/// <summary>
+		/// Writes value as 8 bytes big-endian.
+		/// </summary>
+		internal static byte[] Put64Bit(ulong value)
+		{
+			byte[] ret = new byte[8];
+			Put32Bit((long)(value >> 32), ret, 0);
+			Put32Bit((long)value, ret, 4);
+			return ret;
+		}
+
+		/// <summary>
 		/// Reverses the four bytes in place, converting a 32-bit value between big- and
 		/// little-endian order.
 		/// </summary>
