@@ -200,11 +200,12 @@ namespace SSH
                 catch (Exception ex)
                 {
                     // Connection failed. Set buttons to "Connect" again
+                    int failedPort = _ssh.Port;
                     ResetSSHControl();
                     SetButtons(false);
                     EnableControls();
 
-                    MessageBox.Show(string.Format(Properties.Resources.UnableToConnectToHost, ex.Message), Properties.Resources.ConnectionError, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(string.Format(Properties.Resources.UnableToConnectToHost, hostName, failedPort) + Environment.NewLine + ex.Message, Properties.Resources.ConnectionError, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 if (!string.IsNullOrEmpty(terminal.Text))

@@ -186,8 +186,8 @@ namespace ValteMex.SSH
                         AppendText(NEWLINE);
 
                         // The screen is kept to the last 24 lines. For example, if the text ends
-                        // on line 30, the screen starts at line 6.
-                        int firstRow = Math.Max(0, GetLineFromCharIndex(Text.Length) - LINE_COUNT);
+                        // on line 30, the screen starts at line 7.
+                        int firstRow = Math.Max(0, GetLineFromCharIndex(Text.Length) - LINE_COUNT + 1);
                         _screenBufferStartIdx = GetFirstCharIndexFromLine(firstRow);
                         _cursor = TextLength;
                         numLinesSinceLastCleanup++;
@@ -257,9 +257,8 @@ namespace ValteMex.SSH
         /// </summary>
         protected override bool ProcessCmdKey(ref Message m, Keys keyData)
         {
-            // A bare Shift press, or any combination that includes the ShiftKey bit, goes to the
-            // default handling.
-            if ((keyData & Keys.ShiftKey) == Keys.ShiftKey)
+            // A bare Shift press goes to the default handling.
+            if ((keyData & Keys.KeyCode) == Keys.ShiftKey)
             {
                 return base.ProcessCmdKey(ref m, keyData);
             }
@@ -281,7 +280,7 @@ namespace ValteMex.SSH
                     s = new byte[] { 0x3 };
                     break;
                 case Keys.Z | Keys.Control:
-                    s = new byte[] { 0x11 };
+                    s = new byte[] { 0x1A };
                     break;
                 case Keys.Up:
                     s = new byte[] { 27, 91, 65 };
@@ -450,7 +449,7 @@ namespace ValteMex.SSH
 
                         // The new row is clamped so it never goes above screen row 1. For example,
                         // "[5" from row 3 lands on row 1.
-                        this.MoveCursorToScreenCoords(Math.Max(1, row - numRows), column);
+                        this.MoveCursorToScreenCoords(Math.Max(1, row - numRows), column - 1);
                     }
                     break;
 
@@ -508,7 +507,7 @@ namespace ValteMex.SSH
 
                         int row = this.CurrentScreenRow;
                         // The column is clamped to 80.
-                        MoveCursorToScreenCoords(row, Math.Min(COLUMN_COUNT, column + numColumns));
+                        MoveCursorToScreenCoords(row, Math.Min(COLUMN_COUNT, column + numColumns) - 1);
                     }
                     break;
 
@@ -537,7 +536,7 @@ namespace ValteMex.SSH
 
                         int row = this.CurrentScreenRow;
                         // The column is clamped to 1.
-                        this.MoveCursorToScreenCoords(row, Math.Max(1, column - numColumns));
+                        this.MoveCursorToScreenCoords(row, Math.Max(1, column - numColumns) - 1);
                     }
                     break;
 
@@ -595,13 +594,12 @@ namespace ValteMex.SSH
                     break;
 
                 case 'H': //Cursor Position
-                    // Only the "row;column" form is acted on. "[H" with no numbers splits into one
-                    // field and is skipped.
+                    // A missing row or column counts as 1, so "[H" moves to the top left corner.
                     if (!string.IsNullOrEmpty(parms) && parms.StartsWith("["))
                     {
                         parms = parms.Substring(1);
 
-                        string[] cursorCoords = parms.Split(';');
+                        string[] cursorCoords = (parms.Contains(";") ? parms : parms + ";").Split(';');
 
                         //Valid command would look like: Line;Column
                         //If no command is specified the position is treated as Line 1; Column 1
@@ -720,16 +718,16 @@ namespace ValteMex.SSH
                                 SelectedText = String.Empty;
                                 break;
                             case 1://Erase from start of line to current
-                                Select(GetFirstCharIndexOfCurrentLine(), SelectionStart - GetFirstCharIndexOfCurrentLine());
-                                // The erased part is replaced with spaces, so the characters after
-                                // the cursor keep their column.
-                                SelectedText = String.Empty.PadLeft(currentColumn, ' ');
-                                MoveCursorToScreenCoords(CurrentScreenRow, currentColumn);
+                                Select(GetFirstCharIndexOfCurrentLine(), Math.Min(currentColumn, endOfLine - GetFirstCharIndexOfCurrentLine()));
+                                // The erased part, up to and including the cursor, is replaced with
+                                // spaces, so the characters after the cursor keep their column.
+                                SelectedText = String.Empty.PadLeft(SelectionLength, ' ');
+                                MoveCursorToScreenCoords(CurrentScreenRow, currentColumn - 1);
                                 break;
                             case 2://Clear the whole line
                                 Select(GetFirstCharIndexOfCurrentLine(), endOfLine - GetFirstCharIndexOfCurrentLine());
                                 SelectedText = String.Empty;
-                                MoveCursorToScreenCoords(CurrentScreenRow, currentColumn);
+                                MoveCursorToScreenCoords(CurrentScreenRow, currentColumn - 1);
                                 break;
                         }
 
@@ -905,7 +903,7 @@ namespace ValteMex.SSH
                 //to always be the top line of the current screen
                 if ((lineCount - GetLineFromCharIndex(_screenBufferStartIdx)) > 0)
                 {
-                    _screenBufferStartIdx = GetFirstCharIndexFromLine(lineCount - LINE_COUNT);
+                    _screenBufferStartIdx = GetFirstCharIndexFromLine(lineCount - LINE_COUNT + 1);
                 }
             }
         }
