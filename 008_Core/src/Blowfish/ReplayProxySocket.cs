@@ -25,7 +25,7 @@ namespace Blowfish
             if (ReplayBuffer != null)
             {
                 Replaying = true;
-                ReplayResult = new Core.AsyncResult();
+                ReplayResult = new Core.AsyncResult(null, state);
                 callback(ReplayResult);
                 return ReplayResult;
             }

@@ -82,7 +82,7 @@ namespace Blowfish
 		override internal Core.SshBuffer WritePublicKey()
 		{
 			Core.SshBuffer l = new Core.SshBuffer();
-			l.WriteUtf8String("");
+			l.WriteUtf8String("ssh-dss");
 
 			//	Variablen
 			l.WriteBigInteger(keyParts.P);

@@ -1459,7 +1459,7 @@ namespace Core {
 				{
 					if (receiveBuffer.Data[receiveBuffer.Start] == 0)
 					{
-						receiveBuffer.Reset();
+						receiveBuffer.Skip(1);
 						state = SessionState.Connected;
 					}
 					else
@@ -1480,7 +1480,7 @@ namespace Core {
 						return;
 					}	
 				}
-				else
+				if (receiveBuffer.Available() > 0)
 				{
 					if(password!=null && password.Length!=0 )
 					{
@@ -2777,7 +2777,7 @@ namespace Core {
 			}
 
 			// Initialize our transport
-			AddressFamily family = GetAddressFamily(hostname);
+			AddressFamily family = GetAddressFamily(proxyType == ProxyType.None ? hostname : proxyHost);
 			socket = new ReplayProxySocket(family, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 			if (pendingReplay != null)
 				socket.ReplayBuffer = pendingReplay;
@@ -5131,7 +5131,7 @@ namespace Core {
 				
 				interactiveResponses.Reset();
 				interactiveResponses.WriteUtf8Bytes(password);
-				interactiveResponses.WriteByte((byte)0);
+				interactiveResponses.WriteByte((byte)10);
 				transport.PlainOutput.WriteUtf8String("keyboard-interactive");
 				transport.PlainOutput.WriteUtf8String("");
 				transport.PlainOutput.WriteUtf8String("");
@@ -5544,7 +5544,7 @@ namespace Core {
 		//This method will set the kex algorithm
 		internal void SetKexList()
 		{
-			kexList = "diffie-hellman-group14-sha256,diffie-hellman-group-exchange-sha256,diffie-hellman-group-exchange-sha1,diffie-hellman-group1-sha1,diffie-hellman-group14-sha1,diffie-hellman-group18-sha512,kex-strict-c-v00@openssh.com";
+			kexList = "diffie-hellman-group14-sha256,diffie-hellman-group-exchange-sha256,diffie-hellman-group-exchange-sha1,diffie-hellman-group1-sha1,diffie-hellman-group14-sha1,diffie-hellman-group18-sha512,kex-strict-c-v00@openssh.com,ext-info-c";
 		}
 
 		//Identity --------------------
