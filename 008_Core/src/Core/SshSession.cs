@@ -2185,7 +2185,7 @@ namespace Core {
 		{
 			SshSession session = (SshSession)context;
 			session.idleSeconds++;
-			if (session.keepAliveInterval > 0 && session.keepAliveInterval == session.idleSeconds)
+			if (session.keepAliveInterval > 0 && session.idleSeconds % session.keepAliveInterval == 0)
 			{
 				switch (session.Protocol)
 				{

@@ -1,0 +1,58 @@
+using System.Text;
+using SolvaFen.Client;
+using Xunit;
+
+namespace SolvaFen.SSH.Tests
+{
+	public class ProxyTests
+	{
+		static Client.SSH ThroughProxy(Client.SSH.ProxyTypes type, string portName, string userName, string password)
+		{
+			Client.SSH ssh = Servers.Ssh2();
+			ssh.ProxyType = type;
+			ssh.ProxyHostname = Servers.Host;
+			ssh.ProxyPort = Servers.Port(portName);
+			if (userName != null)
+			{
+				ssh.ProxyLogin = Servers.Env(userName);
+				ssh.ProxyPassword = password ?? Servers.Env(userName.Replace("USER", "PASSWORD"));
+			}
+			return ssh;
+		}
+
+		[Theory]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks4, "SOCKS_TEST_PORT", null)]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks4a, "SOCKS_TEST_PORT", null)]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks5, "SOCKS_TEST_PORT", null)]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks5, "SOCKS_AUTH_TEST_PORT", "SOCKS_TEST_USER")]
+		[InlineData(Client.SSH.ProxyTypes.ProxyWEBStandard, "HTTP_PROXY_TEST_PORT", "HTTP_PROXY_USER")]
+		public void Ssh2SessionRunsThroughTheProxy(Client.SSH.ProxyTypes type, string portName, string userName)
+		{
+			using (Session session = new Session(ThroughProxy(type, portName, userName, null)))
+			{
+				session.Connect(Servers.Host);
+				Assert.Null(session.Error);
+
+				session.Ssh.Send(Encoding.ASCII.GetBytes("echo proxied-$((6*7))\n"));
+				session.WaitForText("proxied-42");
+			}
+		}
+
+		// Each refusal leaves the proxy handshake on another branch of Core.ProxySocket.
+		[Theory]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks4, "SOCKS_AUTH_TEST_PORT", null, null, "Proxy server rejected supplied login credentials.")]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks5, "SOCKS_AUTH_TEST_PORT", "SOCKS_TEST_USER", "wrong", "Proxy server rejected supplied login credentials.")]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks5, "SOCKS_AUTH_TEST_PORT", "SOCKS_TEST_USER", null, "Proxy server rejected supplied login credentials.", "no-such-host.invalid")]
+		[InlineData(Client.SSH.ProxyTypes.ProxyWEBStandard, "HTTP_PROXY_TEST_PORT", "HTTP_PROXY_USER", "wrong", "Invalid response received from proxy server.")]
+		public void RefusingProxyEndsInTheEnginesError(Client.SSH.ProxyTypes type, string portName, string userName, string password, string message, string host = null)
+		{
+			using (Session session = new Session(ThroughProxy(type, portName, userName, password)))
+			{
+				session.Connect(host ?? Servers.Host);
+				Assert.NotNull(session.Error);
+				Assert.Equal(message, session.Error.Message);
+				Assert.Equal(Client.SSH.States.Disconnected, session.Ssh.State);
+			}
+		}
+	}
+}
