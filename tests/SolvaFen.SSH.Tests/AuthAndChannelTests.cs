@@ -107,6 +107,7 @@ namespace SolvaFen.SSH.Tests
 		{
 			Client.SSH ssh = Servers.Ssh2();
 			ssh.Subsystem = "echotest";
+			ssh.AllocatePty = false;
 			using (Session session = new Session(ssh))
 			{
 				session.Connect(Servers.Host);

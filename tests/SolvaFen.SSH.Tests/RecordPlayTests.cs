@@ -22,6 +22,7 @@ namespace SolvaFen.SSH.Tests
 				{
 					session.Connect(Servers.Host);
 					Assert.Null(session.Error);
+					session.WaitForText("$ "); // the shell's prompt: a user types after it
 					ssh.Send(command);
 					session.WaitForText("answer-42");
 				}
@@ -37,6 +38,7 @@ namespace SolvaFen.SSH.Tests
 					session.Connect(Servers.Host);
 					Assert.Null(session.Error);
 					Assert.Equal(Client.SSH.States.Connected, replay.State);
+					session.WaitForText("$ ");
 					replay.Send(command);
 					session.WaitForText("answer-42");
 				}

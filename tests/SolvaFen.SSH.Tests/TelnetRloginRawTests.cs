@@ -35,6 +35,7 @@ namespace SolvaFen.SSH.Tests
 				Assert.Null(session.Error);
 				Assert.Equal(Client.SSH.States.Connected, ssh.State);
 
+				session.WaitForText("$ "); // the shell's prompt: a user types after it
 				ssh.Send("echo answer-$((6*7)) term=$TERM size=$(stty size)\r");
 				session.WaitForText("answer-42 term=xterm size=30 100");
 			}
@@ -74,6 +75,7 @@ namespace SolvaFen.SSH.Tests
 				Assert.Null(session.Error);
 				Assert.Equal(Client.SSH.States.Connected, ssh.State);
 
+				session.WaitForText("$ ");
 				ssh.Send("echo answer-$((6*7)) user=$(whoami)\r");
 				session.WaitForText("answer-42 user=" + Servers.User);
 			}
