@@ -385,7 +385,7 @@ namespace SSH
                 if (key == null) key = registry.CreateSubKey(@"SOFTWARE\Classes\" + protocol + @"\shell\open\command");
                 // The shell passes the whole link as %1, which reaches the MainWindow(string)
                 // constructor.
-                key.SetValue("", appPath + " %1");
+                key.SetValue("", "\"" + appPath + "\" %1");
 
                 if (registry.OpenSubKey(@"SOFTWARE\Wow6432Node\Classes") != null)
                 {
@@ -402,7 +402,7 @@ namespace SSH
 
                     key = registry.OpenSubKey(@"SOFTWARE\Wow6432Node\Classes\" + protocol + @"\shell\open\command", true);
                     if (key == null) key = registry.CreateSubKey(@"SOFTWARE\Wow6432Node\Classes\" + protocol + @"\shell\open\command");
-                    key.SetValue("", appPath + " %1");
+                    key.SetValue("", "\"" + appPath + "\" %1");
                 }
             }
             catch (UnauthorizedAccessException)
