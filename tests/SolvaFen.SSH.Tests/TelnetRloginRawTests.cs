@@ -115,6 +115,20 @@ namespace SolvaFen.SSH.Tests
 		}
 
 		[Fact]
+		public void BlockingRawConnectReturnsOnceConnected()
+		{
+			Client.SSH ssh = Servers.Licensed();
+			ssh.Protocol = Client.SSH.SupportedProtocols.Raw;
+			ssh.Port = Servers.Port("RAW_TEST_PORT");
+			ssh.Blocking = true;
+			ssh.Timeout = 10;
+			Assert.True(System.Threading.Tasks.Task.Run(() => ssh.Connect(Servers.Host)).Wait(15000), "blocking Connect did not return");
+			ssh.Send("blocking echo\n");
+			Assert.Equal("blocking ", ssh.WaitFor("echo"));
+			ssh.Disconnect();
+		}
+
+		[Fact]
 		public void Ssh1AgainstAnSsh2OnlyServerFailsWithAVersionMismatch()
 		{
 			Client.SSH ssh = Servers.Ssh2();

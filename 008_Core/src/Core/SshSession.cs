@@ -1090,6 +1090,8 @@ namespace Core {
 						SetState(SessionState.Authenticated);
 						OnConnected((Exception)null);
 						SetState(SessionState.Connected);
+						if(connectEvent!=null)
+							connectEvent.Set();
 					}
 					else
 						SetState(SessionState.StartingShell);
