@@ -1,4 +1,8 @@
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using SolvaFen.Client;
 using Xunit;
 
@@ -36,6 +40,49 @@ namespace SolvaFen.SSH.Tests
 				session.Ssh.Send(Encoding.ASCII.GetBytes("echo proxied-$((6*7))\n"));
 				session.WaitForText("proxied-42");
 			}
+		}
+
+		/// <summary>
+		/// A server that speaks first (SSH, Telnet) can have its first bytes arrive in the same read as
+		/// the proxy's reply: they belong to the session. The proxy here sends both in one write.
+		/// </summary>
+		[Theory]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks4)]
+		[InlineData(Client.SSH.ProxyTypes.ProxySocks5)]
+		public void BytesThatFollowTheProxysReplyReachTheSession(Client.SSH.ProxyTypes type)
+		{
+			TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
+			Task serve = Task.Run(() =>
+			{
+				using (Socket client = proxy.AcceptSocket())
+				{
+					byte[] request = new byte[512];
+					client.Receive(request);
+					byte[] reply = { 0, 90, 0, 0, 0, 0, 0, 0 };
+					if (type == Client.SSH.ProxyTypes.ProxySocks5)
+					{
+						client.Send(new byte[] { 5, 0 });
+						client.Receive(request);
+						reply = new byte[] { 5, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+					}
+					client.Send(reply.Concat(Encoding.ASCII.GetBytes("server speaks first\r\n")).ToArray());
+					client.Receive(request);
+				}
+			});
+			Client.SSH ssh = Servers.Licensed();
+			ssh.Protocol = Client.SSH.SupportedProtocols.Raw;
+			ssh.Port = 7;
+			ssh.ProxyType = type;
+			ssh.ProxyHostname = Servers.Host;
+			ssh.ProxyPort = ((IPEndPoint) proxy.LocalEndpoint).Port;
+			using (Session session = new Session(ssh))
+			{
+				session.Connect("127.0.0.1");
+				Assert.Null(session.Error);
+				session.WaitForText("server speaks first");
+			}
+			proxy.Stop();
 		}
 
 		// Each refusal leaves the proxy handshake on another branch of Core.ProxySocket.

@@ -430,7 +430,8 @@ namespace Core
 								CompleteWithError(new Exception("Proxy server rejected supplied login credentials."), result);
                                 return;
                             }
-                            responseBuffer.Reset();
+                            // what follows the 8-byte reply is the server's
+                            responseBuffer.Skip(6);
                             CompleteWithError(null, result);
                             break;
                         case ProxyType.Socks5:
@@ -500,7 +501,10 @@ namespace Core
                                         CompleteWithError(new Exception("Proxy server rejected supplied login credentials."), result);
                                         return;
                                     }
-                                    responseBuffer.Reset();
+                                    // skip the bound address (IPv4, IPv6 or name) and port: what follows is the server's
+                                    responseBuffer.ReadByte();
+                                    received = responseBuffer.ReadByte();
+                                    responseBuffer.Skip((received == 1 ? 4 : received == 4 ? 16 : responseBuffer.ReadByte()) + 2);
                                     CompleteWithError(null, result);
                                 }
                                 return;
