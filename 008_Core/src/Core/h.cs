@@ -119,11 +119,9 @@ namespace Core
 			PublicValue.ModPow(privateValue, Prime);
 		}
 
-		//	value = value^x mod p, after checking 1 < value < p-1 (RFC 4253 section 8)
+		//	value = value^x mod p
 		internal void ComputeSharedSecret(ref BigInteger value)
 		{
-			if(value.CompareTo(BigInteger.One()) <= 0 || BigInteger.MultiplyAdd(value, BigInteger.One(), BigInteger.One()).CompareTo(Prime) >= 0)
-				throw new System.Security.Cryptography.CryptographicException("Server DH value invalid");
 			value.ModPow(privateValue, Prime);
 		}
 	}
