@@ -485,7 +485,7 @@ namespace SSH
             try
             {
                 string appPath = Assembly.GetExecutingAssembly().Location;
-                string firstRun = Microsoft.Win32.Registry.GetValue(UserRoot + @"\" + AppRegistryKey, "FirstRun", "true") as string;
+                string firstRun = Microsoft.Win32.Registry.GetValue(UserRoot + @"\" + AppRegistryKey, "FirstRun", "true") as string ?? "true";
                 if (!string.IsNullOrEmpty(firstRun) && firstRun.Equals("true", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var result = MessageBox.Show(this, "Would you like to integrate the TelneLor SSH Client with your browser?\r\n" +

@@ -246,6 +246,8 @@ namespace SSH
             }
             return ssh.Protocol == SolvaFen.Client.SSH.SupportedProtocols.Telnet
                        ? 23
+                       : ssh.Protocol == SolvaFen.Client.SSH.SupportedProtocols.Rlogin
+                       ? 513
                        : 22;
         }
 
