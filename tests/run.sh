@@ -45,7 +45,7 @@ export HTTP_PROXY_USER=proxyuser HTTP_PROXY_PASSWORD="proxy-$(od -An -N4 -tx1 /d
 
 # Ports: free ones in 20000-29999 (below the kernel's ephemeral range, so test clients never take them)
 port=$((20000 + ($$ % 995) * 10))
-for v in SSH TELNET RLOGIN RAW SILENT SOCKS SOCKS_AUTH HTTP_PROXY; do
+for v in SSH TELNET RLOGIN RAW SILENT CLOSING SOCKS SOCKS_AUTH HTTP_PROXY; do
   while (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do port=$((port + 1)); done
   export "${v}_TEST_PORT=$port"; port=$((port + 1))
 done
@@ -82,6 +82,7 @@ start telnetd "$TELNET_TEST_PORT" socat "$(listen "$TELNET_TEST_PORT")" EXEC:"/u
 start rlogind "$RLOGIN_TEST_PORT" socat "$(listen "$RLOGIN_TEST_PORT")" EXEC:/usr/sbin/in.rlogind,nofork
 start raw "$RAW_TEST_PORT" socat "$(listen "$RAW_TEST_PORT")" PIPE
 start silent "$SILENT_TEST_PORT" socat "$(listen "$SILENT_TEST_PORT")" EXEC:"sleep 3600"
+start closing "$CLOSING_TEST_PORT" socat "$(listen "$CLOSING_TEST_PORT")" SYSTEM:"echo closing service line"
 # SOCKS4, SOCKS4a and SOCKS5 without auth: OpenSSH's dynamic forwarding through our sshd (dante has no 4a)
 start socks "$SOCKS_TEST_PORT" ssh -N -D "127.0.0.1:$SOCKS_TEST_PORT" -p "$SSH_TEST_PORT" -o BatchMode=yes -o IdentitiesOnly=yes \
   -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o ExitOnForwardFailure=yes -o ServerAliveInterval=30 \
@@ -93,7 +94,7 @@ start danted "$SOCKS_AUTH_TEST_PORT" /usr/sbin/danted -f "$T/danted.conf" -p "$T
   for v in SSH TELNET RLOGIN RAW SILENT; do p=${v}_TEST_PORT; echo "ConnectPort ${!p}"; done; } >"$T/tinyproxy.conf"
 start tinyproxy "$HTTP_PROXY_TEST_PORT" /usr/bin/tinyproxy -d -c "$T/tinyproxy.conf"
 echo "Servers on 127.0.0.1: ssh $SSH_TEST_PORT, telnet $TELNET_TEST_PORT, rlogin $RLOGIN_TEST_PORT, raw $RAW_TEST_PORT," \
-  "silent $SILENT_TEST_PORT, socks4/4a/5 $SOCKS_TEST_PORT, socks5+auth $SOCKS_AUTH_TEST_PORT, http-proxy $HTTP_PROXY_TEST_PORT (folder $T)"
+  "silent $SILENT_TEST_PORT, closing $CLOSING_TEST_PORT, socks4/4a/5 $SOCKS_TEST_PORT, socks5+auth $SOCKS_AUTH_TEST_PORT, http-proxy $HTTP_PROXY_TEST_PORT (folder $T)"
 
 # 4. Build and test
 cd "$ROOT" || die "no $ROOT"

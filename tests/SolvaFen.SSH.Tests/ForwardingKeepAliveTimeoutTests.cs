@@ -30,6 +30,22 @@ namespace SolvaFen.SSH.Tests
 		}
 
 		[Fact]
+		public void ForwardedServiceThatClosesEndsTheSession()
+		{
+			Client.SSH ssh = Servers.Ssh2();
+			ssh.ForwardHost = Servers.Host;
+			ssh.ForwardPort = Servers.Port("CLOSING_TEST_PORT");
+			using (Session session = new Session(ssh))
+			{
+				session.Connect(Servers.Host);
+				Assert.Null(session.Error);
+				session.WaitForText("closing service line\n");
+				Assert.True(session.Disconnected.WaitOne(20000), "no DisconnectedEvent after the service closed");
+				Assert.Equal(Client.SSH.States.Disconnected, ssh.State);
+			}
+		}
+
+		[Fact]
 		public void ForwardingToAClosedPortEndsInTheEnginesError()
 		{
 			TcpListener unused = new TcpListener(IPAddress.Loopback, 0);

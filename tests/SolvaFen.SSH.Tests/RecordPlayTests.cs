@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using SolvaFen.Client;
 using Xunit;
@@ -64,6 +65,30 @@ namespace SolvaFen.SSH.Tests
 				Client.SSH replay = Servers.Licensed();
 				replay.Play(dump);
 				Assert.Equal(sent, TelnetRloginRawTests.RawEcho(replay, sent, 1));
+			}
+			finally
+			{
+				File.Delete(dump);
+			}
+		}
+
+		[Fact]
+		public void DisconnectStopsThePlayback()
+		{
+			string dump = Path.GetTempFileName();
+			try
+			{
+				Client.SSH ssh = Servers.Licensed();
+				ssh.Record(dump);
+				TelnetRloginRawTests.RawEcho(ssh, Encoding.ASCII.GetBytes("played"));
+				ssh.Record("");
+
+				Client.SSH replay = Servers.Licensed();
+				replay.Play(dump);
+				TelnetRloginRawTests.RawEcho(replay, Encoding.ASCII.GetBytes("played"), 1); // ends in Disconnect()
+				var socket = (Blowfish.ReplayProxySocket)typeof(Core.SshSession)
+					.GetField("socket", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(replay.Engine);
+				Assert.False(socket.Replaying, "the replay poller still runs after Disconnect");
 			}
 			finally
 			{

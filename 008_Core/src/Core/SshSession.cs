@@ -2963,7 +2963,13 @@ namespace Core {
 				{
 					try
 					{
-						socket.Shutdown(SocketShutdown.Both);
+						try
+						{
+							socket.Shutdown(SocketShutdown.Both);
+						}
+						catch (System.Exception)
+						{
+						}
 						Log("CLOSESOCKET17\r\n");
 						socket.StopReplay();
 					}
@@ -4478,7 +4484,7 @@ namespace Core {
 					// CHANNEL EOF
 					recipient = transport.PlainInput.ReadUInt32();
 					
-					if (recipient == 0)
+					if (recipient == 0 || (recipient == 1 && forwardHost.Length > 0))
 					{
 						transport.SendMessageType(96);
 						transport.PlainOutput.WriteUInt32(channelId);
@@ -4508,7 +4514,7 @@ namespace Core {
 				case 97 :
 					// CHANNEL CLOSE
 					recipient = transport.PlainInput.ReadUInt32();
-					if (recipient == 0)
+					if (recipient == 0 || (recipient == 1 && forwardHost.Length > 0))
 					{
 						closeRequested = true;
 					}
