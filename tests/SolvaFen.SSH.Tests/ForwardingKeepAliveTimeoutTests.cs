@@ -12,12 +12,18 @@ namespace SolvaFen.SSH.Tests
 {
 	public class ForwardingKeepAliveTimeoutTests
 	{
-		[Fact]
-		public void ForwardingCarriesTheServicesData()
+		static Client.SSH ForwardingTo(int port)
 		{
 			Client.SSH ssh = Servers.Ssh2();
 			ssh.ForwardHost = Servers.Host;
-			ssh.ForwardPort = Servers.Port("RAW_TEST_PORT");
+			ssh.ForwardPort = port;
+			return ssh;
+		}
+
+		[Fact]
+		public void ForwardingCarriesTheServicesData()
+		{
+			Client.SSH ssh = ForwardingTo(Servers.Port("RAW_TEST_PORT"));
 			using (Session session = new Session(ssh))
 			{
 				session.Connect(Servers.Host);
@@ -32,9 +38,7 @@ namespace SolvaFen.SSH.Tests
 		[Fact]
 		public void ForwardedServiceThatClosesEndsTheSession()
 		{
-			Client.SSH ssh = Servers.Ssh2();
-			ssh.ForwardHost = Servers.Host;
-			ssh.ForwardPort = Servers.Port("CLOSING_TEST_PORT");
+			Client.SSH ssh = ForwardingTo(Servers.Port("CLOSING_TEST_PORT"));
 			using (Session session = new Session(ssh))
 			{
 				session.Connect(Servers.Host);
@@ -53,9 +57,7 @@ namespace SolvaFen.SSH.Tests
 			int closedPort = ((IPEndPoint)unused.LocalEndpoint).Port;
 			unused.Stop();
 
-			Client.SSH ssh = Servers.Ssh2();
-			ssh.ForwardHost = Servers.Host;
-			ssh.ForwardPort = closedPort;
+			Client.SSH ssh = ForwardingTo(closedPort);
 			using (Session session = new Session(ssh))
 			{
 				session.Connect(Servers.Host);
