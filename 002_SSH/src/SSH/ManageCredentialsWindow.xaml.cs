@@ -71,13 +71,14 @@ namespace SSH
         #region Password show/hide
 
         /// <summary>
-        /// Toggles between the masked box and a plain text box; text is copied only when showing,
-        /// so edits made while visible are not copied back to the password box.
+        /// Toggles between the masked box and a plain text box; text is copied across on each
+        /// toggle, so edits made while visible are kept in the password box.
         /// </summary>
         private void TextBlock_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (txbPassword.Visibility == Visibility.Visible)
             {
+                pwdPassword.Password = txbPassword.Text;
                 txbPassword.Visibility = Visibility.Collapsed;
                 pwdPassword.Visibility = Visibility.Visible;
                 pwdPassword.Focus();
@@ -95,6 +96,8 @@ namespace SSH
 
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
+            if (txbPassword.Visibility == Visibility.Visible)
+                pwdPassword.Password = txbPassword.Text;
             // Name and user name must be non-blank after trimming, but the untrimmed text is what
             // gets stored.
             if (String.IsNullOrEmpty(tbName.Text.Trim()))
