@@ -176,6 +176,7 @@ namespace SSH
                         if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6)
                         {
                             hostName = hostTextInput;
+                            port = null;
                         }
                         else if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                         {
@@ -520,11 +521,11 @@ namespace SSH
             // Reply to all login challenges 
             if (Args != null)
             {
-                if (Args.Prompt.Contains("login") || Args.Prompt.Contains("user"))
+                if (Args.Prompt.ToLowerInvariant().Contains("login") || Args.Prompt.ToLowerInvariant().Contains("user"))
                 {
                     Args.Response = _ssh.Login;
                 }
-                if (Args.Prompt.Contains("password") || Args.Prompt.Contains("pwd"))
+                if (Args.Prompt.ToLowerInvariant().Contains("password") || Args.Prompt.ToLowerInvariant().Contains("pwd"))
                 {
                     Args.Response = _ssh.Password;
                 }
@@ -647,6 +648,7 @@ namespace SSH
             {
                 txtPassword.Visibility = System.Windows.Visibility.Collapsed;
                 pwbPassword.Visibility = System.Windows.Visibility.Visible;
+                pwbPassword.Password = txtPassword.Text;
 
                 pwbPassword.Focus();
             }
@@ -988,6 +990,7 @@ namespace SSH
                 Host = cbxHost.Text,
                 Username = txtUsername.Text,
                 Password = pwbPassword.Password,
+                Protocol = (TelnetProtocols)Enum.Parse(typeof(TelnetProtocols), cbxProtocol.Text),
             };
             CredentialManager.AddOrUpdateCredential(credentialInfo);
             
