@@ -71,8 +71,8 @@ namespace SSH
                 }
 
                 _hash = CreateUserHash();
-                _urlManifest = _urlManifest.Replace("userhash=",
-                    "userhash=" + _hash);
+                _urlManifest = _urlManifest.Replace("userHash=",
+                    "userHash=" + _hash);
 
                 GetManifestFile();
                 return _hasManifest;
@@ -264,11 +264,11 @@ namespace SSH
             {
                 foreach (XmlAttribute att in imgButton.Attributes)
                 {
-                    // The attribute name is matched case-insensitively, but the value is then read
-                    // under the exact name "leftcolor".
+                    // The attribute name is matched case-insensitively, and the value is read from
+                    // the matching attribute.
                     if (att.Name.Trim().ToLower() == "leftcolor")
                     {
-                        LeftColor = imgButton.Attributes["leftcolor"].Value;
+                        LeftColor = att.Value;
                         break;
                     }
                 }
