@@ -462,7 +462,7 @@ namespace App.SecureSocket
 			{
 				s = StringTable.GetText2248();	
 			}
-            DateTime dt = session.Epoch.AddSeconds( h.ModifyTime ).ToLocalTime();
+            DateTime dt = session.Epoch.AddSeconds( h.ModifyTime );
             if( (int)session.ListingFormat == 0 )
                dt = dt.ToLocalTime();
             s += String.Format( StringTable.GetText2252(), dt.Year, dt.Month, dt.Day,
@@ -589,7 +589,7 @@ namespace App.SecureSocket
          if(pendingReadResult != null)
          {
             Log.Write( StringTable.GetText2257() );
-            new Thread(new ThreadStart(this.ResumePendingRead));
+            new Thread(new ThreadStart(this.ResumePendingRead)).Start();
          }
       }
 
@@ -2441,6 +2441,7 @@ namespace App.SecureSocket
             i = replyText;
             replyText = StringTable.GetText000();
 
+            bool hadStream = DataStream != null;
             if( !IsComplete )
                DataStream.Close();
             SetPassive( true );
@@ -2451,7 +2452,7 @@ namespace App.SecureSocket
                SetPassive( true );
                return;
             }
-            if( ( session.Recursive ) && ( DataStream != null ) )
+            if( ( session.Recursive ) && hadStream )
             {
                FtpSession.FileTimeInfo g;
                g = new FtpSession.FileTimeInfo();
