@@ -509,10 +509,6 @@ namespace App.SecureSocket
                             {
                                 Thread.Sleep(100);
                             }
-                            lock (this)
-                            {
-                                this.pendingReads--;
-                            }
                             return true;
                         }
                         if (this.Stage == SecureSocketClient.ConnectionStage.Secured)
