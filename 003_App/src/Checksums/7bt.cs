@@ -308,15 +308,14 @@ namespace Checksums
 			{
 				Compressor.DeflateEnd();
 			}
-			// Set even when the level is rejected below, so the next reset calls DeflateEnd on a
-			// compressor that DeflateInit never set up.
-			bDeflateStarted = true;
-
-			// Levels outside 1..9 skip DeflateInit, including 0.
-			if(iLevel < 1 || iLevel > 9)
-				return;
+			// Levels outside 0..9 fall back to zlib's default level 6.
+			if(iLevel < 0 || iLevel > 9)
+				iLevel = 6;
 
 			Compressor.DeflateInit(iLevel);
+			// Set only after DeflateInit, so the next reset calls DeflateEnd on an initialised
+			// compressor.
+			bDeflateStarted = true;
 		}
 
         public void ResetInflate()
