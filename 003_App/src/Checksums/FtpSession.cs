@@ -716,7 +716,7 @@ namespace Checksums {
         }
         internal string ComputeLocalChecksumRange(SolvaFen.Client.IntegrityCheckTypes checkType, string fileName, int offset, int length) {
             System.IO.FileStream file = System.IO.File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-            long size = file.Seek(0L, System.IO.SeekOrigin.End);
+            long size = file.Seek(0L, System.IO.SeekOrigin.End) - offset;
             file.Seek(offset, System.IO.SeekOrigin.Begin);
             if (length >= 0 && size > length) {
                 size = length;
@@ -1457,6 +1457,7 @@ namespace Checksums {
             CurrentListing.MaxDepth = depth;
             wasBlocking = IsBlocking;
             IsBlocking = false;
+            try {
             if (wasBlocking) {
                 Connection.CompletionEvent = new System.Threading.AutoResetEvent(false);
                 Connection.LastError = null;
@@ -1475,7 +1476,9 @@ namespace Checksums {
                     }
                 }
             }
-            IsBlocking = wasBlocking;
+            } finally {
+                IsBlocking = wasBlocking;
+            }
         }
         internal void RetrieveTree() {
             this.RetrieveTreeDepth(5);
@@ -1547,6 +1550,7 @@ namespace Checksums {
             CurrentListing.Mode = 2;
             wasBlocking = IsBlocking;
             IsBlocking = false;
+            try {
             if (wasBlocking) {
                 Connection.CompletionEvent = new System.Threading.AutoResetEvent(false);
                 Connection.LastError = null;
@@ -1566,7 +1570,9 @@ namespace Checksums {
                     }
                 }
             }
-            IsBlocking = wasBlocking;
+            } finally {
+                IsBlocking = wasBlocking;
+            }
         }
         internal void ProcessQueue(System.Exception error) {
             while (true) {
@@ -1868,6 +1874,7 @@ namespace Checksums {
             CurrentListing.Mode = 3;
             wasBlocking = IsBlocking;
             IsBlocking = false;
+            try {
             if (wasBlocking) {
                 Connection.CompletionEvent = new System.Threading.AutoResetEvent(false);
                 Connection.LastError = null;
@@ -1886,7 +1893,9 @@ namespace Checksums {
                     }
                 }
             }
-            IsBlocking = wasBlocking;
+            } finally {
+                IsBlocking = wasBlocking;
+            }
         }
         [System.Runtime.CompilerServices.SpecialName]
         internal void SubscribeDirItemReceived(DirItemHandler handler) {
