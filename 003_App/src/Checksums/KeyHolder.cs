@@ -41,11 +41,11 @@ namespace Checksums
 		    
 		    // The root element name, lowercased, selects the codec. Any other root name throws
 		    // before any parameter is set.
-		    if(document.ChildNodes[0].Name.ToLower() == StringTable.GetText127())
+		    if(document.DocumentElement.Name.ToLower() == StringTable.GetText127())
 		    {
 		        activeCodec = new ElementCodec();
 		    }
-		    else if(document.ChildNodes[0].Name.ToLower() == StringTable.GetText128())
+		    else if(document.DocumentElement.Name.ToLower() == StringTable.GetText128())
 		    {
 		        activeCodec = new DocumentCodec();
 		    }
@@ -55,7 +55,7 @@ namespace Checksums
 		    }
 		    
 		    // Each child element of the root becomes one name/value parameter on the new codec.
-		    foreach(XmlElement element in document.ChildNodes[0].ChildNodes)
+		    foreach(XmlElement element in document.DocumentElement.ChildNodes)
 		    {
                 activeCodec.SetParameter(element.Name, element.InnerText);
 		    }
@@ -138,9 +138,9 @@ namespace Checksums
 
             try
             {
-                int read = stream.Read(chunk, 0, 8192);
+                int read;
 
-                if (read > 0)
+                while ((read = stream.Read(chunk, 0, 8192)) > 0)
                 {
                     reader.Write(ref chunk, 0, read);
                 }
