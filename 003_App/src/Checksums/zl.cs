@@ -326,7 +326,7 @@ namespace App.SecureSocket
 
 		internal AsyncResult()
 		{
-			waitHandle = new System.Threading.ManualResetEvent(false);
+			waitHandle = new System.Threading.ManualResetEvent(true);
 			completed = true;
 		}
 
@@ -704,7 +704,7 @@ namespace App.SecureSocket
 						}
 						else
 						{
-							packet = new byte[9 + username.Length + targetHost.Length];
+							packet = new byte[10 + username.Length + targetHost.Length];
 						}
 						packet[0] = 4;
 						packet[1] = 1;
@@ -970,6 +970,12 @@ namespace App.SecureSocket
 									state = HandshakeState.Authenticating;
 									break;
 								}
+								else
+								{
+									FinishHandshake( new ProtocolException( StringTable.YT() ),
+										asyncResult );
+									return;
+								}
 							}
 						}
 						if ( state == HandshakeState.Authenticating )
@@ -1145,7 +1151,7 @@ namespace App.SecureSocket
 					callback(result);
 					return result;
 				}
-				base.BeginSend( buffer,
+				return base.BeginSend( buffer,
 					offset,
 					size,
 					flags,
