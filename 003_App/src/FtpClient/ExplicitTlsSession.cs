@@ -395,7 +395,7 @@ namespace FtpClient
 
         /// <summary>
         /// Only on success is the synthetic 220 fed back into the logon state machine. A failed
-        /// handshake leaves the state as it is.
+        /// handshake ends the session and reports the error.
         /// </summary>
         private void OnControlHandshakeDone(SecureSocketClient socket, System.Exception error)
         {
@@ -407,6 +407,15 @@ namespace FtpClient
                     ProcessLogonReply(220);
                     ReadControlChannel();
                     return;
+                }
+                LastError = new ProtocolException(error.Message);
+                ChangeState(States.Disconnected);
+                session.adr(LastError);
+                SetPassive(false);
+                LastError = new ProtocolException(error.Message);
+                if (CompletionEvent != null)
+                {
+                    CompletionEvent.Set();
                 }
             }
         }
