@@ -245,7 +245,7 @@ namespace SolvaFen.Security.Cryptography
 			BigNum sig_buffer = null;
 			BigNum encrypted = null;
 
-			byte [] md = Protocols.SFTP.CalcSHA(ref data, 0, len);
+			byte [] md = Protocols.SFTP.CalcSHA(ref data, start, len);
 				
 			// The block is one byte shorter than the modulus and starts at 0x01 with no leading
 			// zero byte, which keeps its value below the modulus; for a 1024-bit key i is 127.
