@@ -25,8 +25,8 @@ namespace SolvaFen.Util
 		internal Encoding m_DataEncoding = Encoding.Default;
 
 		/// <summary>
-		/// Capacity of buff; Clear resets it to 32800, while Buffer(ref byte[]) keeps the initial
-		/// default even though buff is sized to the input.
+		/// Capacity of buff; Clear resets it to 32800, while Buffer(ref byte[]) sets it to the
+		/// input size to match buff.
 		/// </summary>
 		private int alloclen=32800;
 
@@ -40,6 +40,7 @@ namespace SolvaFen.Util
 		internal Buffer(ref byte[] buffer,int len)
 		{
 			buff = new byte[len];
+			alloclen = len;
 			Append(ref buffer,0,len);
 		}
 
@@ -246,9 +247,8 @@ namespace SolvaFen.Util
 		internal void PutStringDefaultEncoding(string s,int offset,int len)
 		{
 			byte[] buff = Encoding.Default.GetBytes(s.ToCharArray(),offset,len);
-			// The prefix is the character count, which equals the byte count only when each
-			// character encodes to one byte.
-			PutInt(len);
+			// The prefix is the encoded byte count.
+			PutInt(buff.Length);
 			Append(ref buff);			
 		}
 
