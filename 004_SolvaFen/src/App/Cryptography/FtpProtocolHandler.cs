@@ -507,7 +507,7 @@ namespace App.Cryptography
 					resp2 = "MDTM ";
 				}
 
-				DateTime dt = Session.UnixEpoch.AddSeconds(oa.ModifiedTime).ToLocalTime();
+				DateTime dt = Session.UnixEpoch.AddSeconds(oa.ModifiedTime);
 				if (Session.TimeZone == SolvaFen.Client.TimezonesEnum.ZoneLocal) dt = dt.ToLocalTime();
 
 				resp2 += String.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}", dt.Year, dt.Month,
@@ -651,6 +651,7 @@ namespace App.Cryptography
 
 				Thread thx = new Thread(
 					new System.Threading.ThreadStart(this.ForceDataReceive));
+				thx.Start();
 			}
 		}
 
@@ -2017,7 +2018,10 @@ namespace App.Cryptography
 			{
 				CancelTimeoutTimer();
 				LastError = ex;
+				SetState(SolvaFen.Client.States.Disconnected);
+				Session.RaiseConnected(LastError);
 				if (ReceiveSignal != null) ReceiveSignal.Set();
+				return;
 			}
 
 			SolvaFen.Net.Sockets.ProxyTypes proxy = Session.ProxyType;
@@ -2461,6 +2465,7 @@ namespace App.Cryptography
 				w = ResponseText;
 				ResponseText = "";
 
+				bool hadStream = DataStream != null;
 				if (!IsBusy) DataStream.Close();
 
 				SetSecureMode(true);
@@ -2471,7 +2476,7 @@ namespace App.Cryptography
 					this.ReportError(551, "Transfer was aborted.");
 					SetSecureMode(true);
 				}
-				else if (Session.PreserveDates && DataStream != null)
+				else if (Session.PreserveDates && hadStream)
 				{
 					SftpSession.RemoteAttributes attributes;
 					attributes = new SftpSession.RemoteAttributes();
