@@ -268,7 +268,7 @@ namespace FtpTls
               else if (this.UseUtf8)
               {
                 this.UseUtf8 = false;
-                this.SendCommand2("OPTES");
+                this.SendCommand2("OPTS UTF8 ON");
               }
               else
               {
@@ -379,6 +379,15 @@ namespace FtpTls
         {
           this.HandleLogonReply(220);
           this.BeginControlReceive();
+        }
+        else
+        {
+          this.SetSecureMode(false);
+          this.SetState(States.Disconnected);
+          this.LastError = new SolvaFen.Exceptions.FtpDLX.ProtocolException(objException.Message);
+          this.Session.OnConnected(this.LastError);
+          if (this.ReceiveSignal != null)
+            this.ReceiveSignal.Set();
         }
       }
     }
