@@ -768,9 +768,9 @@ namespace SolvaFen.Client
 				}
 				try
 				{
-					// Convert.ToInt32 limits sizes to about 2 GB here. Larger values throw, and
+					// The size is read as a 64-bit value. A value that doesn't parse throws, and
 					// the catch leaves the name empty so the line is rejected.
-					item.Size = Convert.ToInt32(new_pieces[0]);	//File size
+					item.Size = Convert.ToInt64(new_pieces[0]);	//File size
 					int m = GetMonthNumber(new_pieces[1]);	//Month
 					new_pieces[3] = new_pieces[3].Replace('.', ' ');
 					new_pieces[3] = new_pieces[3].Replace(',', ' ');
@@ -1053,7 +1053,7 @@ namespace SolvaFen.Client
 							item.Owner = pieceString;
 							break;
 						case 1:
-							item.Size = Convert.ToInt32(pieceString);
+							item.Size = Convert.ToInt64(pieceString);
 							break;
 						case 2:
 							var pp = pieceString.Split('/');
