@@ -301,7 +301,7 @@ namespace Ssh.Core
 						ch2[i] != ':' && ch2[i] != '%')
 						bhex = false;
 				}
-				if (bhex)
+				if (bhex && host.IndexOf(':') >= 0)
 				{
 					ep = new IPEndPoint(IPAddress.Parse(host), port);
 				}
