@@ -23,7 +23,7 @@ internal class HandshakeReader
 
 	internal void LoadFile(string path)
 	{
-		System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Open);
+		System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 		try
 		{
 			ReadFrom(fileStream);
