@@ -27,6 +27,7 @@ namespace App.Data
         { }
 		internal MessageBuffer(ref byte[] source, int length)
         {
+            Capacity = length;
             Data = new byte[length];
 			Append(ref source, 0, length);
         }
