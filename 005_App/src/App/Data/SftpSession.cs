@@ -536,7 +536,7 @@ namespace App.Data
 
         private void OnSendCompleted(IAsyncResult result)
         {
-            lock(result.AsyncState)
+            lock(this.SyncLock)
                 this.HandleSendCompleted(result);
         }
 
@@ -678,7 +678,7 @@ namespace App.Data
 
         private void OnReceived(IAsyncResult result)
         {
-            lock(result.AsyncState)
+            lock(this.SyncLock)
             {
                 if((int)result.AsyncState>this.RequestCounter) return;
                 this.HandleReceive(result, false);
@@ -4883,6 +4883,7 @@ namespace App.Data
                 bool retry=false;
                 do
                 {
+                    retry=false;
                     this.CompletionEvent.WaitOne();
                     if(this.IsCancelled && this.LastException==null)
                     {
