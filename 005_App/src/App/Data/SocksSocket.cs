@@ -99,8 +99,8 @@ namespace App.Data
 				char[] array2 = host.ToUpper().ToCharArray();
 				bool flag2 = true;
 				// A host made only of hex digits, ':' and '%' is parsed as an IPv6 literal, which
-				// may carry a scope id. Anything else goes to DNS, and only the first address
-				// returned is used.
+				// may carry a scope id. Anything else goes to DNS, and the first returned address
+				// of a usable family is used, falling back to the first address.
 				for (int j = 0; j < array2.Length && flag2; j++)
 				{
 					if (array2[j] < '0' || array2[j] > '9')
@@ -119,7 +119,9 @@ namespace App.Data
 					targetEndPoint = new IPEndPoint(IPAddress.Parse(host), targetPort);
 					break;
 				}
-				IPAddress iPAddress = Dns.GetHostEntry(targetHost).AddressList[0];
+				IPAddress[] addressList = Dns.GetHostEntry(targetHost).AddressList;
+				AddressFamily family = (level == Level.Second) ? AddressFamily.InterNetwork : AddressFamily;
+				IPAddress iPAddress = Array.Find(addressList, a => a.AddressFamily == family) ?? addressList[0];
 				targetEndPoint = new IPEndPoint(iPAddress, targetPort);
 				break;
 			}
@@ -270,7 +272,7 @@ namespace App.Data
 					}
 					else
 					{
-						array = new byte[9 + username.Length + targetHost.Length];
+						array = new byte[10 + username.Length + targetHost.Length];
 					}
 					array[0] = 4;
 					array[1] = 1;
@@ -431,7 +433,8 @@ namespace App.Data
 						}
 						else
 						{
-							array = null;
+							Fail(new Exception(StringTable.CachedText217()), asyncResult);
+							return;
 						}
 						break;
 					}
