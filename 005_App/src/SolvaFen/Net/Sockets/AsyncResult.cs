@@ -54,9 +54,9 @@ namespace SolvaFen.Net.Sockets
 
 		public AsyncResult()
 		{
-			waitHandle = new ManualResetEvent(false);
-			// A new instance counts as completed from the start. The wait handle is still created
-			// unsignalled.
+			waitHandle = new ManualResetEvent(true);
+			// A new instance counts as completed from the start. The wait handle is created
+			// signalled to match.
 			completed = true;
 		}
 
