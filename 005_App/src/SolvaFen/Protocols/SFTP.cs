@@ -3108,11 +3108,11 @@ namespace SolvaFen.Protocols
 			    m_Handle.RemoteHandle = m_SPacket.Data.GetBytes(l);
 			    if (m_LastState == SftpStateTypes.SendingFile) {
 				    if (m_Resume) {
-					    m_Handle.LocalFilePos = m_Handle.Attrs.SizeLo;
-					    m_Handle.RemoteFilePos = m_Handle.Attrs.SizeLo;
+					    m_Handle.LocalFilePos = RemoteFileSize();
+					    m_Handle.RemoteFilePos = RemoteFileSize();
 				    }
 				    if (m_Append) {
-					    m_Handle.RemoteFilePos = m_Handle.Attrs.SizeLo;
+					    m_Handle.RemoteFilePos = RemoteFileSize();
 				    }
 				    if (!SendFile()) {
 					    return;
@@ -3440,6 +3440,11 @@ namespace SolvaFen.Protocols
 		    Send(sp);
 	    }
 	    
+	    private ulong RemoteFileSize()
+	    {
+		    return (m_Handle.Attrs.SizeHi << 32) | m_Handle.Attrs.SizeLo;
+	    }
+
 	    internal void ReceiveFile(SftpPacket sp)
 	    {
 		    int datalen;
@@ -3500,8 +3505,8 @@ namespace SolvaFen.Protocols
 
 						    if (datalen > 0) {
 							    //data successfully written locally
-							    if (m_Handle.RemoteFilePos < m_Handle.Attrs.SizeLo) {
-								    FireProgressEvent((long)m_Handle.RemoteFilePos, (long)m_Handle.Attrs.SizeLo);
+							    if (m_Handle.RemoteFilePos < RemoteFileSize()) {
+								    FireProgressEvent((long)m_Handle.RemoteFilePos, (long)RemoteFileSize());
 							    }
 						    } else {
 							    SetState(SftpStateTypes.Idle);
@@ -3531,7 +3536,7 @@ namespace SolvaFen.Protocols
 		    }
 		    if (m_Handle.LocalHandle == null) {
 			    try {
-				    m_Handle.LocalHandle = File.Open(m_Handle.LocalPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
+				    m_Handle.LocalHandle = File.Open(m_Handle.LocalPath, m_Resume ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.Write);
 			    } catch (Exception ex) {
 			    }
 			    if (m_Handle.LocalHandle == null) {
@@ -3553,7 +3558,7 @@ namespace SolvaFen.Protocols
 			    }
 		    }
 		    m_SftpState = SftpStates.SftpStateReceiveFile;
-		    datalen = (int)(m_Handle.Attrs.SizeLo - m_Handle.RemoteFilePos);
+		    datalen = (int)System.Math.Min(RemoteFileSize() - m_Handle.RemoteFilePos, (ulong)LOCALMAXPACKET);
 		    if (datalen > LOCALMAXPACKET) {
 			    datalen = LOCALMAXPACKET;
 		    }
@@ -3562,12 +3567,12 @@ namespace SolvaFen.Protocols
 			    ReadPacket.Data.PutInt(m_SftpReqId);
 			    ReadPacket.Data.PutInt(m_Handle.RemoteHandle.Length);
 			    ReadPacket.Data.Append(ref m_Handle.RemoteHandle);
-			    ReadPacket.Data.PutInt(0);
-			    ReadPacket.Data.PutInt((long)m_Handle.RemoteFilePos);
+			    ReadPacket.Data.PutInt((long)(m_Handle.RemoteFilePos >> 32));
+			    ReadPacket.Data.PutInt((long)(m_Handle.RemoteFilePos & 0xFFFFFFFFul));
 			    ReadPacket.Data.PutInt(datalen);
 			    Send(ReadPacket);
 		    } else {
-			    FireProgressEvent((long)m_Handle.LocalFileLength, (long)m_Handle.Attrs.SizeLo);
+			    FireProgressEvent((long)m_Handle.LocalFileLength, (long)RemoteFileSize());
 			    if (m_Handle.LocalHandle != null) {
 				    if (!m_Handle.LocalFileIsRemoteStream) {
 					    m_Handle.LocalHandle.Close();
@@ -3618,8 +3623,8 @@ namespace SolvaFen.Protocols
 			    sp.Data.PutInt(m_SftpReqId);
 			    sp.Data.PutInt(m_Handle.RemoteHandle.Length);
 			    sp.Data.Append(ref m_Handle.RemoteHandle);
-			    sp.Data.PutInt(0);
-			    sp.Data.PutInt((long)m_Handle.RemoteFilePos);
+			    sp.Data.PutInt((long)(m_Handle.RemoteFilePos >> 32));
+			    sp.Data.PutInt((long)(m_Handle.RemoteFilePos & 0xFFFFFFFFul));
 			    m_SendFileStatusCounter++;
 
 			    byte[] HotCookie = new byte[33000];
