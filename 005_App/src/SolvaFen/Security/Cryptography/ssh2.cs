@@ -429,7 +429,7 @@ namespace SolvaFen.Security.Cryptography
 			BigNum f = null;
 			BigNum signedNum = null;
 
-			byte[] input = SFTP.CalcSHA(ref data, 0, len);
+			byte[] input = SFTP.CalcSHA(ref data, start, len);
 
 			// calculate input bytes
 			RSASIGLEN = (Key.modulus.BitCount() - 1) / 8;
