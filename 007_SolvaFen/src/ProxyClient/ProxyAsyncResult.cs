@@ -18,9 +18,8 @@ namespace ProxyClient
 
         public ProxyAsyncResult()
         {
-            // The event starts unsignaled and nothing in this class sets it. A caller that waits
-            // on AsyncWaitHandle instead of using the callback would block.
-            waitHandle = new ManualResetEvent(false);
+            // The event starts signaled to match the completed state and follows SetCompleted.
+            waitHandle = new ManualResetEvent(true);
             // Completed starts as true because the only producer invokes the callback immediately
             // after construction.
             completed = true;
@@ -114,6 +113,7 @@ namespace ProxyClient
         internal void SetCompleted(bool isCompleted)
         {
             completed = isCompleted;
+            if (isCompleted) waitHandle.Set(); else waitHandle.Reset();
         }
     }
 }
