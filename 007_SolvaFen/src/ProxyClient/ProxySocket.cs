@@ -115,9 +115,18 @@ namespace ProxyClient
                         }
                         else
                         {
-                            // Only the first resolved address is used. For SOCKS 4 it must be
-                            // IPv4, because the request copies exactly 4 address bytes.
-                            IPAddress address = Dns.GetHostEntry(destinationHost).AddressList[0];
+                            // The first resolved address is used. For SOCKS 4 the first IPv4
+                            // address is used, because the request copies exactly 4 address bytes.
+                            IPAddress[] addresses = Dns.GetHostEntry(destinationHost).AddressList;
+                            IPAddress address = addresses[0];
+                            if (proxyType == ProxyType.Socks4)
+                            {
+                                IPAddress v4Address = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork);
+                                if (v4Address != null)
+                                {
+                                    address = v4Address;
+                                }
+                            }
                             destinationEndPoint = new IPEndPoint(address, destinationPort);
                         }
                     }
@@ -271,7 +280,7 @@ namespace ProxyClient
                         }
                         else
                         {
-                            data = new byte[9 + username.Length + destinationHost.Length];
+                            data = new byte[10 + username.Length + destinationHost.Length];
                         }
                         data[0] = 4; //version::4      Byte 0
                         data[1] = 1; //command::tcpip  Byte 1
@@ -303,8 +312,8 @@ namespace ProxyClient
                     break;
                 case ProxyType.Socks5: // SOCKS Version 5 - Step 1                
                     // The greeting offers 5 methods. Only the replies 0 (none), 2 (user/password)
-                    // and 255 (rejected) are handled. Any other choice leaves the state at
-                    // Connecting with nothing sent, and the handshake stalls.
+                    // and 255 (rejected) are handled. Any other choice is reported as an
+                    // error.
                     data = new byte[7];
                     data[0] = 5; //Socks version
                     data[1] = 5; //Number of authentication methods supported
@@ -597,6 +606,11 @@ namespace ProxyClient
                                 data[2 + username.Length] = (byte)(Convert.ToInt32(password.Length)); //length of password
                                 System.Text.Encoding.ASCII.GetBytes(password, 0, password.Length, data, 3 + username.Length); //password
                                 connectState = ConnectState.Authenticating; //signal to check authentication answer from proxy server
+                            }
+                            else
+                            {
+                                this.OnError(new Exception(Localization.StringTable.GetString305()), result);
+                                return;
                             }
                         }
                         else if (connectState == ConnectState.Authenticating)
