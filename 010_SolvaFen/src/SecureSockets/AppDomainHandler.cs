@@ -190,7 +190,6 @@ namespace SecureSockets
         {
             HostedWorkerRequest temp = new HostedWorkerRequest(remoteAddress, remotePort, verb, filePath, pathInfo, queryString, httpVersion, appPath, headers, body, bodyLength, responseEndPoint);
             HttpRuntime.ProcessRequest(temp);
-            HttpRuntime.Close();
             object[] temp2 = {temp.ResponseHeaders, temp.StatusCode, temp.StatusDescription};
             temp = null;
             return temp2;
@@ -437,6 +436,10 @@ namespace SecureSockets
                 if (temp > 0)
                 {
                     RemainingBodyLength -= temp;
+                }
+                if (temp < tempbl)
+                {
+                    Array.Resize(ref pTemp1, Math.Max(temp, 0));
                 }
 
                 return pTemp1;
