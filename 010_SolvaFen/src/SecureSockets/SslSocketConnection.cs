@@ -167,7 +167,7 @@ namespace SecureSockets
 		internal AutoResetEvent receiveSignal = new AutoResetEvent(false);
 		internal AutoResetEvent sendSignal = new AutoResetEvent(false);
 		internal SendBuffer sendBuffer = new SendBuffer();
-		internal SslProtocols sslProtocols = SslProtocols.Default;
+		internal SslProtocols sslProtocols = SslProtocols.Tls12;
 
 		/// <summary>
 		/// The socket starts non-blocking; accept, connect and authentication switch it to blocking
@@ -383,7 +383,7 @@ namespace SecureSockets
 
 		/// <summary>
 		/// A host containing only digits and dots is parsed as an IPv4 literal; anything else is
-		/// resolved through DNS and the first address is used.
+		/// resolved through DNS and the first address matching the socket's family is used.
 		/// </summary>
 		internal virtual IAsyncResult BeginConnect(string host, int port, AsyncCallback callback, object asyncState)
 		{
@@ -406,7 +406,17 @@ namespace SecureSockets
 			}
 			else
 			{
-				endPoint = new IPEndPoint(Dns.GetHostEntry(host).AddressList[0], port);
+				IPAddress[] addresses = Dns.GetHostEntry(host).AddressList;
+				IPAddress address = addresses[0];
+				foreach (IPAddress candidate in addresses)
+				{
+					if (candidate.AddressFamily == socket.AddressFamily)
+					{
+						address = candidate;
+						break;
+					}
+				}
+				endPoint = new IPEndPoint(address, port);
 			}
 			return BeginConnect(endPoint, callback, asyncState);
 		}
