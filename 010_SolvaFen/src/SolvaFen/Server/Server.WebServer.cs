@@ -261,7 +261,7 @@ namespace SolvaFen.Server
                      int i = 0;
                      foreach (WebUser o in this.List)
                      {
-                         if (o.sessionVariables.ID == Item.sessionVariables.ID)
+                         if (o.sessionVariables != null && o.sessionVariables.ID == Item.sessionVariables.ID)
                          {
                              return i;
                          }
