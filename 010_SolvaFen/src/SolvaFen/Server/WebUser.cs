@@ -161,7 +161,7 @@ namespace SolvaFen.Server
                     if (frameLength > 9)
                     {
                         long value = SecureSockets.ByteOrder.a((long)SecureSockets.ByteOrder.a(currentRequest.gs.ji, currentRequest.gs.jj + 6));
-                        value &= 65535;
+                        value &= 0xFFFFFFFFL;
                         if (value + 10 + mask <= frameLength)
                         {
                             e = (int)value;
@@ -173,7 +173,7 @@ namespace SolvaFen.Server
                 {
                     if (mask > 0)
                     {
-                        for (int n = 4; n < currentRequest.gs.A() + 4; n++)
+                        for (int n = 4; n < e + 4; n++)
                         {
                             currentRequest.gs.ji[currentRequest.gs.jj + n] ^= currentRequest.gs.ji[currentRequest.gs.jj + (n % 4)];
                         }
@@ -981,11 +981,16 @@ namespace SolvaFen.Server
         internal string UrlDecode(string str)
         {
             byte[] ba = new byte[1];
+            System.IO.MemoryStream pending = new System.IO.MemoryStream();
             string res = StringTable.GetString27();
             char[] chars = str.ToCharArray();
             for (int i = 0; i < chars.Length; i++)
             {
                 char symbol = chars[i];
+                if (symbol != '%')
+                {
+                    res += DecodePending(pending);
+                }
                 switch (symbol)
                 {
                     case '+':
@@ -1004,7 +1009,7 @@ namespace SolvaFen.Server
                             if (v2 >= 0)
                             {
                                 ba[0] = (byte)((v1 * 16) + v2);
-                                res += new string((char)ba[0], 1);
+                                pending.WriteByte(ba[0]);
                             }
                         }
                     }
@@ -1016,7 +1021,14 @@ namespace SolvaFen.Server
                         break;
                 }
             }
+            res += DecodePending(pending);
             return res;
+        }
+        private static string DecodePending(System.IO.MemoryStream pending)
+        {
+            string s = System.Text.Encoding.UTF8.GetString(pending.ToArray());
+            pending.SetLength(0);
+            return s;
         }
         internal void SetState(WebStates state)
         {
@@ -1053,6 +1065,7 @@ namespace SolvaFen.Server
                 }
                 catch (System.Exception)
                 {
+                    ur.hd = null;
                     return;
                 }
                 try
