@@ -3413,7 +3413,7 @@ namespace Core {
 					if ((upper[index] < '0' || upper[index] > '9') && (upper[index] < 'A' || upper[index] > 'F') && upper[index] != ':' && upper[index] != '%')
 						isIPv6 = false;
 				}
-				if (isIPv6)
+				if (isIPv6 && host.IndexOf(':') >= 0)
 				{
 					return AddressFamily.InterNetworkV6;
 				}
