@@ -85,6 +85,33 @@ namespace SolvaFen.SSH.Tests
 			proxy.Stop();
 		}
 
+		/// <summary>A SOCKS 5 proxy that picks an offered method the engine can't follow (1, GSSAPI) ends the connect.</summary>
+		[Fact]
+		public void Socks5ProxyThatPicksGssapiEndsInTheEnginesError()
+		{
+			TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
+			Task serve = Task.Run(() =>
+			{
+				using (Socket client = proxy.AcceptSocket())
+				{
+					client.Receive(new byte[512]);
+					client.Send(new byte[] { 5, 1 });
+					client.Receive(new byte[512]);
+				}
+			});
+			Client.SSH ssh = Servers.Ssh2();
+			ssh.ProxyType = Client.SSH.ProxyTypes.ProxySocks5;
+			ssh.ProxyHostname = Servers.Host;
+			ssh.ProxyPort = ((IPEndPoint) proxy.LocalEndpoint).Port;
+			using (Session session = new Session(ssh))
+			{
+				session.Connect(Servers.Host);
+				Assert.Equal("Proxy server has closed the connection.", session.Error.Message);
+			}
+			proxy.Stop();
+		}
+
 		// Each refusal leaves the proxy handshake on another branch of Core.ProxySocket.
 		[Theory]
 		[InlineData(Client.SSH.ProxyTypes.ProxySocks4, "SOCKS_AUTH_TEST_PORT", null, null, "Proxy server rejected supplied login credentials.")]

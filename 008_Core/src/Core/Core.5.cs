@@ -110,11 +110,14 @@ namespace Core
                         if ((upperChars[index] < '0' || upperChars[index] > '9') && (upperChars[index] < 'A' || upperChars[index] > 'F') && upperChars[index] != ':' && upperChars[index] != '%')
                             isIPv6 = false;
                     }
-                    if (isIPv6)
+                    if (isIPv6 && host.IndexOf(':') >= 0)
                         targetEndPoint = new IPEndPoint(IPAddress.Parse(host), targetPort);
                     else
 					{
-                        IPAddress address = Dns.GetHostEntry(targetHost).AddressList[0];
+                        IPAddress[] addresses = Dns.GetHostEntry(targetHost).AddressList;
+                        IPAddress address = addresses[0];
+                        if (ProxyKind == ProxyType.Socks4)
+                            address = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork) ?? address;
                         targetEndPoint = new IPEndPoint(address, targetPort);
                     }
                 }
@@ -151,7 +154,7 @@ namespace Core
                         if ((upperChars[index] < '0' || upperChars[index] > '9') && (upperChars[index] < 'A' || upperChars[index] > 'F') && upperChars[index] != ':' && upperChars[index] != '%')
 						isIPv6 = false;
                     }
-					if (isIPv6)
+					if (isIPv6 && ProxyHost.IndexOf(':') >= 0)
 						proxyEndPoint = new IPEndPoint(IPAddress.Parse(ProxyHost), ProxyPort);
 					else
 					{
@@ -439,7 +442,7 @@ namespace Core
                             {
                                 responseBuffer.ReadByte();
                                 received = responseBuffer.ReadByte();
-                                if (received == 255)
+                                if (received != 0 && received != 2)
 								{
                                     CompleteWithError(new Exception("Proxy server has closed the connection."), result);
                                     return;
