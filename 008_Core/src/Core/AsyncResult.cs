@@ -12,7 +12,7 @@ namespace Core
 	
 		public AsyncResult()
 		{
-			waitHandle = new System.Threading.ManualResetEvent(false);
+			waitHandle = new System.Threading.ManualResetEvent(true);
 			completed = true;
 		}
 		public AsyncResult(AsyncCallback callback) : this()
