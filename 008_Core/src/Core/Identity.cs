@@ -601,7 +601,7 @@ namespace Blowfish
 		{
 			RsaKey.RsaKeyParts t = keyParts;
 			hashAlgorithm.Initialize();
-			byte[] buff = hashAlgorithm.ComputeHash(data, 0, length);
+			byte[] buff = hashAlgorithm.ComputeHash(data, offset, length);
 			int byt = (t.PublicExponent.BitLength()-1)/8;
 			byte[] res = new byte[byt];
 
