@@ -26,6 +26,7 @@ namespace Core
 
 		public SshBuffer(ref byte[] buff, int size)
 		{
+			ChunkSize = size;
 			Data = new byte[size];
 			this.WriteRange(ref buff, 0, size);
 		}
@@ -267,7 +268,7 @@ namespace Core
 		public void WriteLocalStringPart(string s, int o, int l)
 		{
 			byte[] buff = System.Text.Encoding.Default.GetBytes(s.ToCharArray(), o, l);
-			this.WriteUInt32(l);
+			this.WriteUInt32(buff.Length);
 			this.WriteBytes(ref buff);
 			buff = null;
 		}
