@@ -79,8 +79,8 @@ namespace Core
             var buffer = new byte[8192];
 			try
 			{
-				var n=inputStream.Read(buffer, 0, 8192);
-                if (n > 0)
+				int n;
+                while ((n = inputStream.Read(buffer, 0, 8192)) > 0)
                 {
                     key.WriteRange(ref buffer, 0, n);
                 }
