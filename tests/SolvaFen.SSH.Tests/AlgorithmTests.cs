@@ -67,11 +67,14 @@ namespace SolvaFen.SSH.Tests
 			}
 		}
 
-		[Fact]
-		public void CompressedSessionCarriesDataBothWays()
+		// -1 is zlib's own name for its default level, which is 6.
+		[Theory]
+		[InlineData(6)]
+		[InlineData(-1)]
+		public void CompressedSessionCarriesDataBothWays(int level)
 		{
 			Client.SSH ssh = Servers.Ssh2();
-			ssh.Compression = 6;
+			ssh.Compression = level;
 			ssh.Subsystem = "echotest";
 			ssh.AllocatePty = false;
 			using (Session session = new Session(ssh))

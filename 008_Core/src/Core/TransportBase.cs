@@ -54,9 +54,9 @@ namespace Core
     private void InitDeflater(int level)
     {
       if (this.DeflaterInitialized) this.Deflater.b();
-      this.DeflaterInitialized = true;
-      if (level < 1 || level > 9) return;
+      if (level < 0 || level > 9) level = 6;
       this.Deflater.B(level);
+      this.DeflaterInitialized = true;
     }
 
     public void ResetInflater()
