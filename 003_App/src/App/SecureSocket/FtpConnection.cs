@@ -1916,8 +1916,11 @@ namespace App.SecureSocket
          {
             StopKeepAlive();
             LastError = x;
+            ChangeState( States.Disconnected );
+            session.RaiseExceptionRaised( LastError );
             if( CompletionEvent != null )
                CompletionEvent.Set();
+            return;
          }
 
          switch( session.ProxyType )
