@@ -4083,7 +4083,7 @@ namespace App.SecureSocket
 			{
 				try
 				{
-					DataStream = File.Open(transferState.LocalPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
+					DataStream = File.Open(transferState.LocalPath, transferContext.ResumeTransfers ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.Write);
 					transferContext.StartTime = transferContext.LastActivity = DateTime.Now;
 					transferContext.BytesTransferred = 0L;
 				}
