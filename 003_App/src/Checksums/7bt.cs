@@ -275,7 +275,7 @@ namespace Checksums
 					{
 						// Besides hex digits, only ':' (58) and '%' (37, a zone index such as
 						// "fe80::1%4") are allowed. A name made only of hex letters, such as
-						// "cafe", also passes as IPv6 and is never looked up in DNS.
+						// "cafe", has no ':' and is looked up in DNS.
 						if (Chars2[i] != 58 && Chars2[i] != 37)
 						{
 							bIpv6 = false;
@@ -283,7 +283,7 @@ namespace Checksums
 					}
 				}
 			}
-			if (bIpv6 == true)
+			if (bIpv6 == true && HostName.IndexOf(':') >= 0)
 			{
 				return System.Net.Sockets.AddressFamily.InterNetworkV6;
 			}
