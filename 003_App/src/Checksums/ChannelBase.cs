@@ -69,13 +69,13 @@ namespace Checksums
 			{
 				Inflater.b();
 			}
-			InflaterReady = true;
-			// The level is applied only when it is between 1 and 9. Other values leave the
-			// stream's default.
-			if (level >= 1 && level <= 9)
+			// Levels outside 0..9 fall back to zlib's default level 6.
+			if (level < 0 || level > 9)
 			{
-				Inflater.B(level);
+				level = 6;
 			}
+			Inflater.B(level);
+			InflaterReady = true;
 		}
 
 		public void ResetDeflater()
