@@ -27,7 +27,7 @@ namespace Checksums
 		
 		internal void LoadFromFile(string path)
 		{
-		    FileStream stream = new FileStream(path, FileMode.Open);
+		    FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 		    LoadStream(stream);
 		    stream.Close();
 		}
