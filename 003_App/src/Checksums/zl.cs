@@ -523,7 +523,7 @@ namespace App.SecureSocket
 							}
 						}
 					}
-					if ( isIPv6 )
+					if ( isIPv6 && host.IndexOf( ':' ) >= 0 )
 					{
 						targetEndPoint = new IPEndPoint( IPAddress.Parse( host ),
 							port );
@@ -610,7 +610,7 @@ namespace App.SecureSocket
 							}
 						}
 					}
-					if ( isProxyIPv6 )
+					if ( isProxyIPv6 && proxyHost.IndexOf( ':' ) >= 0 )
 					{
 						proxyEndPoint = new IPEndPoint( IPAddress.Parse( proxyHost ),
 							proxyPort );
