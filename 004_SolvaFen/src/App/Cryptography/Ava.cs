@@ -625,9 +625,9 @@ namespace Ssh.Core
         private void ResetDeflater(int level)
         {
             if (this.DeflaterInitialized) Deflater.DeflateEnd();
-            this.DeflaterInitialized=true;
-            if (level<1 || level>9) return;
+            if (level<0 || level>9) level=6;
             Deflater.DeflateInit(level);
+            this.DeflaterInitialized=true;
 	    }
 
         public void ResetInflater()
