@@ -3683,7 +3683,7 @@ namespace App.Cryptography
             {
                 try
                 {
-                    this.DataStream = File.Open(this.CurrentTransfer.LocalPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write);
+                    this.DataStream = File.Open(this.CurrentTransfer.LocalPath, this.Settings.Resume ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.Write);
                     this.Settings.TransferStart = this.Settings.LastProgressTime = DateTime.Now;
                     this.Settings.LastProgressBytes = 0L;
                 }
