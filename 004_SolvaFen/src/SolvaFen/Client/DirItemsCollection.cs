@@ -1225,7 +1225,7 @@ namespace SolvaFen.Client
 			{
 				if (new_pieces.Length < 7)
 				{
-					item.Size = Convert.ToInt32(new_pieces[0]);
+					item.Size = Convert.ToInt64(new_pieces[0]);
 					int m = GetMonthNumber(new_pieces[1]);
 					item.ModificationTime = new DateTime(Convert.ToInt32(new_pieces[3]), m, Convert.ToInt32(new_pieces[2]));
 					var tHMS = new_pieces[4].Split(':');
@@ -1272,7 +1272,7 @@ namespace SolvaFen.Client
 			{
 				if (new_pieces.Length > 4)
 				{
-					item.Size = Convert.ToInt32(new_pieces[0]);
+					item.Size = Convert.ToInt64(new_pieces[0]);
 					if (new_pieces[1] == "DIR")
 						item.Type = DirItemTypes.Directory;
 					else
