@@ -21,7 +21,7 @@ namespace Ssh.Core
 
         internal void LoadFromFile(string filename)
         {
-            var fs = new FileStream(filename, FileMode.Open);
+            var fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             LoadFromStream(fs);
             fs.Close();
         }
@@ -32,14 +32,14 @@ namespace Ssh.Core
             xd.XmlResolver = null;
             xd.LoadXml(xml);
 
-            if (xd.ChildNodes[0].Name.ToLower() == "rsakeyvalue")
+            if (xd.DocumentElement.Name.ToLower() == "rsakeyvalue")
                 currentKey = new RsaKey();
-            else if (xd.ChildNodes[0].Name.ToLower() == "dsakeyvalue")
+            else if (xd.DocumentElement.Name.ToLower() == "dsakeyvalue")
                 currentKey = new DsaKeyAlgorithm();
             else
                 throw new GeneralException("Invalid data");
 
-            foreach (XmlElement xn in xd.ChildNodes[0].ChildNodes)
+            foreach (XmlElement xn in xd.DocumentElement.ChildNodes)
                 currentKey.SetParameter(xn.Name, xn.InnerText);
         }
 
@@ -96,8 +96,8 @@ namespace Ssh.Core
 
             try
             {
-                var len = fs.Read(buf, 0, 8192);
-                if (len > 0) data.PutArray(ref buf, 0, len);
+                int len;
+                while ((len = fs.Read(buf, 0, 8192)) > 0) data.PutArray(ref buf, 0, len);
             }
             catch (Exception) { }
 
