@@ -372,10 +372,6 @@ namespace Ssh.Core
 						{
 							while (receivePaused)
 								System.Threading.Thread.Sleep(100);
-							lock (this)
-							{
-								pendingReceives --;
-							}
 							return true;
 						}
 						if (state == SecurityState.Secured)
