@@ -90,8 +90,8 @@ internal class HandshakeReader
 	}
 
 	/// <summary>
-	/// Only one Read of up to 8192 bytes is done, so longer records are truncated. Read errors are
-	/// ignored, and Load then fails on the empty buffer.
+	/// The stream is read in chunks of up to 8192 bytes until it ends. Read errors are ignored,
+	/// and Load then fails on the empty buffer.
 	/// </summary>
 	internal void ReadFrom(System.IO.Stream stream)
 	{
@@ -99,8 +99,8 @@ internal class HandshakeReader
 		byte[] array = new byte[8192];
 		try
 		{
-			int num = stream.Read(array, 0, 8192);
-			if (num > 0)
+			int num;
+			while ((num = stream.Read(array, 0, 8192)) > 0)
 			{
 				m.A(ref array, 0, num);
 			}
