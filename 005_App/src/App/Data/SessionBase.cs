@@ -63,10 +63,10 @@ namespace App.Data
 			if(this.InflaterStarted) {
 				this.Inflater.b();
 			}
-			this.InflaterStarted=true;
-			// A level outside 1 to 9 still marks the inflater as started, but B(level) is skipped.
-			if(level<1 || level>9) return;
+			// A level outside 0 to 9 falls back to zlib's default level 6.
+			if(level<0 || level>9) level=6;
 			this.Inflater.B(level);
+			this.InflaterStarted=true;
 		}
 
 		public void PrepareDeflater() {
