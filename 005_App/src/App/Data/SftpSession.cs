@@ -2431,6 +2431,8 @@ namespace App.Data
 
             bool wasBlocking=this.IsBlocking;
             this.IsBlocking=false;
+            try
+            {
             if(wasBlocking)
                 this.CompletionEvent=new AutoResetEvent(false);
             this.LastException=null;
@@ -2443,6 +2445,11 @@ namespace App.Data
                 this.IsBlocking=true;
                 if(this.LastException!=null)
                     throw this.LastException;
+            }
+            }
+            finally
+            {
+                this.IsBlocking=wasBlocking;
             }
         }
 
@@ -2585,7 +2592,7 @@ namespace App.Data
                     }
                 }
             }
-            if (isIPv6)
+            if (isIPv6 && host.IndexOf(':') >= 0)
                 return (AddressFamily.InterNetworkV6);
 
             return(System.Net.Dns.GetHostEntry(host).AddressList[0].AddressFamily);
