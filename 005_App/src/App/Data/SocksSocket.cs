@@ -114,7 +114,7 @@ namespace App.Data
 						}
 					}
 				}
-				if (flag2)
+				if (flag2 && host.IndexOf(':') >= 0)
 				{
 					targetEndPoint = new IPEndPoint(IPAddress.Parse(host), targetPort);
 					break;
@@ -172,7 +172,7 @@ namespace App.Data
 						}
 					}
 				}
-				if (flag4)
+				if (flag4 && proxyHost.IndexOf(':') >= 0)
 				{
 					iPEndPoint = new IPEndPoint(IPAddress.Parse(proxyHost), proxyPort);
 				}
