@@ -140,7 +140,7 @@ namespace Ciphers
 			KeyParts parts = key;
 
 			Hasher.Initialize();
-			byte[] hash = Hasher.ComputeHash(data, 0, length);
+			byte[] hash = Hasher.ComputeHash(data, offset, length);
 
 			// Compute PKCS#1 v1.5 block
 			
