@@ -2994,6 +2994,7 @@ namespace SolvaFen.Protocols
 		    if (m_Blocking) {
 			    bool ag = false;
 			    do {
+				    ag = false;
 				    m_Done.WaitOne();
 				    if (m_Aborted && m_LastException == null) {
 					    m_LastException = new ServerException("Transfer was aborted.");
