@@ -127,7 +127,7 @@ namespace Ssh.Algorithms
 			int length, m;
             BigNumber message = null;
             BigNumber signed = null;
-			Hasher.Initialize(); var hash = Hasher.ComputeHash(data, 0, count);
+			Hasher.Initialize(); var hash = Hasher.ComputeHash(data, offset, count);
             length=(parts.PublicExponent.c()-1)/8;
 			block=new byte[length];
 			block[0]=(byte)1;
