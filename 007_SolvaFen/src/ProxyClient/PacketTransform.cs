@@ -49,11 +49,11 @@ namespace ProxyClient {
             if (levelSet) {
                 inflater.b();
             }
-            levelSet = true;
-            if (level < 1 || level > 9) {
-                return;
+            if (level < 0 || level > 9) {
+                level = 6;
             }
             inflater.B(level);
+            levelSet = true;
         }
 		
         public void ResetStreams() {
