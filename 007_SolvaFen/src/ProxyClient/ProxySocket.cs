@@ -94,8 +94,8 @@ namespace ProxyClient
                         char[] upperChars = host.ToUpper().ToCharArray();
 
                         bool isIPv6 = true;
-                        // Hex digits, ':' and '%' (scope id) mark IPv6. A hex-only name such as
-                        // "cafe" also passes this test, and Parse then throws.
+                        // Hex digits, ':' and '%' (scope id) with at least one ':' mark IPv6. A
+                        // hex-only name such as "cafe" goes to DNS.
                         for (int j = 0; ((j < upperChars.Length)) & isIPv6; j++)
                         {
                             if (upperChars[j] < '0' || upperChars[j] > '9')
@@ -109,7 +109,7 @@ namespace ProxyClient
                                 }
                             }
                         }
-                        if (isIPv6 == true)
+                        if (isIPv6 == true && host.IndexOf(':') >= 0)
                         { // It's IPV6 address
                             destinationEndPoint = new IPEndPoint(IPAddress.Parse(host), destinationPort);
                         }
@@ -186,7 +186,7 @@ namespace ProxyClient
                                 }
                             }
                         }
-                        if (isProxyIPv6 == true)
+                        if (isProxyIPv6 == true && proxyHost.IndexOf(':') >= 0)
                         { // It's IPV6 address
                             proxyEndPoint = new IPEndPoint(IPAddress.Parse(proxyHost), proxyPort);
                         }
@@ -746,9 +746,9 @@ namespace ProxyClient
                 }
                 else
                 {
-                    // The result of BeginReceive is discarded, so null is returned. The caller
-                    // finishes the read through its callback and ReadFromBuffer.
-                    BeginReceive(buffer, offset, size, flags, callback, asyncState);
+                    // The result of BeginReceive is returned, so the caller can end or wait on the
+                    // read.
+                    return BeginReceive(buffer, offset, size, flags, callback, asyncState);
                 }
             }
             else
