@@ -677,7 +677,7 @@ namespace SecureSockets
             int index;
             int prefixIndex;
             M result = null;
-            byte[] temp2 = ComputeSha1Range(ref data, 0, count);
+            byte[] temp2 = ComputeSha1Range(ref data, offset, count);
             // begin the byte signature procedure
             m = (temp.Modulus.c() - 1) / 8;
             pTemp1 = new byte[m];
