@@ -92,7 +92,7 @@ namespace Core
 				unicodePassword[2*index+1]= 0;
 			}
 			byte[] ntHash = new byte[21];
-            Sha1Hasher hasher = new Sha1Hasher();
+            Md4Hasher hasher = new Md4Hasher();
             Array.Copy(hasher.ComputeHashOfPrefix(unicodePassword,length*2),ntHash,16);
 			EncryptChallenge(lmHash, challenge, ref lmResponse);
 			EncryptChallenge(ntHash, challenge, ref ntResponse);

@@ -2,14 +2,14 @@ using SolvaFen.Exceptions.SSH;
 
 namespace Core
 {
-	internal class Sha1Hasher
+	internal class Md4Hasher
 	{
-		public Sha1Hasher()
+		public Md4Hasher()
 		{
 			this.Reset();
 		}
 
-		private Sha1Hasher(Sha1Hasher other) : this()
+		private Md4Hasher(Md4Hasher other) : this()
 		{
 			state = (uint[])(other.state.Clone());
 			buffer = (byte[])(other.buffer.Clone());
@@ -18,7 +18,7 @@ namespace Core
 
 		public object Clone()
 		{
-			return new Sha1Hasher(this);
+			return new Md4Hasher(this);
 		}
 
 		// number of bytes
@@ -119,14 +119,14 @@ namespace Core
 		public byte[] ComputeHashOfText(string text)
 		{
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-			Sha1Hasher hasher = new Sha1Hasher();
+			Md4Hasher hasher = new Md4Hasher();
 			hasher.Update(bytes, 0, bytes.Length);
 			return hasher.Finish();
 		}
 
 		public byte[] ComputeHashOfPrefix(byte[] data, int length)
 		{
-			Sha1Hasher hasher = new Sha1Hasher();
+			Md4Hasher hasher = new Md4Hasher();
 			hasher.Update(data, 0, length);
 			return hasher.Finish();
 		}
@@ -139,7 +139,7 @@ namespace Core
 
 		public byte[] ComputeHashOfByte(byte value)
 		{
-			Sha1Hasher hasher = new Sha1Hasher();
+			Md4Hasher hasher = new Md4Hasher();
 			hasher.Update(value);
 			return hasher.Finish();
 		}
