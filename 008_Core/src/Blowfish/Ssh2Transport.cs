@@ -280,19 +280,19 @@ namespace Blowfish
         {
           if (wanted[i] == "diffie-hellman-group-exchange-sha256")
           {
-            KeyExchange = new Algorithms.Sha256HashProvider();
+            KeyExchange = new Algorithms.DiffieHellmanGroupExchangeSha256();
           }
           else if (wanted[i] == "diffie-hellman-group-exchange-sha1")
           {
-            KeyExchange = new Algorithms.Sha1HashProvider();
+            KeyExchange = new Algorithms.DiffieHellmanGroupExchangeSha1();
           }
           else if (wanted[i] == "diffie-hellman-group1-sha1")
           {
-            KeyExchange = new Algorithms.HmacSha1ClientToServer();
+            KeyExchange = new Algorithms.DiffieHellmanGroup1Exchange();
           }
           else if (wanted[i] == "diffie-hellman-group14-sha1")
           {
-            KeyExchange = new Algorithms.HmacSha1ServerToClient();
+            KeyExchange = new Algorithms.DiffieHellmanGroup14Exchange();
           }
           else if (wanted[i] == "diffie-hellman-group14-sha256")
           {

@@ -21,7 +21,7 @@ namespace Core
     internal m Inflater = new m();
     internal m Deflater = new m();
     internal SshSession Settings = null;
-    internal h KeyExchange = null;
+    internal KeyExchange KeyExchange = null;
     internal uint InSequence = 0;
     internal uint OutSequence = 0;
 

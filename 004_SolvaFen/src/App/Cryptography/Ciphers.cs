@@ -8,7 +8,7 @@ using SolvaFen.Exceptions.FtpDLX;
 
 namespace App.Cryptography
 {
-    internal class KexGroup14Sha256 : h
+    internal class KexGroup14Sha256 : KeyExchange
     {
         internal KexGroup14Sha256()
         {
@@ -28,7 +28,7 @@ namespace App.Cryptography
         }
     }
 
-    internal class KexGroup18Sha512 : h
+    internal class KexGroup18Sha512 : KeyExchange
     {
         internal KexGroup18Sha512()
         {

@@ -2,7 +2,7 @@ namespace Core
 {
 	//	Diffie-Hellman key exchange base: fixed groups set Prime/Generator in their
 	//	constructor, group exchange gets them from the server (IsGroupExchange).
-	abstract class h
+	abstract class KeyExchange
 	{
 		internal string Name;
 		internal System.Security.Cryptography.HashAlgorithm Hash;

@@ -3,13 +3,13 @@ using Core;
 
 namespace Algorithms
 {
-	internal class HmacSha1ClientToServer : h
+	internal class DiffieHellmanGroup14Exchange : KeyExchange
 	{
-		internal HmacSha1ClientToServer()
+		internal DiffieHellmanGroup14Exchange()
 		{
-			Name = "diffie-hellman-group1-sha1";
+			Name = "diffie-hellman-group14-sha1";
 			Hash = new SHA1CryptoServiceProvider();
-			Prime = BigInteger.FromHex(ref Group2Prime);
+			Prime = BigInteger.FromHex(ref Group14Prime);
 			Generator = BigInteger.FromHex(ref GeneratorHex);
 			this.Initialize();
 		}

@@ -3,13 +3,13 @@ using Core;
 
 namespace Algorithms
 {
-	internal class HmacSha1ServerToClient : h
+	internal class DiffieHellmanGroup1Exchange : KeyExchange
 	{
-		internal HmacSha1ServerToClient()
+		internal DiffieHellmanGroup1Exchange()
 		{
-			Name = "diffie-hellman-group14-sha1";
+			Name = "diffie-hellman-group1-sha1";
 			Hash = new SHA1CryptoServiceProvider();
-			Prime = BigInteger.FromHex(ref Group14Prime);
+			Prime = BigInteger.FromHex(ref Group2Prime);
 			Generator = BigInteger.FromHex(ref GeneratorHex);
 			this.Initialize();
 		}
