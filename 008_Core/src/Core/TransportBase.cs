@@ -18,8 +18,8 @@ namespace Core
     internal bool ZlibOutbound = false;
     internal bool ZlibInbound = false;
     internal SshBuffer CompressBuffer = new SshBuffer();
-    internal m Inflater = new m();
-    internal m Deflater = new m();
+    internal ZStream Inflater = new ZStream();
+    internal ZStream Deflater = new ZStream();
     internal SshSession Settings = null;
     internal KeyExchange KeyExchange = null;
     internal uint InSequence = 0;
@@ -53,51 +53,51 @@ namespace Core
 
     private void InitDeflater(int level)
     {
-      if (this.DeflaterInitialized) this.Deflater.b();
+      if (this.DeflaterInitialized) this.Deflater.EndDeflate();
       if (level < 0 || level > 9) level = 6;
-      this.Deflater.B(level);
+      this.Deflater.InitializeDeflate(level);
       this.DeflaterInitialized = true;
     }
 
     public void ResetInflater()
     {
-      if (this.InflaterInitialized) this.Inflater.a();
+      if (this.InflaterInitialized) this.Inflater.EndInflate();
       this.InflaterInitialized = true;
-      this.Inflater.A();
+      this.Inflater.InitializeInflate();
     }
 
     public void Deflate(SshBuffer input, SshBuffer output)
     {
       byte[] temp = new byte[4096];
       if (input.Available() == 0) return;
-      this.Deflater.ui = input.PeekRemaining();
-      this.Deflater.uk = input.Available();
-      this.Deflater.uj = 0;
+      this.Deflater.NextIn = input.PeekRemaining();
+      this.Deflater.AvailIn = input.Available();
+      this.Deflater.NextInIndex = 0;
       do
       {
-        this.Deflater.um = temp;
-        this.Deflater.un = 0;
-        this.Deflater.D = temp.Length;
-        int status = this.Deflater.b(1);
+        this.Deflater.NextOut = temp;
+        this.Deflater.NextOutIndex = 0;
+        this.Deflater.AvailOut = temp.Length;
+        int status = this.Deflater.Deflate(1);
         if (status != 0) { break; }
-        else output.WriteRange(ref temp, 0, temp.Length - this.Deflater.D);
-      } while (this.Deflater.D == 0);
+        else output.WriteRange(ref temp, 0, temp.Length - this.Deflater.AvailOut);
+      } while (this.Deflater.AvailOut == 0);
     }
 
     public void Inflate(SshBuffer input, SshBuffer output)
     {
       byte[] temp = new byte[4096];
-      this.Inflater.ui = input.PeekRemaining();
-      this.Inflater.uk = input.Available();
-      this.Inflater.uj = 0;
+      this.Inflater.NextIn = input.PeekRemaining();
+      this.Inflater.AvailIn = input.Available();
+      this.Inflater.NextInIndex = 0;
       while (true)
       {
-        this.Inflater.um = temp;
-        this.Inflater.D = temp.Length;
-        this.Inflater.un = 0;
-        int status = this.Inflater.a(1);
+        this.Inflater.NextOut = temp;
+        this.Inflater.AvailOut = temp.Length;
+        this.Inflater.NextOutIndex = 0;
+        int status = this.Inflater.Inflate(1);
         if (status != 0) { break; }
-        output.WriteRange(ref temp, 0, temp.Length - this.Inflater.D);
+        output.WriteRange(ref temp, 0, temp.Length - this.Inflater.AvailOut);
       }
     }
 
