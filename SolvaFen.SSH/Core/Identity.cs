@@ -452,8 +452,8 @@ namespace Blowfish
 		protected struct RsaKeyParts
 		{
 			//	Variablen
-			internal Core.BigInteger Modulus;
 			internal Core.BigInteger PublicExponent;
+			internal Core.BigInteger Modulus;
 			internal Core.BigInteger PrivateExponent;
 			internal Core.BigInteger Prime1;
 			internal Core.BigInteger Prime2;
@@ -484,10 +484,10 @@ namespace Blowfish
 			if(l1!="ssh-rsa")
 				return false;
 
-			keyParts.PublicExponent = l.ReadBigInteger();
 			keyParts.Modulus = l.ReadBigInteger();
+			keyParts.PublicExponent = l.ReadBigInteger();
 
-			if(keyParts.Modulus==null || keyParts.PublicExponent==null)
+			if(keyParts.PublicExponent==null || keyParts.Modulus==null)
 				return false;
 
 			return true;
@@ -499,10 +499,10 @@ namespace Blowfish
 			if(l1!="ssh-rsa")
 				return false;
 
-			keyParts.Modulus = l.ReadBigInteger();
 			keyParts.PublicExponent = l.ReadBigInteger();
+			keyParts.Modulus = l.ReadBigInteger();
 
-			if(keyParts.Modulus==null || keyParts.PublicExponent==null)
+			if(keyParts.PublicExponent==null || keyParts.Modulus==null)
 				return false;
 
 			return true;
@@ -526,8 +526,8 @@ namespace Blowfish
 		{
 			Core.SshBuffer l = new Core.SshBuffer();
 			l.WriteUtf8String("ssh-rsa");
-			l.WriteBigInteger(keyParts.PublicExponent);
 			l.WriteBigInteger(keyParts.Modulus);
+			l.WriteBigInteger(keyParts.PublicExponent);
 			return l;
 		}
 
@@ -535,8 +535,8 @@ namespace Blowfish
 		{
 			Core.SshBuffer l = new Core.SshBuffer();
 			l.WriteUtf8String("ssh-rsa");
-			l.WriteBigInteger(keyParts.Modulus);
 			l.WriteBigInteger(keyParts.PublicExponent);
+			l.WriteBigInteger(keyParts.Modulus);
 			return l;
 		}
 
@@ -564,11 +564,11 @@ namespace Blowfish
 			Core.BigInteger S = l.ReadBigInteger();
 			if(S == null)
 				return false;
-			S.ModPow(keyParts.Modulus, keyParts.PublicExponent);
+			S.ModPow(keyParts.PublicExponent, keyParts.Modulus);
 		
 			bool b1 = true;
 
-			int h = (keyParts.PublicExponent.BitLength()+7)/8;
+			int h = (keyParts.Modulus.BitLength()+7)/8;
 
 			//	Checks
 			if(S.GetByte(h-1) != 0)
@@ -602,7 +602,7 @@ namespace Blowfish
 			RsaKey.RsaKeyParts t = keyParts;
 			hashAlgorithm.Initialize();
 			byte[] buff = hashAlgorithm.ComputeHash(data, offset, length);
-			int byt = (t.PublicExponent.BitLength()-1)/8;
+			int byt = (t.Modulus.BitLength()-1)/8;
 			byte[] res = new byte[byt];
 
 			res[0] = 1;
@@ -625,7 +625,7 @@ namespace Blowfish
 			Core.BigInteger S = Core.BigInteger.FromBytes(res);
 
 			Core.BigInteger res_s = S.Copy();
-			res_s.ModPow(t.PrivateExponent, t.PublicExponent);
+			res_s.ModPow(t.PrivateExponent, t.Modulus);
 
 			//	Bit Length of result value
 			byt = (res_s.BitLength() + 7) / 8;
@@ -679,10 +679,10 @@ namespace Algorithms
 			if(l1!="ssh-rsa" && l1 != AlgorithmName)
 				return false;
 
-			keyParts.Modulus = l.ReadBigInteger();
 			keyParts.PublicExponent = l.ReadBigInteger();
+			keyParts.Modulus = l.ReadBigInteger();
 
-			if(keyParts.Modulus==null || keyParts.PublicExponent==null)
+			if(keyParts.PublicExponent==null || keyParts.Modulus==null)
 				return false;
 
 			return true;
@@ -714,10 +714,10 @@ namespace Algorithms
 			if(l1!="ssh-rsa" && l1 != AlgorithmName)
 				return false;
 
-			keyParts.Modulus = l.ReadBigInteger();
 			keyParts.PublicExponent = l.ReadBigInteger();
+			keyParts.Modulus = l.ReadBigInteger();
 
-			if(keyParts.Modulus==null || keyParts.PublicExponent==null)
+			if(keyParts.PublicExponent==null || keyParts.Modulus==null)
 				return false;
 
 			return true;
