@@ -118,8 +118,8 @@ namespace Core {
 		internal long remoteMaxPacket = 0;
 		internal long localWindow = 65535;
 		internal string terminalType = "vt100";
-		internal int WindowWidth = 25;
-		internal int WindowHeight = 80;
+		internal int WindowHeight = 25;
+		internal int WindowWidth = 80;
 		internal byte[] prompt = null;
 		internal string hostname = "127.0.0.1";
 		internal int port = 22;
@@ -709,58 +709,6 @@ namespace Core {
 			Log("SSH::Constructor end\r\n");
 		}
 		[System.Runtime.CompilerServices.SpecialName]
-		internal int GetWindowHeight()
-		{
-			return WindowHeight;
-		}
-		[System.Runtime.CompilerServices.SpecialName]
-		internal void SetWindowHeight(int value)
-		{
-			if( WindowHeight!= value && GetConnectionState() == ConnectionState.Connected )
-			{
-				switch (GetProtocol())
-				{
-					case ProtocolVersion.Telnet:
-						 byte[] telnetData = new byte[9];
-							  
-						telnetData[0]=255; telnetData[1]=250; telnetData[2]=31;
-						telnetData[3]=(byte)(value/256);
-						telnetData[4]=(byte)(value%256);
-						telnetData[5]=(byte)(WindowWidth/256);
-						telnetData[6]=(byte)(WindowWidth%256);
-						telnetData[7]=255; telnetData[8]=240;	
-						SendPacket(ref telnetData,0,9);
-						break;					
-					case ProtocolVersion.Ssh1:
-						transport.SendMessageType(11);
-						transport.PlainOutput.WriteUInt32(WindowWidth);
-						transport.PlainOutput.WriteUInt32(value);
-						transport.PlainOutput.WriteUInt32(0);
-						transport.PlainOutput.WriteUInt32(0);
-						byte[] ssh1Packet = transport.BuildPacket();
-						SendPacket(ref ssh1Packet);
-						ssh1Packet = null;
-						break;
-					case ProtocolVersion.Ssh2:
-						transport.SendMessageType(98);
-						transport.PlainOutput.WriteUInt32(channelId);
-						transport.PlainOutput.WriteUtf8String("window-change");
-						transport.PlainOutput.AppendByte(0);
-						transport.PlainOutput.WriteUInt32(value);
-						transport.PlainOutput.WriteUInt32(WindowWidth);
-						transport.PlainOutput.WriteUInt32(0);
-						transport.PlainOutput.WriteUInt32(0);
-						byte[] ssh2Packet = transport.BuildPacket();
-						SendPacket(ref ssh2Packet);
-						ssh2Packet = null;
-						break;
-					default:
-						break;
-				}
-			}	
-			WindowHeight = value;
-		}
-		[System.Runtime.CompilerServices.SpecialName]
 		internal int GetWindowWidth()
 		{
 			return WindowWidth;
@@ -776,17 +724,17 @@ namespace Core {
 						 byte[] telnetData = new byte[9];
 							  
 						telnetData[0]=255; telnetData[1]=250; telnetData[2]=31;
-						telnetData[3]=(byte)(WindowHeight/256);
-						telnetData[4]=(byte)(WindowHeight%256);
-						telnetData[5]=(byte)(value/256);
-						telnetData[6]=(byte)(value%256);
+						telnetData[3]=(byte)(value/256);
+						telnetData[4]=(byte)(value%256);
+						telnetData[5]=(byte)(WindowHeight/256);
+						telnetData[6]=(byte)(WindowHeight%256);
 						telnetData[7]=255; telnetData[8]=240;	
 						SendPacket(ref telnetData,0,9);
 						break;					
 					case ProtocolVersion.Ssh1:
 						transport.SendMessageType(11);
-						transport.PlainOutput.WriteUInt32(value);
 						transport.PlainOutput.WriteUInt32(WindowHeight);
+						transport.PlainOutput.WriteUInt32(value);
 						transport.PlainOutput.WriteUInt32(0);
 						transport.PlainOutput.WriteUInt32(0);
 						byte[] ssh1Packet = transport.BuildPacket();
@@ -798,8 +746,8 @@ namespace Core {
 						transport.PlainOutput.WriteUInt32(channelId);
 						transport.PlainOutput.WriteUtf8String("window-change");
 						transport.PlainOutput.AppendByte(0);
-						transport.PlainOutput.WriteUInt32(WindowHeight);
 						transport.PlainOutput.WriteUInt32(value);
+						transport.PlainOutput.WriteUInt32(WindowHeight);
 						transport.PlainOutput.WriteUInt32(0);
 						transport.PlainOutput.WriteUInt32(0);
 						byte[] ssh2Packet = transport.BuildPacket();
@@ -811,6 +759,58 @@ namespace Core {
 				}
 			}	
 			WindowWidth = value;
+		}
+		[System.Runtime.CompilerServices.SpecialName]
+		internal int GetWindowHeight()
+		{
+			return WindowHeight;
+		}
+		[System.Runtime.CompilerServices.SpecialName]
+		internal void SetWindowHeight(int value)
+		{
+			if( WindowHeight!= value && GetConnectionState() == ConnectionState.Connected )
+			{
+				switch (GetProtocol())
+				{
+					case ProtocolVersion.Telnet:
+						 byte[] telnetData = new byte[9];
+							  
+						telnetData[0]=255; telnetData[1]=250; telnetData[2]=31;
+						telnetData[3]=(byte)(WindowWidth/256);
+						telnetData[4]=(byte)(WindowWidth%256);
+						telnetData[5]=(byte)(value/256);
+						telnetData[6]=(byte)(value%256);
+						telnetData[7]=255; telnetData[8]=240;	
+						SendPacket(ref telnetData,0,9);
+						break;					
+					case ProtocolVersion.Ssh1:
+						transport.SendMessageType(11);
+						transport.PlainOutput.WriteUInt32(value);
+						transport.PlainOutput.WriteUInt32(WindowWidth);
+						transport.PlainOutput.WriteUInt32(0);
+						transport.PlainOutput.WriteUInt32(0);
+						byte[] ssh1Packet = transport.BuildPacket();
+						SendPacket(ref ssh1Packet);
+						ssh1Packet = null;
+						break;
+					case ProtocolVersion.Ssh2:
+						transport.SendMessageType(98);
+						transport.PlainOutput.WriteUInt32(channelId);
+						transport.PlainOutput.WriteUtf8String("window-change");
+						transport.PlainOutput.AppendByte(0);
+						transport.PlainOutput.WriteUInt32(WindowWidth);
+						transport.PlainOutput.WriteUInt32(value);
+						transport.PlainOutput.WriteUInt32(0);
+						transport.PlainOutput.WriteUInt32(0);
+						byte[] ssh2Packet = transport.BuildPacket();
+						SendPacket(ref ssh2Packet);
+						ssh2Packet = null;
+						break;
+					default:
+						break;
+				}
+			}	
+			WindowHeight = value;
 		}
 		[System.Runtime.CompilerServices.SpecialName]
 		internal ProtocolVersion GetProtocol()
@@ -1808,10 +1808,10 @@ namespace Core {
 						sizeData[0] = 255;
 						sizeData[1] = 250;
 						sizeData[2] = 31;
-						sizeData[3] = (byte) (WindowHeight / 256);
-						sizeData[4] = (byte) (WindowHeight % 256);
-						sizeData[5] = (byte) (WindowWidth / 256);
-						sizeData[6] = (byte) (WindowWidth % 256);
+						sizeData[3] = (byte) (WindowWidth / 256);
+						sizeData[4] = (byte) (WindowWidth % 256);
+						sizeData[5] = (byte) (WindowHeight / 256);
+						sizeData[6] = (byte) (WindowHeight % 256);
 						sizeData[7] = 255;
 						sizeData[8] = 240;
 						SendPacket(ref sizeData, 0, 9);
@@ -4042,8 +4042,8 @@ namespace Core {
 							SetState(SessionState.StartingShell);
 							transport.SendMessageType(10);
 							transport.PlainOutput.WriteUtf8String(terminalType);
-							transport.PlainOutput.WriteUInt32(WindowWidth);
 							transport.PlainOutput.WriteUInt32(WindowHeight);
+							transport.PlainOutput.WriteUInt32(WindowWidth);
 							transport.PlainOutput.WriteUInt32(0);
 							transport.PlainOutput.WriteUInt32(0);
 							transport.PlainOutput.AppendByte((byte)192);
@@ -5247,8 +5247,8 @@ namespace Core {
 				transport.PlainOutput.WriteUtf8String("pty-req");
 				transport.PlainOutput.AppendByte(1);
 				transport.PlainOutput.WriteUtf8String(terminalType);
-				transport.PlainOutput.WriteUInt32(WindowHeight);
 				transport.PlainOutput.WriteUInt32(WindowWidth);
+				transport.PlainOutput.WriteUInt32(WindowHeight);
 				transport.PlainOutput.WriteUInt32(0);
 				transport.PlainOutput.WriteUInt32(0);
 				SshBuffer modes = new SshBuffer();

@@ -115,18 +115,18 @@ namespace SolvaFen.Client
 		}
 		public int Columns {
 			get {
-				return this.Engine.GetWindowHeight ();
-			}
-			set {
-				this.Engine.SetWindowHeight (value);
-			}
-		}
-		public int Rows {
-			get {
 				return this.Engine.GetWindowWidth ();
 			}
 			set {
 				this.Engine.SetWindowWidth (value);
+			}
+		}
+		public int Rows {
+			get {
+				return this.Engine.GetWindowHeight ();
+			}
+			set {
+				this.Engine.SetWindowHeight (value);
 			}
 		}
 		public string Hostname {
