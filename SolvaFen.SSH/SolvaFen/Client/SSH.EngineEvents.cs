@@ -33,7 +33,7 @@ namespace SolvaFen.Client
 
 		internal void OnStateChanged (object Sender, SolvaFen.Protocols.StateChangedArgs Args)
 		{
-			StateChangedArgs ev = new StateChangedArgs ((SSH.States) Args.GetOldState (), (SSH.States) Args.GetNewState ());
+			StateChangedArgs ev = new StateChangedArgs ((SSH.States) Args.GetNewState (), (SSH.States) Args.GetOldState ());
 			if (this.StateChangedEvent != null)
 				this.StateChangedEvent (this, ev);
 		}

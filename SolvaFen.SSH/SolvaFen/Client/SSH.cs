@@ -669,12 +669,12 @@ namespace SolvaFen.Client
 			}
 			public States NewState {
 				get {
-					return (States) base.OldState2;
+					return (States) base.NewState2;
 				}
 			}
 			public States OldState {
 				get {
-					return (States) base.NewState2;
+					return (States) base.OldState2;
 				}
 			}
 		}

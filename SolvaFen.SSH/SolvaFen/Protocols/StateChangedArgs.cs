@@ -4,23 +4,23 @@ namespace SolvaFen.Protocols
 {
   public class StateChangedArgs : System.EventArgs
   {
-    internal SshSession.ConnectionState OldState2;
     internal SshSession.ConnectionState NewState2;
+    internal SshSession.ConnectionState OldState2;
 
-    internal StateChangedArgs (SshSession.ConnectionState oldState, SshSession.ConnectionState newState)
+    internal StateChangedArgs (SshSession.ConnectionState newState, SshSession.ConnectionState oldState)
     {
-      OldState2 = oldState;
       NewState2 = newState;
-    }
-
-    internal SshSession.ConnectionState GetOldState()
-    {
-      return OldState2;
+      OldState2 = oldState;
     }
 
     internal SshSession.ConnectionState GetNewState()
     {
       return NewState2;
+    }
+
+    internal SshSession.ConnectionState GetOldState()
+    {
+      return OldState2;
     }
   }
 }
