@@ -13,10 +13,10 @@ namespace Core
 		internal virtual bool Verify(ref byte[] data, ref byte[] signature) { return false; }
 		internal virtual bool ReadPublicKey(ref SshBuffer l) { return false; }
 		internal virtual bool ReadPublicKeyBlob(ref SshBuffer l) { return false; }
-		internal virtual bool ReadSignature(ref SshBuffer l) { return false; }
+		internal virtual bool ReadPrivateKey(ref SshBuffer l) { return false; }
 		internal virtual SshBuffer WritePublicKey() { return null; }
 		internal virtual SshBuffer WritePublicKeyBlob() { return null; }
-		internal virtual SshBuffer WriteSignature() { return null; }
+		internal virtual SshBuffer WritePrivateKey() { return null; }
 		internal virtual byte[] Sign(ref byte[] data, int offset, int length) { return null; }
 	}
 }
@@ -32,7 +32,7 @@ namespace Blowfish
 			public Core.BigInteger Q;
 			public Core.BigInteger G;
 			public Core.BigInteger Y;
-			public Core.BigInteger Signature;
+			public Core.BigInteger PrivateKey;
 		}
 		DssKeyParts keyParts;
 
@@ -65,10 +65,10 @@ namespace Blowfish
 			return true;
 		}
 
-		override internal bool ReadSignature(ref Core.SshBuffer l)
+		override internal bool ReadPrivateKey(ref Core.SshBuffer l)
 		{
-			keyParts.Signature = l.ReadBigInteger();
-			if(keyParts.Signature==null)
+			keyParts.PrivateKey = l.ReadBigInteger();
+			if(keyParts.PrivateKey==null)
 				return false;
 
 			return true;
@@ -92,10 +92,10 @@ namespace Blowfish
 
 			return l;
 		}
-		override internal Core.SshBuffer WriteSignature()
+		override internal Core.SshBuffer WritePrivateKey()
 		{
 			Core.SshBuffer l = new Core.SshBuffer();
-			l.WriteBigInteger(keyParts.Signature);
+			l.WriteBigInteger(keyParts.PrivateKey);
 			return l;
 		}
 
@@ -220,7 +220,7 @@ namespace Blowfish
 
 			Core.BigInteger temp = k.Copy();
 			temp.ModInverse(keyParts.Q);
-			Core.BigInteger temp2 = Core.BigInteger.MultiplyAdd(keyParts.Signature.Words, s.Words, hM.Words);
+			Core.BigInteger temp2 = Core.BigInteger.MultiplyAdd(keyParts.PrivateKey.Words, s.Words, hM.Words);
 			Core.BigInteger sss = Core.BigInteger.MultiplyMod(temp.Words, temp2.Words, keyParts.Q.Words);
 			b_sig = new byte[55];
 
@@ -274,7 +274,7 @@ namespace Blowfish
 			return this.ReadPublicKey(ref l);
 		}
 		
-		override internal bool ReadSignature(ref Core.SshBuffer l)
+		override internal bool ReadPrivateKey(ref Core.SshBuffer l)
 		{
 			return false;
 		}
@@ -289,7 +289,7 @@ namespace Blowfish
 			return this.WritePublicKey();
 		}
 
-		override internal Core.SshBuffer WriteSignature()
+		override internal Core.SshBuffer WritePrivateKey()
 		{
 			return null;
 		}
@@ -383,7 +383,7 @@ namespace Blowfish
 		{
 			return this.ReadPublicKey(ref l);
 		}
-		override internal bool ReadSignature(ref Core.SshBuffer l)
+		override internal bool ReadPrivateKey(ref Core.SshBuffer l)
 		{
 			if(l.ReadString() != AlgorithmName)
 				return false;
@@ -413,7 +413,7 @@ namespace Blowfish
 		{
 			return this.WritePublicKey();
 		}
-		override internal Core.SshBuffer WriteSignature()
+		override internal Core.SshBuffer WritePrivateKey()
 		{
 			Core.SshBuffer l = this.WritePublicKey();
 			l.WriteUInt32(64);
@@ -508,7 +508,7 @@ namespace Blowfish
 			return true;
 		}
 
-		override internal bool ReadSignature(ref Core.SshBuffer l)
+		override internal bool ReadPrivateKey(ref Core.SshBuffer l)
 		{
 			keyParts.PrivateExponent = l.ReadBigInteger();
 			keyParts.Prime1 = l.ReadBigInteger();
@@ -540,7 +540,7 @@ namespace Blowfish
 			return l;
 		}
 
-		override internal Core.SshBuffer WriteSignature()
+		override internal Core.SshBuffer WritePrivateKey()
 		{
 			Core.SshBuffer l = new Core.SshBuffer();
 			//	Variablen

@@ -41,14 +41,14 @@ namespace Core
 					Key=new RsaKey();
 					v.Start=0;
 					if(!Key.ReadPublicKey(ref v)) throw new Exception();
-					Key.ReadSignature(ref v);
+					Key.ReadPrivateKey(ref v);
 				}
                 else if (w == "ssh-dss")
                 {
 					Key=new DssKey();
 					v.Start=0;
 					if(!Key.ReadPublicKey(ref v)) throw new Exception();
-					Key.ReadSignature(ref v);
+					Key.ReadPrivateKey(ref v);
                 }
                 else
                 {
@@ -65,7 +65,7 @@ namespace Core
 		{
 			if(Key==null) throw new System.Exception("No key loaded.");
 			SshBuffer v=Key.WritePublicKey();
-            SshBuffer w = Key.WriteSignature();
+            SshBuffer w = Key.WritePrivateKey();
             v.WriteRange(ref w.Data, 0, w.Available());
 			return v;
 		}

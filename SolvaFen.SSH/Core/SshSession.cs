@@ -4453,8 +4453,8 @@ namespace Core {
 										RsaSha512Key upgraded = new RsaSha512Key();
 										SshBuffer keyData = privateKey.Key.WritePublicKey();
 										upgraded.ReadPublicKey(ref keyData);
-										keyData = privateKey.Key.WriteSignature();
-										upgraded.ReadSignature(ref keyData);
+										keyData = privateKey.Key.WritePrivateKey();
+										upgraded.ReadPrivateKey(ref keyData);
 										privateKey.Key = upgraded;
 									}
 								}
@@ -4468,8 +4468,8 @@ namespace Core {
 										RsaSha256Key upgraded = new RsaSha256Key();
 										SshBuffer keyData = privateKey.Key.WritePublicKey();
 										upgraded.ReadPublicKey(ref keyData);
-										keyData = privateKey.Key.WriteSignature();
-										upgraded.ReadSignature(ref keyData);
+										keyData = privateKey.Key.WritePrivateKey();
+										upgraded.ReadPrivateKey(ref keyData);
 										privateKey.Key = upgraded;
 									}
 								}
