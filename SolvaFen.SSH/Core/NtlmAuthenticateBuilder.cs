@@ -212,7 +212,7 @@ namespace Core
 				if(workstationLength > 0)
 					buffer.WriteUtf8Bytes(workstation);
 			}
-			buffer.WriteBytes(ref lmResponse);
+			buffer.WriteBytes(ref ntResponse);
 			buffer.WriteBytes(ref ntResponse);
 
             return Convert.ToBase64String(buffer.ToArray());

@@ -112,6 +112,56 @@ namespace SolvaFen.SSH.Tests
 			proxy.Stop();
 		}
 
+		/// <summary>
+		/// An HTTP proxy with NTLM: none is to be had here, so the test plays one. The authenticate
+		/// message ends in the LM and NT responses; the NT response fills both, so no LM hash of the
+		/// password leaves the machine.
+		/// </summary>
+		[Fact]
+		public void NtlmProxyGetsTheNtResponseInBothFieldsAndLetsTheSessionThrough()
+		{
+			TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+			proxy.Start();
+			Task<byte[]> serve = Task.Run(() =>
+			{
+				using (Socket client = proxy.AcceptSocket())
+				{
+					byte[] request = new byte[4096];
+					client.Receive(request);
+					byte[] challenge = new byte[40];
+					challenge[20] = 1;
+					Encoding.ASCII.GetBytes("8bytes!!").CopyTo(challenge, 24);
+					client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: NTLM "
+						+ System.Convert.ToBase64String(challenge) + "\r\nContent-Length: 0\r\n\r\n"));
+					string authenticate = Encoding.ASCII.GetString(request, 0, client.Receive(request));
+					string token = authenticate.Split(new[] { "Proxy-Authorization: NTLM " }, System.StringSplitOptions.None)[1].Split('\r')[0];
+					client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\nthrough ntlm\r\n"));
+					client.Receive(request);
+					return System.Convert.FromBase64String(token);
+				}
+			});
+			Client.SSH ssh = Servers.Licensed();
+			ssh.Protocol = Client.SSH.SupportedProtocols.Raw;
+			ssh.Port = 7;
+			ssh.ProxyType = Client.SSH.ProxyTypes.ProxyWEBNtlmAuth;
+			ssh.ProxyHostname = Servers.Host;
+			ssh.ProxyPort = ((IPEndPoint) proxy.LocalEndpoint).Port;
+			ssh.ProxyLogin = "DOMAIN\\user";
+			ssh.ProxyPassword = "SecREt01";
+			using (Session session = new Session(ssh))
+			{
+				session.Connect("127.0.0.1");
+				Assert.Null(session.Error);
+				session.WaitForText("through ntlm");
+			}
+			byte[] message = serve.Result;
+			byte[] lmResponse = message.Skip(message.Length - 48).Take(24).ToArray();
+			byte[] ntResponse = message.Skip(message.Length - 24).ToArray();
+			Assert.Equal(ntResponse, lmResponse);
+			Assert.Contains(ntResponse, b => b != 0);
+			proxy.Stop();
+		}
+
 		// Each refusal leaves the proxy handshake on another branch of Core.ProxySocket.
 		[Theory]
 		[InlineData(Client.SSH.ProxyTypes.ProxySocks4, "SOCKS_AUTH_TEST_PORT", null, null, "Proxy server rejected supplied login credentials.")]
