@@ -138,10 +138,12 @@ namespace SSH.Tests
 
 			terminal.Type('l');
 			terminal.Type('s');
+			terminal.Type('\u03a3');
 			bool handled = terminal.Press(Keys.F1);
 
 			Assert.False(handled);
-			Assert.Equal(new[] { new byte[] { (byte) 'l' }, new byte[] { (byte) 's' } }, terminal.Sent);
+			// A key above 255 goes out in the code page the terminal reads with (437: sigma is 0xE4).
+			Assert.Equal(new[] { new byte[] { (byte) 'l' }, new byte[] { (byte) 's' }, new byte[] { 0xE4 } }, terminal.Sent);
 			Assert.Equal("$ ", terminal.Text);
 		}
 	}

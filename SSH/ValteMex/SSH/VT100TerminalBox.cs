@@ -233,7 +233,8 @@ namespace ValteMex.SSH
         }
 
         /// <summary>
-        /// Raises TextSent with the value of the pressed key as its single byte.
+        /// Raises TextSent with the value of the pressed key as its single byte; a key above 255
+        /// goes out in the terminal's code page.
         /// </summary>
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
@@ -242,7 +243,7 @@ namespace ValteMex.SSH
             {
                 ResetTerminalCursor();
             }
-            byte[] sendBytes = new byte[] { Convert.ToByte(e.KeyChar) };
+            byte[] sendBytes = e.KeyChar > 255 ? E_ASCII_ENCODING.GetBytes(new[] { e.KeyChar }) : new byte[] { Convert.ToByte(e.KeyChar) };
 
             if (TextSent != null)
             {
