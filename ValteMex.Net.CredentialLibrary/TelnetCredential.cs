@@ -88,7 +88,7 @@ namespace ValteMex.Net.CredentialLibrary
 
 		/// <summary>
 		/// Username and Password start as null and are dereferenced here, so both need a value
-		/// before saving. ReadOnly is not written.
+		/// before saving.
 		/// </summary>
 		public void SerializeToXML(XmlElement element)
 		{
@@ -102,6 +102,7 @@ namespace ValteMex.Net.CredentialLibrary
 			XmlHelper.SetAttribute(doc, me, "Username", _username.ToString());
 			XmlHelper.SetAttribute(doc, me, "Password", _password.ToString());
 			XmlHelper.SetAttribute(doc, me, "Protocol", _protocol.ToString());
+			XmlHelper.SetAttribute(doc, me, "ReadOnly", ((_readOnly) ? bool.TrueString : bool.FalseString));
 
 		}
 
@@ -140,6 +141,11 @@ namespace ValteMex.Net.CredentialLibrary
 						catch (Exception)
 						{
 						}
+						break;
+					case "READONLY":
+						bool ro = false;
+						bool.TryParse(attrib.Value, out ro);
+						_readOnly = ro;
 						break;
 				}
 			}

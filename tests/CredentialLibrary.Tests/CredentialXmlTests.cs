@@ -23,13 +23,14 @@ namespace CredentialLibrary.Tests
 		[Fact]
 		public void TelnetCredentialRoundTripKeepsEveryValue()
 		{
-			TelnetCredential cred = new TelnetCredential("router", "admin", "p@ss\"<>", TelnetProtocols.SSH2) { Order = 7 };
+			TelnetCredential cred = new TelnetCredential("router", "admin", "p@ss\"<>", TelnetProtocols.SSH2) { Order = 7, ReadOnly = false };
 			TelnetCredential loaded = new TelnetCredential();
 			loaded.DeserializeFromXML(Save(cred));
 
 			Assert.Equal("router", loaded.Name);
 			Assert.Equal(cred.ID, loaded.ID);
 			Assert.Equal(7, loaded.Order);
+			Assert.False(loaded.ReadOnly);
 			Assert.Equal("admin", loaded.Username);
 			Assert.Equal("p@ss\"<>", loaded.Password);
 			Assert.Equal(TelnetProtocols.SSH2, loaded.Protocol);
