@@ -130,8 +130,8 @@ namespace Core
 				{
 					result = BeginConnect(targetEndPoint, callback, state);
 				}
-                catch (Exception)
-                {}
+                catch (Exception ex)
+                { error = ex; throw; }
 			}
 			else
 			{
@@ -170,8 +170,8 @@ namespace Core
 				{
                     result = BeginConnect(proxyEndPoint, new AsyncCallback(this.OnProxyConnected), state);
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                { error = ex; throw; }
             }
             return result;
 		}     

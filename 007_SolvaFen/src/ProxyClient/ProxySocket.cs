@@ -142,12 +142,12 @@ namespace ProxyClient
                     connectState = ConnectState.Completed;
                     try
                     {
-                        // Exceptions are swallowed, so null is returned and the callback never
-                        // fires. Callers must check for null.
                         result = BeginConnect(destinationEndPoint, callback, asyncState);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        error = ex;
+                        throw;
                     }
                     break;
 
@@ -207,8 +207,10 @@ namespace ProxyClient
                     {
                         result = BeginConnect(proxyEndPoint, new AsyncCallback(this.OnConnected), asyncState);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        error = ex;
+                        throw;
                     }
 
                     break;
