@@ -2534,7 +2534,7 @@ namespace App.Cryptography
     
                     case PendingOperation.Reading:
                         Monitor.Enter(this.Settings.TransferLock);
-                        this.HandleReadData(packet);
+                        this.HandleReadData(packet, (int) status);
                         Monitor.Exit(this.Settings.TransferLock);
                         return;
     
@@ -2866,12 +2866,9 @@ namespace App.Cryptography
                 {
                     throw new SolvaFen.Exceptions.FtpDLX.InvalidSettingException("Local path not specified.");
                 }
-                if (this.Settings.Appending)
-                {
-                    this.DataStream = File.Open(this.Settings.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    this.Settings.TransferStart = this.Settings.LastProgressTime = DateTime.Now;
-                    this.Settings.LastProgressBytes = 0L;
-                }
+                this.DataStream = File.Open(this.Settings.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                this.Settings.TransferStart = this.Settings.LastProgressTime = DateTime.Now;
+                this.Settings.LastProgressBytes = 0L;
             }
             this.StartUpload();
         }
@@ -3533,7 +3530,7 @@ namespace App.Cryptography
             this.SendPacketEnvelope(packet);
         }
     
-        internal void HandleReadData(SshPacket packet)
+        internal void HandleReadData(SshPacket packet, int status = 0)
         {
             int chunk;
             bool finished = false;
@@ -3659,7 +3656,7 @@ namespace App.Cryptography
                         }
                     }
                 }
-                else if ((packet.Type == 0x65) && (packet.Payload.ReadUInt32() == 1L))
+                else if ((packet.Type == 0x65) && (status == 1))
                 {
                     if (this.pendingRequests > 0)
                     {
