@@ -21,12 +21,12 @@ namespace App.Cryptography
 
 		internal override void SetKey( ref byte[] value )
 		{
-			des3.SetInitVector( ref value );
+			des3.InitializeKeys( ref value );
 		}
 
 		internal override void SetIv( ref byte[] value )
 		{
-			des3.InitializeKeys( ref value );
+			des3.SetInitVector( ref value );
 		}
 
 		internal override void Encrypt( ref byte[] plain, ref byte[] cipher )
