@@ -28,14 +28,12 @@ namespace SolvaFen.Client
 		}
 		public DateTime	AccessTime
 		{
-			// This getter maps Zone the opposite way to ModificationTime: it converts to local
-			// time when Zone is not ZoneLocal.
 			get
 			{
 				if (Zone == TimezonesEnum.ZoneLocal)
-					return AccessTimeUtc;
-				else
 					return AccessTimeUtc.ToLocalTime();
+				else
+					return AccessTimeUtc;
 			}
 			set
 			{
