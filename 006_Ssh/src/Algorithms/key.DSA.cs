@@ -52,7 +52,7 @@ namespace Ssh.Algorithms
 		internal override SshBuffer GetPublicBlob()
 		{
 			SshBuffer r=new SshBuffer();
-			r.a("");
+			r.a(Name);
 			r.A(keyParts.Prime);
             r.A(keyParts.SubPrime);
             r.A(keyParts.Generator);
