@@ -26,7 +26,7 @@ namespace Ssh.Core
         }
         internal virtual void DecryptPacket(uint sequenceNumber, ref byte[] input, ref byte[] output)
         {
-            Array.Copy(output, input, output.Length);
+            Array.Copy(input, output, input.Length);
         }
         internal virtual int GetPacketLength(uint sequenceNumber, ref byte[] packet)
         {
