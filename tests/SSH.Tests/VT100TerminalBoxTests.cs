@@ -61,6 +61,9 @@ namespace SSH.Tests
 		[InlineData("abc" + Esc + "[2BX", "abc\n\n   X")]
 		[InlineData("abcdefgh" + Esc + "[1;1H" + Esc + "[3CX", "abcXefgh")]
 		[InlineData("abcdefgh" + Esc + "[3DX", "abcdeXgh")]
+		[InlineData("aaaa\r\nbbbb\r\ncccc" + Esc + "[H" + Esc + "[1EX", "aaaa\nXbbb\ncccc")]
+		[InlineData("aaaa\r\nbbbb\r\ncccc" + Esc + "[H" + Esc + "EX", "aaaa\nXbbb\ncccc")]
+		[InlineData("\bab\bX", "aX")]
 		public void CursorMovesAsATerminalWould(string received, string shown)
 		{
 			Assert.Equal(shown, Received(received).Text);

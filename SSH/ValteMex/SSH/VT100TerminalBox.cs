@@ -195,9 +195,9 @@ namespace ValteMex.SSH
                     else if (response[i] == '\b')
                     {
                         FlushCharBuffer();
-                        // Backspace only moves the cursor left. The character stays until it is
-                        // overwritten.
-                        SelectionStart--; //the set accessor for SelectionStart resets the SelectionLength in .NET
+                        // Backspace only moves the cursor left, and not past the start of the text.
+                        // The character stays until it is overwritten.
+                        SelectionStart = Math.Max(0, SelectionStart - 1); //the set accessor for SelectionStart resets the SelectionLength in .NET
                         _cursor = SelectionStart;
                     }
                     else if (response[i] > 127)
@@ -565,6 +565,7 @@ namespace ValteMex.SSH
                         if ((linecount - line) > nextLines)
                         {
                             Select(GetFirstCharIndexFromLine(line + nextLines), 0);
+                            _cursor = SelectionStart;
                         }
                         else
                         {
@@ -588,6 +589,7 @@ namespace ValteMex.SSH
                         else
                         {
                             Select(GetFirstCharIndexFromLine(GetLineFromCharIndex(SelectionStart) + 1), 0);
+                            _cursor = SelectionStart;
                         }
                     }
 
