@@ -85,11 +85,10 @@ namespace Core
 
 			length = password.Length;
 			byte[] unicodePassword = new byte[length*2];
-			byte[] asciiPassword =System.Text.Encoding.ASCII.GetBytes(password);
 			for(int index = 0; index < length; index++)
 			{
-				unicodePassword[2*index] = asciiPassword[index];
-				unicodePassword[2*index+1]= 0;
+				unicodePassword[2*index] = (byte)password[index];
+				unicodePassword[2*index+1]= (byte)(password[index] >> 8);
 			}
 			byte[] ntHash = new byte[21];
             Md4Hasher hasher = new Md4Hasher();

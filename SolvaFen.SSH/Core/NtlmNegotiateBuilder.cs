@@ -39,7 +39,7 @@ namespace Core
 			buffer.WriteBytes(ref bytes);
 			bytes  = BitConverter.GetBytes(Header.DomainMaxLength);
 			buffer.WriteBytes(ref bytes);
-			Header.DomainOffset = 0;
+			Header.DomainOffset = (short)(32 + workstation.Length);
 			bytes  = BitConverter.GetBytes(Header.DomainOffset);
 			buffer.WriteBytes(ref bytes);
 			buffer.WriteBytes(ref padding);
@@ -48,7 +48,7 @@ namespace Core
 			buffer.WriteBytes(ref bytes);
 			bytes = BitConverter.GetBytes(Header.WorkstationMaxLength);
 			buffer.WriteBytes(ref bytes);
-			Header.WorkstationOffset = 0;
+			Header.WorkstationOffset = 32;
 			bytes = BitConverter.GetBytes(Header.WorkstationOffset);
 			buffer.WriteBytes(ref bytes);
 			buffer.WriteBytes(ref padding);

@@ -410,6 +410,7 @@ namespace Core
                                                 }
                                             }
                                         } while (line != "");
+                                        responseBuffer.Skip(contentLength);
                                     }
                                 }
                                 else

@@ -115,7 +115,8 @@ namespace SolvaFen.SSH.Tests
 		/// <summary>
 		/// An HTTP proxy with NTLM: none is to be had here, so the test plays one. The authenticate
 		/// message ends in the LM and NT responses; the NT response fills both, so no LM hash of the
-		/// password leaves the machine.
+		/// password leaves the machine. The challenge comes with a body, and the password is not ASCII:
+		/// the expected NT response is DES of the challenge under MD4 of the UTF-16 password (OpenSSL).
 		/// </summary>
 		[Fact]
 		public void NtlmProxyGetsTheNtResponseInBothFieldsAndLetsTheSessionThrough()
@@ -132,7 +133,7 @@ namespace SolvaFen.SSH.Tests
 					challenge[20] = 1;
 					Encoding.ASCII.GetBytes("8bytes!!").CopyTo(challenge, 24);
 					client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: NTLM "
-						+ System.Convert.ToBase64String(challenge) + "\r\nContent-Length: 0\r\n\r\n"));
+						+ System.Convert.ToBase64String(challenge) + "\r\nContent-Length: 9\r\n\r\nNo access"));
 					string authenticate = Encoding.ASCII.GetString(request, 0, client.Receive(request));
 					string token = authenticate.Split(new[] { "Proxy-Authorization: NTLM " }, System.StringSplitOptions.None)[1].Split('\r')[0];
 					client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\nthrough ntlm\r\n"));
@@ -147,7 +148,7 @@ namespace SolvaFen.SSH.Tests
 			ssh.ProxyHostname = Servers.Host;
 			ssh.ProxyPort = ((IPEndPoint) proxy.LocalEndpoint).Port;
 			ssh.ProxyLogin = "DOMAIN\\user";
-			ssh.ProxyPassword = "SecREt01";
+			ssh.ProxyPassword = "P\u00e4sswort";
 			using (Session session = new Session(ssh))
 			{
 				session.Connect("127.0.0.1");
@@ -158,7 +159,7 @@ namespace SolvaFen.SSH.Tests
 			byte[] lmResponse = message.Skip(message.Length - 48).Take(24).ToArray();
 			byte[] ntResponse = message.Skip(message.Length - 24).ToArray();
 			Assert.Equal(ntResponse, lmResponse);
-			Assert.Contains(ntResponse, b => b != 0);
+			Assert.Equal("54ae171c9f5a9c788fbbbd02632cfb87045ad7274f6db123", string.Concat(ntResponse.Select(b => b.ToString("x2"))));
 			proxy.Stop();
 		}
 
