@@ -754,9 +754,9 @@ namespace App.Cryptography
         {
             SftpSession session = (SftpSession) state;
             Debug.Log.WriteEntry("MyTimerCallback:start\r\n");
-            session.ResetSendStream();
             if (session.Settings.Timeout != 0)
             {
+                session.ResetSendStream();
                 bool wasOpen = false;
                 if (session.phase != ConnectionPhase.Closed)
                 {
