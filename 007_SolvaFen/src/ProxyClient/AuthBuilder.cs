@@ -6,7 +6,7 @@ namespace ProxyClient
     internal class AuthBuilder
     {
         /// <summary>
-        /// The field sizes mirror the request envelope. BuildAuthBlob only reads Magic and the
+        /// The field sizes mirror the request envelope. BuildAuthBlob only reads Magic, the offsets and the
         /// length fields; the Block arrays are allocated but never written into the blob.
         /// </summary>
         internal struct AuthHeader
@@ -76,7 +76,7 @@ namespace ProxyClient
             buffer.A(ref bytes);
             bytes = System.BitConverter.GetBytes(header.LengthB);
             buffer.A(ref bytes);
-            header.Zero = 0;
+            header.Zero = (short)(32 + domain.Length);
             bytes = System.BitConverter.GetBytes(header.Zero);
             buffer.A(ref bytes);
             buffer.A(ref padding);
@@ -87,7 +87,7 @@ namespace ProxyClient
             buffer.A(ref bytes);
             bytes = System.BitConverter.GetBytes(header.LengthD);
             buffer.A(ref bytes);
-            header.Padding = 0;
+            header.Padding = 32;
             bytes = System.BitConverter.GetBytes(header.Padding);
             buffer.A(ref bytes);
             buffer.A(ref padding);

@@ -477,8 +477,7 @@ namespace ProxyClient
                                         {
                                             if (line.Length > 15 && line.ToLower().Substring(0, 15).CompareTo(Localization.StringTable.GetString300()) == 0)
                                             {
-                                                // Content-Length is parsed but never used in this
-                                                // method.
+                                                // The body it gives is skipped after the headers.
                                                 line = line.Substring(15, line.Length - 15).Trim();
                                                 contentLength = Convert.ToInt32(line, 10);
                                             }
@@ -538,6 +537,7 @@ namespace ProxyClient
                                             }
                                         }
                                     } while (line != Localization.StringTable.GetString0());
+                                    receiveBuffer.A(contentLength);
                                 }
                             }
                             else
